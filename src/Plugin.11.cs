@@ -211,12 +211,12 @@ namespace SmarterHoe
             foreach (TerrainComp comp in compsModified)
             {
                 comp.m_operations++;
-                SaveAndSyncTerrainComp(comp, withEdgeDamage: false);
+                SaveAndSyncTerrainComp(comp, paintOnly: false);
             }
 
             foreach (Heightmap hm in hmsModified)
             {
-                hm.Poke(delayed: false);
+                hm.Poke(0, false);
             }
 
             if (ClutterSystem.instance != null)
@@ -353,8 +353,8 @@ namespace SmarterHoe
                     comp.m_operations++;
                     comp.m_lastOpPoint = center;
                     comp.m_lastOpRadius = searchR;
-                    SaveAndSyncTerrainComp(comp, withEdgeDamage: false);
-                    if (hm != null) hm.Poke(delayed: false);
+                    SaveAndSyncTerrainComp(comp, paintOnly: false);
+                    if (hm != null) hm.Poke(0, false);
                 }
             }
 

@@ -539,7 +539,7 @@ namespace SmarterHoe
                     tc.m_operations++;
                     tc.m_lastOpPoint = center;
                     tc.m_lastOpRadius = radius;
-                    SaveAndSyncTerrainComp(tc, skipPaintExecution: false);
+                    SaveAndSyncTerrainComp(tc, paintOnly: false);
                 }
             }
 
@@ -568,7 +568,7 @@ namespace SmarterHoe
             if (isBalanced)
             {
                 player.UseStamina(staminaCostAmount);
-                DrainToolDurability(player, _durabilityCostLevel.Value, isPickaxe: false);
+                DrainToolDurability(player, _durabilityCostLevel.Value, isFarmingAction: false);
 
             }
 
@@ -866,7 +866,7 @@ namespace SmarterHoe
                     tc.m_lastOpPoint = center;
                     // The saved radius here is the padded search radius, not the ramp width.
                     tc.m_lastOpRadius = searchRadius;
-                    SaveAndSyncTerrainComp(tc, skipPaintExecution: false);
+                    SaveAndSyncTerrainComp(tc, paintOnly: false);
                 }
             }
 

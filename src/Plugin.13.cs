@@ -8,7 +8,6 @@ using HarmonyLib;
 using SmarterHoe.CustomPieces;
 using SmarterHoe.I18n;
 using SmarterHoe.Visuals;
-using SmarterHoe.Terrain;
 using UnityEngine;
 
 
@@ -169,7 +168,7 @@ namespace SmarterHoe
             string costQuickHint = lockedToggleCost ? "<color=#FF6666>[Locked]</color>" : $"([{_toggleCostKey.Value}])";
 
             // Undo/Redo Status text strings
-            string undedModStr = _undoModifier!.Value == Undo.UndoModifierMode.Left ? "Alt" : (_undoModifier.Value == Undo.UndoModifierMode.None ? "" : _undoModifier.Value.ToString().Replace("Left", ""));
+            string undedModStr = _undoModifier!.Value == Undo.UndoModifierMode.LeftAlt ? "Alt" : (_undoModifier.Value == Undo.UndoModifierMode.None ? "" : _undoModifier.Value.ToString().Replace("Left", ""));
             // Builds a key label such as "[Alt+Z]". The Left mode displays as "Alt". Other modes
             // drop their "Left" text, and None shows the bare key.
             string undoStr = string.IsNullOrEmpty(undedModStr) ? $"[{_undoKey!.Value}]" : $"[{undedModStr}+{_undoKey.Value}]";
@@ -361,8 +360,8 @@ namespace SmarterHoe
                     float totalDist = GetTotalWaypointsDistance() + Vector3.Distance(last, curr);
 
                     GUILayout.Label($"<color=#FFFF88>Waypoints: <b>{RampWaypoints.Count}</b> (Total Trail: <b>{totalDist:F1}m</b>)</color>");
-                    GUILayout.Label($"Slope: <b>{slopeInfo.angle:F1}°</b> ({slopeInfo.gradPercent:F0}%) | Rise: {slopeInfo.rise:F1}m / Run: {slopeInfo.horizDist:F1}m");
-                    GUILayout.Label($"Cart Friendliness: {slopeInfo.friendliness}");
+                    GUILayout.Label($"Slope: <b>{slopeInfo.angleDeg:F1}°</b> ({slopeInfo.gradePct:F0}%) | Rise: {slopeInfo.verticalDelta:F1}m / Run: {slopeInfo.horizontalDist:F1}m");
+                    GUILayout.Label($"Cart Friendliness: {slopeInfo.status}");
                     GUILayout.Label($"<color=#88FFFF>[{_rampKey!.Value}] Add Turn | [{_undoWaypointKey!.Value}] Undo | <color=#88FF88>[{_autoCarveKey!.Value}] CARVE ALL</color></color>");
                 }
                 GUILayout.Label($"[{_togglePaintKey!.Value}] Surface: <b>{GetPaintModeLabel(_paintMode!.Value)}</b> | Width: <b>{_rampWidth!.Value:F1}m</b> ([ / ])");

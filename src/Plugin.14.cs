@@ -11,46 +11,51 @@ using UnityEngine.EventSystems;
 using Logger = BepInEx.Logging.Logger;
 using TMPro;
 using ServerSync;
-using Groups.API;
-using Groups;
-using LocalizationManager;
 using SmarterHoe.Visuals;
-using static Pathfinding;
 
 namespace SmarterHoe
 {
     public enum SquareRotationMode
     {
-        Free,
-        SnapQuarterTurn,
-        Locked
+        ScrollWheelAndButtons,
+        ButtonsOnly,
+        ScrollWheelOnly
     }
 
     public enum RampPaintMode
     {
-        OnlySelectedBiomes,
-        AllBiomesExceptSelected
+        MatchEquippedTool,
+        AlwaysDirt,
+        AlwaysPaved,
+        AlwaysCultivated,
+        KeepOriginal,
+        KeepExisting
     }
 
     public enum SuppressZoomMode
     {
-        None,
-        Vanilla,
-        HoeRadiusMod,
-        Both
+        WhileAdjusting,
+        AlwaysWithHoe,
+        Disabled
     }
 
     public enum AdjustMode
     {
         None,
-        AreaSize,
-        StoneHeight
+        Area,
+        Height
     }
 
     public enum ResourceCostMode
     {
-        Never,
-        Balanced
+        BalancedSurvival,
+        Freebuild
+    }
+
+    public enum BrushShape
+    {
+        Circle,
+        Square
     }
 
     public partial class Plugin : BaseUnityPlugin
@@ -299,7 +304,7 @@ namespace SmarterHoe
                 : "<color=#999999>OFF</color>";
             // With costs on, unscaled mode is labelled as a flat 2-stone charge; that label is
             // fixed text and does not read the configured cost.
-            string costText = CostMode == ResourceCostMode.Never
+            string costText = CostMode == ResourceCostMode.Freebuild
                 ? "<color=#FFAA00>FREEBUILD</color>"
                 : ScaleStoneCostWithBrush ? "<color=#55FF55>BALANCED</color>" : "<color=#FFFF88>FLAT (2 Stone)</color>";
 
@@ -309,7 +314,7 @@ namespace SmarterHoe
             {
                 string shapeText = BrushShape == BrushShape.Square ? "SQUARE" : "CIRCLE";
                 string snapText = FarmingGridSnapping ? "<color=#88FF88>ON</color>" : "<color=#999999>OFF</color>";
-                string cultivatorCostText = CultivatorCostMode == ResourceCostMode.Never
+                string cultivatorCostText = CultivatorCostMode == ResourceCostMode.Freebuild
                     ? "<color=#FFAA00>FREEBUILD</color>"
                     : "<color=#55FF55>BALANCED</color>";
 
@@ -345,7 +350,7 @@ namespace SmarterHoe
                 if (isPavePiece || isRaisePiece)
                 {
                     string flatSuffix = !ScaleStoneCostWithBrush ? " (Flat)" : "";
-                    stoneText = CostMode == ResourceCostMode.Never
+                    stoneText = CostMode == ResourceCostMode.Freebuild
                         ? " | <b>0 stone (Free)</b>"
                         : $" | <b>{stoneCost} stone{flatSuffix}</b>";
                 }
@@ -354,9 +359,9 @@ namespace SmarterHoe
                     // Free mode, the no-cost cheat and flat pricing all show zero stone, and only
                     // free mode adds "(Free)". The estimate is skipped in those cases, which
                     // avoids sampling terrain every frame.
-                    if (CostMode == ResourceCostMode.Never || player.NoCostCheat() || !ScaleStoneCostWithBrush)
+                    if (CostMode == ResourceCostMode.Freebuild || player.NoCostCheat() || !ScaleStoneCostWithBrush)
                     {
-                        stoneText = CostMode == ResourceCostMode.Never ? " | <b>0 stone (Free)</b>" : " | <b>0 stone</b>";
+                        stoneText = CostMode == ResourceCostMode.Freebuild ? " | <b>0 stone (Free)</b>" : " | <b>0 stone</b>";
                     }
                     else
                     {

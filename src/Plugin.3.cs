@@ -235,7 +235,7 @@ namespace SmarterHoe
             // Returning 0 keeps the wheel away from the camera so it can drive the adjustment
             // instead. Any held Alt, Ctrl or Shift key, or any adjust mode other than Height,
             // suppresses zoom.
-            if (_suppressZoomMode.Value == SuppressZoomMode.WhenAdjusting)
+            if (_suppressZoomMode.Value == SuppressZoomMode.WhileAdjusting)
             {
                 if (Input.GetKey(KeyCode.LeftAlt) ||
                     Input.GetKey(KeyCode.RightAlt) ||

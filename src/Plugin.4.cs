@@ -207,8 +207,8 @@ namespace SmarterHoe
                         // 1.00 m. The distance is 3D, so it reads slightly above 10 m.
                         var calc = CalculateSlope(_measurePointA.Value, pointB);
                         float dist = Vector3.Distance(_measurePointA.Value, pointB);
-                        ShowHudNotice($"<color=#88FFFF>[SmarterHoe]</color> Measure: <b>{dist:F1}m</b> | Δh {calc.height:F2}m | Slope {calc.angle:F1}° ({calc.percent:F0}%)");
-                        LogDebugAction($"Measure Point B set: {pointB}. Distance {_measurePointA.Value}-{pointB}: {dist:F2}m, slope {calc.angle:F1}°");
+                        ShowHudNotice($"<color=#88FFFF>[SmarterHoe]</color> Measure: <b>{dist:F1}m</b> | Δh {calc.verticalDelta:F2}m | Slope {calc.angleDeg:F1}° ({calc.gradePct:F0}%)");
+                        LogDebugAction($"Measure Point B set: {pointB}. Distance {_measurePointA.Value}-{pointB}: {dist:F2}m, slope {calc.angleDeg:F1}°");
                     }
                     else
                     {
@@ -894,8 +894,8 @@ namespace SmarterHoe
                         {
                             float totalDist = GetTotalWaypointsDistance();
                             var calc = CalculateSlope(RampWaypoints[RampWaypoints.Count - 2], pos);
-                            ShowHudNotice($"<color=#88FFFF>[SmarterHoe]</color> <b>Waypoint {RampWaypoints.Count} Added!</b> ({totalDist:F1}m total, Slope: {calc.angle:F1}° {calc.arrow}). Press [{_rampKey.Value}] for next turn, or [{_autoCarveKey.Value}] to AUTO-CARVE!");
-                            LogDebugAction($"Ramp Waypoint #{RampWaypoints.Count} added at {pos:F1} (Total: {totalDist:F1}m, Slope: {calc.angle:F1}°)");
+                            ShowHudNotice($"<color=#88FFFF>[SmarterHoe]</color> <b>Waypoint {RampWaypoints.Count} Added!</b> ({totalDist:F1}m total, Slope: {calc.angleDeg:F1}° {calc.status}). Press [{_rampKey.Value}] for next turn, or [{_autoCarveKey.Value}] to AUTO-CARVE!");
+                            LogDebugAction($"Ramp Waypoint #{RampWaypoints.Count} added at {pos:F1} (Total: {totalDist:F1}m, Slope: {calc.angleDeg:F1}°)");
                         }
                     }
                 }

@@ -94,7 +94,7 @@ public partial class Plugin : BaseUnityPlugin
         if (player == null) return false;
         // Free mode or the no-cost cheat skip the durability check entirely, so a broken tool
         // still works in those cases.
-        if (player.NoCostCheat() || GetActiveCostMode(player, isFarmingAction) == ResourceCostMode.Free) return true;
+        if (player.NoCostCheat() || GetActiveCostMode(player, isFarmingAction) == ResourceCostMode.Freebuild) return true;
 
         var tool = player.GetRightItem();
         if (tool == null) return false;
@@ -111,7 +111,7 @@ public partial class Plugin : BaseUnityPlugin
     public static void DrainToolDurability(Player player, float drain = 1f, bool isFarmingAction = false)
     {
         if (player == null) return;
-        if (player.NoCostCheat() || GetActiveCostMode(player, isFarmingAction) == ResourceCostMode.Free) return;
+        if (player.NoCostCheat() || GetActiveCostMode(player, isFarmingAction) == ResourceCostMode.Freebuild) return;
 
         var tool = player.GetRightItem();
         if (tool == null || !tool.m_shared.m_useDurability) return;
@@ -328,7 +328,7 @@ public partial class Plugin : BaseUnityPlugin
         int totalSeedsRequired = plantCount * amountPerPlant;
 
         // Upfront seed stock validation for balanced survival mode
-        if (CultivatorCostMode != ResourceCostMode.Free && !player.NoCostCheat() && !string.IsNullOrEmpty(requiredItemName))
+        if (CultivatorCostMode != ResourceCostMode.Freebuild && !player.NoCostCheat() && !string.IsNullOrEmpty(requiredItemName))
         {
             int seedCount;
             if (!PullSeedsFromNearbyChests)

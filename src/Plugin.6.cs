@@ -346,7 +346,7 @@ namespace SmarterHoe
             var prefabMap = GetPlantPieceByGrownName(player);
             // Free mode or the no-cost cheat plants every spot and skips seed deduction, stamina
             // and durability costs.
-            bool free = (CultivatorCostMode == ResourceCostMode.Free) || player.NoCostCheat();
+            bool free = (CultivatorCostMode == ResourceCostMode.Freebuild) || player.NoCostCheat();
 
             LogDebugAction($"Replant: CultivatorCostMode={CultivatorCostMode}, NoCostCheat={player.NoCostCheat()}, free={free}");
 
@@ -493,7 +493,7 @@ namespace SmarterHoe
                 {
                     // Durability drain is 0.15 per crop, clamped to 0.5–4. Example: 2 crops drain
                     // 0.5, 10 drain 1.5 and 40 drain 4.
-                    DrainToolDurability(player, Mathf.Clamp(replantedCount * 0.15f, 0.5f, 4f), alwaysDrain: true);
+                    DrainToolDurability(player, Mathf.Clamp(replantedCount * 0.15f, 0.5f, 4f), isFarmingAction: true);
                 }
             }
 
@@ -509,7 +509,7 @@ namespace SmarterHoe
         /// </summary>
         public static float EstimateLevelStoneCost(Vector3 center, float radius, float targetY, bool isSquare, Quaternion rotation, bool includePavedCost)
         {
-            if (CostMode == ResourceCostMode.Free || !ScaleStoneCostWithBrush || (Player.m_localPlayer != null && Player.m_localPlayer.NoCostCheat()))
+            if (CostMode == ResourceCostMode.Freebuild || !ScaleStoneCostWithBrush || (Player.m_localPlayer != null && Player.m_localPlayer.NoCostCheat()))
             {
                 return 0f;
             }
@@ -673,7 +673,7 @@ namespace SmarterHoe
 
             if (!isVanillaRaise && !isVanillaPaved) return 0;
 
-            if (CostMode == ResourceCostMode.Free || (Player.m_localPlayer != null && Player.m_localPlayer.NoCostCheat()))
+            if (CostMode == ResourceCostMode.Freebuild || (Player.m_localPlayer != null && Player.m_localPlayer.NoCostCheat()))
             {
                 return 0;
             }
@@ -755,7 +755,7 @@ namespace SmarterHoe
                 _originalStoneAmounts[piece] = targetRequirement.m_amount;
             }
 
-            if (CostMode == ResourceCostMode.Free || player.NoCostCheat())
+            if (CostMode == ResourceCostMode.Freebuild || player.NoCostCheat())
             {
                 if (targetRequirement.m_amount != 0)
                 {

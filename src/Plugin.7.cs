@@ -20,7 +20,7 @@ namespace SmarterHoe
         public static bool CheckCraftingStationInRange(Vector3 pos, string stationName, Player player)
         {
             if (player == null) return true;
-            if (player.NoCostCheat() || CostMode == ResourceCostMode.SecretStash || !_requireCraftingStation.Value) return true;
+            if (player.NoCostCheat() || CostMode == ResourceCostMode.Freebuild || !_requireCraftingStation.Value) return true;
 
             CraftingStation station = CraftingStation.HaveBuildStationInRange(stationName, pos);
             if (station == null)

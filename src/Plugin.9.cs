@@ -332,8 +332,8 @@ namespace SmarterHoe
                 {
                     var info = CalculateSlope(RampWaypoints[RampWaypoints.Count - 2], pos);
                     float roadDist = GetTotalWaypointsDistance();
-                    ShowHudNotice($"<color=#88FFFF>[SmarterHoe]</color> <b>Waypoint {RampWaypoints.Count} Added!</b> ({roadDist:F1}m total, Slope: {info.percentage:F1}° {info.dir}). Click next turn or press [{_autoCarveKey.Value}] to AUTO-CARVE!");
-                    LogDebugAction(string.Format("ExecuteRampPieceClick: Waypoint #{0} added at {1:F1} (Total: {2:F1}m, Slope: {3:F1}°)", RampWaypoints.Count, pos, roadDist, info.percentage));
+                    ShowHudNotice($"<color=#88FFFF>[SmarterHoe]</color> <b>Waypoint {RampWaypoints.Count} Added!</b> ({roadDist:F1}m total, Slope: {info.angleDeg:F1}° {info.status}). Click next turn or press [{_autoCarveKey.Value}] to AUTO-CARVE!");
+                    LogDebugAction(string.Format("ExecuteRampPieceClick: Waypoint #{0} added at {1:F1} (Total: {2:F1}m, Slope: {3:F1}°)", RampWaypoints.Count, pos, roadDist, info.angleDeg));
                 }
             }
         }

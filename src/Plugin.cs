@@ -10,11 +10,8 @@ using ServerSync;
 using UnityEngine;
 using UnityEngine.UI;
 using SmarterHoe.Compatibility;
-using SmarterHoe.Config;
-using SmarterHoe.Terrain;
 using SmarterHoe.UI;
 using SmarterHoe.Undo;
-using SmarterHoe.Vegetation;
 
 using TMPro;
 using Debug = UnityEngine.Debug;
@@ -224,21 +221,21 @@ namespace SmarterHoe
         public static string GetRedoShortcutText() => $"{(UndoModifier == UndoModifierMode.None ? "" : (UndoModifier == UndoModifierMode.LeftAlt ? "Alt+" : "Ctrl+"))}{RedoKey}";
 
         // Safely wrap the local binding method
-        private ConfigEntry<T> BindSynced<T>(string group, string name, T value, ConfigDescription description, bool synchronizedSetting = true)
+        private ConfigEntry<T> BindSynced<T>(string group, string name, T value, ConfigDescription description, bool synced = true)
         {
             var configEntry = Config.Bind(group, name, value, description);
             // Registers the entry with ServerSync so the server value replaces the local one;
             // passing false keeps the entry local while still tracking it. Requires the sync
             // object to exist before any binding.
-            _configSync.AddConfigEntry(configEntry).SynchronizedConfig = synchronizedSetting;
+            _configSync.AddConfigEntry(configEntry).SynchronizedConfig = synced;
             return configEntry;
         }
 
         /// <summary>
         /// Convenience overload that wraps a plain description string.
         /// </summary>
-        private ConfigEntry<T> BindSynced<T>(string group, string name, T value, string description, bool synchronizedSetting = true)
-            => BindSynced(group, name, value, new ConfigDescription(description), synchronizedSetting);
+        private ConfigEntry<T> BindSynced<T>(string group, string name, T value, string description, bool synced = true)
+            => BindSynced(group, name, value, new ConfigDescription(description), synced);
 
         // Legacy shortcuts
         public static int RampState => RampWaypoints.Count;

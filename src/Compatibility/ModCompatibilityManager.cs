@@ -299,7 +299,7 @@ namespace SmarterHoe.Compatibility
                     {
                         // Patches owned by this plugin are never removed, even if its own names
                         // match the filter.
-                        if (patch == null || patch.owner == Plugin.ModGuid)
+                        if (patch == null || patch.owner == Plugin.PluginGuid)
                             continue;
 
                         string patchAssembly = patch.PatchMethod?.DeclaringType?.Assembly.GetName().Name;

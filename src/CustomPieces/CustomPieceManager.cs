@@ -418,7 +418,7 @@ namespace SmarterHoe.CustomPieces
             // The lava tool is shown under the ten_percent cost mode, with the no-cost cheat, or
             // once the volcanic biome is known. The same three-way test appears in EnsureAvailable
             // and AddAvailableCustomPieces and must stay identical.
-            bool hasDiscoveredAshlands = (SmarterHoe.Plugin.CostMode == SmarterHoe.Plugin.CostModeOption.ten_percent)
+            bool hasDiscoveredAshlands = (SmarterHoe.Plugin.CostMode == ResourceCostMode.Freebuild)
                 || (Player.m_localPlayer != null && Player.m_localPlayer.NoCostCheat())
                 || HasDiscoveredAshlands(Player.m_localPlayer);
 
@@ -621,7 +621,7 @@ namespace SmarterHoe.CustomPieces
 
             pieceTable.m_pieces.RemoveAll(p => p == null);
 
-            bool hasDiscoveredAshlands = (SmarterHoe.Plugin.CostMode == SmarterHoe.Plugin.CostModeOption.ten_percent)
+            bool hasDiscoveredAshlands = (SmarterHoe.Plugin.CostMode == ResourceCostMode.Freebuild)
                 || (Player.m_localPlayer != null && Player.m_localPlayer.NoCostCheat())
                 || HasDiscoveredAshlands(Player.m_localPlayer);
 
@@ -757,7 +757,7 @@ namespace SmarterHoe.CustomPieces
 
             HoePieceTable = pieceTable;
 
-            bool hasDiscoveredAshlands = (SmarterHoe.Plugin.CostMode == SmarterHoe.Plugin.CostModeOption.ten_percent)
+            bool hasDiscoveredAshlands = (SmarterHoe.Plugin.CostMode == ResourceCostMode.Freebuild)
                 || (Player.m_localPlayer != null && Player.m_localPlayer.NoCostCheat())
                 || HasDiscoveredAshlands(Player.m_localPlayer);
 

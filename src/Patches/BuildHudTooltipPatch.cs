@@ -31,7 +31,7 @@ public static class BuildHudTooltipPatch
 
         // Zeroing the shown amounts runs before the tooltip switch so that waived costs show even
         // with tooltips turned off.
-        if (Plugin.CultivatorCostMode == ResourceCostMode.NoCost || player.NoCostCheat())
+        if (Plugin.CultivatorCostMode == ResourceCostMode.Freebuild || player.NoCostCheat())
         {
             if (Plugin.IsPlantOrPickablePiece(piece, out _, out _) && __instance.m_requirementItems != null)
             {

@@ -305,7 +305,7 @@ public static class HoePlacementPatch
         int currentCostMode = isCultivatorActive ? (int)Plugin.CultivatorCostMode : (int)Plugin.CostMode;
         // With costs waived, the missing crafting-station state is cleared so the piece can still
         // be placed.
-        if (currentCostMode == (int)ResourceCostMode.NoCost || __instance.NoCostCheat())
+        if (currentCostMode == (int)ResourceCostMode.Freebuild || __instance.NoCostCheat())
         {
             if (__instance.m_placementStatus == Player.PlacementStatus.ExtensionMissingStation)
             {
@@ -371,7 +371,7 @@ public static class HoePlacementPatch
         else
         {
             int currentCostMode = (int)Plugin.CultivatorCostMode;
-            if (currentCostMode == (int)ResourceCostMode.NoCost || player.NoCostCheat()) return;
+            if (currentCostMode == (int)ResourceCostMode.Freebuild || player.NoCostCheat()) return;
 
             if (Plugin.CultivatorCostMode == ResourceCostMode.BalancedSurvival)
             {

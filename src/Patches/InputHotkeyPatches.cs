@@ -204,7 +204,7 @@ namespace SmarterHoe.Patches
                 if (mode == Player.RequirementMode.CanBuild)
                 {
                     // Freebuild check + NoCost cheat
-                    if (CultivatorCostMode == CultivatorCostModeState.Freebuild || __instance.NoCostCheat())
+                    if (CultivatorCostMode == ResourceCostMode.Freebuild || __instance.NoCostCheat())
                     {
                         __result = true;
                         return false;
@@ -256,7 +256,7 @@ namespace SmarterHoe.Patches
             // 2. Handle terrain paving materials
             if (CustomPieces.CustomPieceManager.IsTerrainToolPiece(piece, piece.gameObject))
             {
-                if (Plugin.GetActiveCostMode(__instance, false) == CultivatorCostModeState.Freebuild || __instance.NoCostCheat())
+                if (Plugin.GetActiveCostMode(__instance, false) == ResourceCostMode.Freebuild || __instance.NoCostCheat())
                 {
                     Plugin.LogDebugAction($"ResourceCost: HaveRequirements for '{piece.name}' ({mode}) -> bypassed (Freebuild/NoCostCheat)");
                     __result = true;
@@ -363,7 +363,7 @@ namespace SmarterHoe.Patches
                     return true;
                 }
 
-                if (CultivatorCostMode == CultivatorCostModeState.Freebuild || __instance.NoCostCheat())
+                if (CultivatorCostMode == ResourceCostMode.Freebuild || __instance.NoCostCheat())
                 {
                     Plugin.LogDebugAction($"ResourceCost: ConsumeResources for plant '{piece?.name}' -> skipped (Cultivator Freebuild/NoCostCheat)");
                     return false;
@@ -420,7 +420,7 @@ namespace SmarterHoe.Patches
 
             if (isCustomTerrainTool)
             {
-                if (Plugin.GetActiveCostMode(__instance, false) == CultivatorCostModeState.Freebuild || __instance.NoCostCheat())
+                if (Plugin.GetActiveCostMode(__instance, false) == ResourceCostMode.Freebuild || __instance.NoCostCheat())
                 {
                     Plugin.LogDebugAction($"ResourceCost: ConsumeResources for '{piece?.name ?? "terrain"}' -> skipped (Freebuild/NoCostCheat)");
                     return false;
@@ -469,7 +469,7 @@ namespace SmarterHoe.Patches
         {
             if (__instance == Player.m_localPlayer)
             {
-                if (Plugin.GetActiveCostMode(Player.m_localPlayer, false) == CultivatorCostModeState.Freebuild || Player.m_localPlayer.NoCostCheat())
+                if (Plugin.GetActiveCostMode(Player.m_localPlayer, false) == ResourceCostMode.Freebuild || Player.m_localPlayer.NoCostCheat())
                 {
                     if (IsHoeEquipped(Player.m_localPlayer) || IsCultivatorActive(Player.m_localPlayer))
                     {
@@ -501,7 +501,7 @@ namespace SmarterHoe.Patches
             if (__instance == Player.m_localPlayer)
             {
                 // In free-build or no-cost mode, building with these tools costs no stamina.
-                if (Plugin.GetActiveCostMode(__instance, false) == CultivatorCostModeState.Freebuild || __instance.NoCostCheat())
+                if (Plugin.GetActiveCostMode(__instance, false) == ResourceCostMode.Freebuild || __instance.NoCostCheat())
                 {
                     if (IsHoeEquipped(__instance) || IsCultivatorActive(__instance))
                     {

@@ -63,7 +63,7 @@ namespace SmarterHoe.Patches
 
                 // Quench Lava stays hidden unless cost mode is Free, the no-cost cheat is on, or
                 // the player has discovered the Ashlands.
-                if (Plugin.CostMode == ResourceCostMode.Free || (player != null && player.NoCostCheat()) || CustomPieceManager.HasDiscoveredAshlands(player))
+                if (Plugin.CostMode == ResourceCostMode.Freebuild || (player != null && player.NoCostCheat()) || CustomPieceManager.HasDiscoveredAshlands(player))
                 {
                     knownRecipies.Add("Quench Lava");
                     knownRecipies.Add("SmarterHoe_QuenchLava");
@@ -96,7 +96,7 @@ namespace SmarterHoe.Patches
                 player.m_knownRecipes.Add("Clear Debris");
                 player.m_knownRecipes.Add("SmarterHoe_ClearDebris");
 
-                if (Plugin.CostMode == ResourceCostMode.Free || player.NoCostCheat() || CustomPieceManager.HasDiscoveredAshlands(player))
+                if (Plugin.CostMode == ResourceCostMode.Freebuild || player.NoCostCheat() || CustomPieceManager.HasDiscoveredAshlands(player))
                 {
                     player.m_knownRecipes.Add("Quench Lava");
                     player.m_knownRecipes.Add("SmarterHoe_QuenchLava");

@@ -19,6 +19,9 @@ namespace SmarterHoe.Patches
         public static Vector3 LastPlaceForward = Vector3.forward;
         public static float LastPlaceTime;
         public static bool IsPlacingTerrainPiece;
+        // Base stamina of one farming-grid batch, the same as the default StaminaCostLevel of the
+        // terrain tools; each extra plant adds 1.5 on top.
+        public static float FarmingPlantStaminaCost = 5f;
 
         /// <summary>
         /// This holds the shared prefab's TerrainOp, which is changed here and must be restored in
@@ -87,7 +90,7 @@ namespace SmarterHoe.Patches
 
             ResourceCostMode costMode = cultivatorActive ? Plugin.CultivatorCostMode : Plugin.CostMode;
 
-            if (IsPlacingTerrainPiece && costMode == ResourceCostMode.Free)
+            if (IsPlacingTerrainPiece && costMode == ResourceCostMode.Freebuild)
             {
                 // In Free mode, cheated makes the original skip the stamina and resource costs for
                 // terrain pieces.

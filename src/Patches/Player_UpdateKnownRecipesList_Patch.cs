@@ -44,7 +44,7 @@ namespace SmarterHoe.Patches
 
                 // Same Quench Lava rule as the piece table patch, so the two places must be
                 // changed together.
-                if (Plugin.CostMode == ResourceCostMode.Free || __instance.NoCostCheat() || CustomPieceManager.HasDiscoveredAshlands(__instance))
+                if (Plugin.CostMode == ResourceCostMode.Freebuild || __instance.NoCostCheat() || CustomPieceManager.HasDiscoveredAshlands(__instance))
                 {
                     __instance.m_knownRecipes.Add("Quench Lava");
                     __instance.m_knownRecipes.Add("SmarterHoe_QuenchLava");

@@ -3,7 +3,6 @@ using HarmonyLib;
 using UnityEngine;
 using SmarterHoe.CustomPieces;
 using SmarterHoe.Visuals;
-using SmarterHoe.Inventory;
 using SmarterHoe.Compatibility;
 using SmarterHoe.UI;
 using static SmarterHoe.Plugin;

@@ -3,6 +3,24 @@ using SmarterHoe.I18n;
 
 namespace SmarterHoe.UI
 {
+    public enum BuildToolType
+    {
+        None,
+        FarmingPlant,
+        InstantPlateau,
+        AltitudeLock,
+        SmoothRamp,
+        SoftenTerrain,
+        RestoreTerrain,
+        ClearDebris,
+        QuenchLava,
+        RaiseGround,
+        PavedRoad,
+        LevelGround,
+        Cultivate,
+        Replant
+    }
+
     /// <summary>
     /// Builds the controls tooltip shown for terrain and farming build pieces.
     /// </summary>

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using BepInEx.Configuration;
 using HarmonyLib;
-using Valheim.SettingsGui;
 using UnityEngine;
 
 namespace SmarterHoe.Undo

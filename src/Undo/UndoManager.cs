@@ -4,6 +4,14 @@ using UnityEngine;
 
 namespace SmarterHoe.Undo
 {
+    public enum UndoModifierMode
+    {
+        AltOrControl,
+        LeftAlt,
+        LeftControl,
+        None
+    }
+
     /// <summary>
     /// Keeps terrain edits and planted batches on one undo history, oldest first. An entry only
     /// reaches the list if it changed terrain or planted something.

@@ -1,0 +1,115 @@
+// Stand-in for the game's Pickable, PickableItem and Plant: crops and loose items the player picks, and saplings that grow into crops.
+using UnityEngine;
+
+public class Pickable : MonoBehaviour
+{
+    public GameObject m_itemPrefab;
+    public int m_amount = 1;
+    public bool m_harvestable = true;
+    public bool m_picked;
+    public DropTable m_extraDrops = new DropTable();
+    public ZNetView m_nview;
+
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+    }
+
+    public bool CanBePicked()
+    {
+        return !m_picked && m_itemPrefab != null;
+    }
+
+    public string GetHoverText()
+    {
+        if (m_picked || m_itemPrefab == null)
+        {
+            return "";
+        }
+        return Localization.instance.Localize(m_itemPrefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_name + "\n[E] $inventory_pickup");
+    }
+
+    // The crop goes into the picker's inventory; whatever does not fit is dropped beside it.
+    public bool Interact(Humanoid character, bool repeat, bool alt)
+    {
+        if (!CanBePicked())
+        {
+            return false;
+        }
+        if (!character.GetInventory().AddItem(m_itemPrefab, m_amount))
+        {
+            Drop(m_itemPrefab, 0, m_amount);
+        }
+        foreach (GameObject extra in m_extraDrops.GetDropList())
+        {
+            if (!character.GetInventory().AddItem(extra, 1))
+            {
+                Drop(extra, 0, 1);
+            }
+        }
+        m_picked = true;
+        return true;
+    }
+
+    public void Drop(GameObject prefab, int offset, int stack)
+    {
+        Vector3 pos = transform.position + Vector3.up * (0.2f + offset * 0.1f);
+        GameObject go = Object.Instantiate(prefab, pos, Quaternion.identity);
+        ItemDrop drop = go.GetComponent<ItemDrop>();
+        if (drop != null)
+        {
+            drop.SetStack(stack);
+        }
+    }
+}
+
+public class PickableItem : MonoBehaviour
+{
+    public ItemDrop m_itemPrefab;
+    public int m_stack = 1;
+    public bool m_picked;
+
+    public string GetHoverText()
+    {
+        if (m_picked || m_itemPrefab == null)
+        {
+            return "";
+        }
+        return Localization.instance.Localize(m_itemPrefab.m_itemData.m_shared.m_name + "\n[E] $inventory_pickup");
+    }
+
+    public bool Interact(Humanoid character, bool repeat, bool alt)
+    {
+        if (m_picked || m_itemPrefab == null || !character.GetInventory().AddItem(m_itemPrefab.gameObject, m_stack))
+        {
+            return false;
+        }
+        m_picked = true;
+        if (ZNetScene.instance != null)
+        {
+            ZNetScene.instance.Destroy(gameObject);
+        }
+        else
+        {
+            Object.Destroy(gameObject);
+        }
+        return true;
+    }
+}
+
+public class Plant : MonoBehaviour
+{
+    // Layers that block a plant from growing; zero when not set up.
+    public static int m_spaceMask;
+
+    public GameObject[] m_grownPrefabs = new GameObject[0];
+    public float m_growRadius = 0.5f;
+    public Heightmap.Biome m_biome;
+    public bool m_needCultivatedGround;
+    public ZNetView m_nview;
+
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+    }
+}

@@ -1,0 +1,36 @@
+// Stand-in for the game's Splatform namespace: the distribution platform and its local user's id.
+namespace Splatform
+{
+    public struct PlatformUserID
+    {
+        public string m_platform;
+        public string m_userID;
+
+        public PlatformUserID(string platform, string userID)
+        {
+            m_platform = platform;
+            m_userID = userID;
+        }
+
+        public override string ToString()
+        {
+            return m_platform + "_" + m_userID;
+        }
+    }
+
+    public class PlatformUser
+    {
+        public PlatformUserID PlatformUserID;
+    }
+
+    public class Platform
+    {
+        public PlatformUser LocalUser = new PlatformUser();
+    }
+
+    public static class PlatformManager
+    {
+        // None unless the host sets one; callers then fall back to UserInfo.
+        public static Platform DistributionPlatform;
+    }
+}
