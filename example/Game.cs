@@ -67,12 +67,17 @@ namespace Host
             }
         }
 
-        /// <summary>The camera stands over the player and looks down onto the ground point.</summary>
+        /// <summary>The camera stands over the player, as high as it is zoomed out, and looks down onto the ground point.</summary>
         public void Aim(float x, float z)
         {
-            Heightmap.GetHeight(new Vector3(x, 0f, z), out float ground);
+            bool hasGround = Heightmap.GetHeight(new Vector3(x, 0f, z), out float ground);
             Vector3 target = new Vector3(x, ground, z);
-            Vector3 eye = Player.transform.position + Vector3.up * 4f;
+            Vector3 eye = Player.transform.position + Vector3.up * GameCamera.instance.m_distance;
+            if (!hasGround)
+            {
+                // No ground there: the camera looks level that way, at the sky.
+                target.y = eye.y;
+            }
             World.Camera.transform.position = eye;
             World.Camera.transform.rotation = Quaternion.LookRotation((target - eye).normalized, Vector3.up);
         }
@@ -198,8 +203,25 @@ namespace Host
             }
             Frames(1);
             System.Console.WriteLine("menu: " + string.Join(", ", Hud.instance.m_buildUi.m_shownPieces.Where(p => p).Select(p => Localize(p.m_name))));
+            PrintPieceInfo();
             Hud.instance.TogglePieceSelection();
             Frames(1);
+        }
+
+        // The menu's info panel for the selected piece: name, icon, description and the amounts its slots show.
+        private void PrintPieceInfo()
+        {
+            Piece piece = Player.m_buildPieces.GetSelectedPiece();
+            if (piece == null)
+            {
+                return;
+            }
+            string icon = piece.m_icon != null ? piece.m_icon.texture.name : "none";
+            System.Console.WriteLine($"piece: {Localize(piece.m_name)} (icon {icon}): {Hud.instance.m_pieceDescription.text}");
+            var cost = piece.m_resources.Zip(Hud.instance.m_requirementItems, (r, slot) => (r, slot))
+                .Where(c => c.slot.activeSelf)
+                .Select(c => $"{Localize(c.r.m_resItem.m_itemData.m_shared.m_name)} x{c.slot.transform.Find("res_amount").GetComponent<TMPro.TMP_Text>().text}");
+            System.Console.WriteLine("cost: " + string.Join(", ", cost));
         }
 
         private string Paint(float x, float z)
@@ -231,7 +253,7 @@ namespace Host
             ItemDrop.ItemData tool = Player.GetRightItem();
             string durability = tool != null ? $"{Localize(tool.m_shared.m_name)} durability {tool.m_durability.ToString("F1", Invariant)}" : "no tool";
             Vector3 p = Player.transform.position;
-            System.Console.WriteLine($"stamina {Player.GetStamina().ToString("F1", Invariant)}, {durability}, position ({p.x:F1}, {p.y:F1}, {p.z:F1})");
+            System.Console.WriteLine($"stamina {Player.GetStamina().ToString("F1", Invariant)}, {durability}, position ({p.x:F1}, {p.y:F1}, {p.z:F1}), camera distance {GameCamera.instance.m_distance.ToString("F1", Invariant)}");
         }
 
         private void PrintHover()
@@ -255,7 +277,8 @@ namespace Host
                 }
                 var points = Enumerable.Range(0, line.positionCount).Select(i => line.GetPosition(i))
                     .Select(v => $"({v.x.ToString("F1", Invariant)} {v.y.ToString("F1", Invariant)} {v.z.ToString("F1", Invariant)})");
-                System.Console.WriteLine($"{line.gameObject.name}: {line.positionCount} points {string.Join(" ", points)}");
+                Color c = line.startColor;
+                System.Console.WriteLine($"{line.gameObject.name}: {line.positionCount} points {string.Join(" ", points)} colour ({c.r.ToString("F2", Invariant)} {c.g.ToString("F2", Invariant)} {c.b.ToString("F2", Invariant)})");
             }
         }
 

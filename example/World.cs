@@ -32,9 +32,10 @@ namespace Host
             ["$piece_path"] = "Pathen", ["$piece_pavedroad"] = "Paved road", ["$piece_cultivate"] = "Cultivate",
             ["$piece_replant"] = "Replant", ["$piece_sapling_carrot"] = "Carrot sapling",
             ["$piece_sapling_turnip"] = "Turnip sapling", ["$piece_sapling_barley"] = "Barley sapling",
-            ["$piece_woodwall"] = "Wood wall", ["$piece_workbench"] = "Workbench", ["$piece_stonecutter"] = "Stonecutter",
+            ["$piece_woodwall"] = "Wood wall", ["$piece_workbench"] = "Workbench", ["$piece_chest"] = "Chest", ["$piece_stonecutter"] = "Stonecutter",
             ["$msg_toolbroken"] = "Your tool is broken", ["$msg_missingstation"] = "Requires a crafting station",
             ["$msg_privatezone"] = "This area is protected", ["$msg_missingrequirement"] = "Missing requirements",
+            ["$inventory_pickup"] = "Pick up",
         };
 
         public void Build()
@@ -107,7 +108,8 @@ namespace Host
             GameObject turnipCrop = Crop("Pickable_Turnip", turnip, 1);
             GameObject barleyCrop = Crop("Pickable_Barley", barley, 2);
             Sapling(cultivatorTable, "sapling_carrot", "$piece_sapling_carrot", carrotSeeds, carrotCrop);
-            Sapling(cultivatorTable, "sapling_turnip", "$piece_sapling_turnip", turnipSeeds, turnipCrop);
+            // Game data may list a plant at 0 seeds; the plug-in raises that to 1.
+            Sapling(cultivatorTable, "sapling_turnip", "$piece_sapling_turnip", turnipSeeds, turnipCrop, 0);
             Sapling(cultivatorTable, "sapling_barley", "$piece_sapling_barley", barley, barleyCrop);
 
             PieceTable hammerTable = Table("_HammerPieceTable");
@@ -156,6 +158,7 @@ namespace Host
             Chest.GetInventory().AddItem(carrotSeeds.gameObject, 20);
             Chest.GetInventory().AddItem(stone.gameObject, 40);
             Built(chest);
+            chest.GetComponent<Piece>().m_name = "$piece_chest";
             Solid(chest, new Vector3(1f, 1f, 1f), "piece");
 
             // Ripe crops a few metres off.
@@ -228,6 +231,8 @@ namespace Host
             item.m_itemData.m_shared.m_name = name;
             item.m_itemData.m_shared.m_maxStackSize = maxStack;
             item.m_itemData.m_dropPrefab = item.gameObject;
+            // Dropped items lie on the item layer, where pickups look for them.
+            Solid(item.gameObject, new Vector3(0.3f, 0.3f, 0.3f), "item");
             _items[prefabName] = item;
             return item;
         }
@@ -279,13 +284,13 @@ namespace Host
             return go;
         }
 
-        private void Sapling(PieceTable table, string prefabName, string name, ItemDrop seed, GameObject grown)
+        private void Sapling(PieceTable table, string prefabName, string name, ItemDrop seed, GameObject grown, int seeds = 1)
         {
             GameObject go = Prefab(prefabName);
             Piece piece = go.AddComponent<Piece>();
             piece.m_name = name;
             piece.m_description = name + "_description";
-            piece.m_resources = new[] { Requirement(seed, 1) };
+            piece.m_resources = new[] { Requirement(seed, seeds) };
             piece.m_cultivatedGroundOnly = true;
             go.AddComponent<ZNetView>();
             Plant plant = go.AddComponent<Plant>();
@@ -314,6 +319,7 @@ namespace Host
             GameObject go = Place(prefabName, position);
             Built(go);
             go.AddComponent<CraftingStation>().m_name = name;
+            go.GetComponent<Piece>().m_name = name;
             Solid(go, new Vector3(1.5f, 1f, 1f), "piece");
         }
 

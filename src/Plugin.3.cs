@@ -233,8 +233,7 @@ namespace SmarterHoe
             }
 
             // Returning 0 keeps the wheel away from the camera so it can drive the adjustment
-            // instead. Any held Alt, Ctrl or Shift key, or any adjust mode other than Height,
-            // suppresses zoom.
+            // instead. Any held Alt, Ctrl or Shift key, or any active adjust mode, suppresses zoom.
             if (_suppressZoomMode.Value == SuppressZoomMode.WhileAdjusting)
             {
                 if (Input.GetKey(KeyCode.LeftAlt) ||
@@ -243,7 +242,7 @@ namespace SmarterHoe
                     Input.GetKey(KeyCode.RightControl) ||
                     Input.GetKey(KeyCode.LeftShift) ||
                     Input.GetKey(KeyCode.RightShift) ||
-                    ActiveAdjustMode != AdjustMode.Height)
+                    ActiveAdjustMode != AdjustMode.None)
                 {
                     return 0f;
                 }

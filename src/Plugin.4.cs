@@ -932,7 +932,7 @@ namespace SmarterHoe
                     _ => false
                 };
 
-                if (modifierHeld && Input.GetKeyDown(_undoKey.Value))
+                if (modifierHeld && !isShiftHeld && Input.GetKeyDown(_undoKey.Value))
                 {
                     // When enabled, undo first removes ramp waypoints, and the terrain undo stack
                     // is used only once no waypoints remain.

@@ -546,14 +546,14 @@ public partial class Plugin : BaseUnityPlugin
         if (HarvestFilterIndex == 1) return replantable;
 
         // Crop filters start at index 2, so index 2 maps to the first sorted crop option. An index
-        // beyond the current option list rejects everything rather than throwing.
+        // beyond the current option list takes everything, as its "All" label says.
         int cropIdx = HarvestFilterIndex - 2;
         if (cropIdx < _harvestCropOptions.Count)
         {
             return string.Equals(_harvestCropOptions[cropIdx], pickableName, StringComparison.OrdinalIgnoreCase);
         }
 
-        return false;
+        return true;
     }
 
     private static void CycleHarvestFilter(Player player)

@@ -29,23 +29,18 @@ public class Pickable : MonoBehaviour
         return Localization.instance.Localize(m_itemPrefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_name + "\n[E] $inventory_pickup");
     }
 
-    // The crop goes into the picker's inventory; whatever does not fit is dropped beside it.
+    // The crop drops its items beside it, where the player picks them up.
     public bool Interact(Humanoid character, bool repeat, bool alt)
     {
         if (!CanBePicked())
         {
             return false;
         }
-        if (!character.GetInventory().AddItem(m_itemPrefab, m_amount))
-        {
-            Drop(m_itemPrefab, 0, m_amount);
-        }
+        Drop(m_itemPrefab, 0, m_amount);
+        int offset = 1;
         foreach (GameObject extra in m_extraDrops.GetDropList())
         {
-            if (!character.GetInventory().AddItem(extra, 1))
-            {
-                Drop(extra, 0, 1);
-            }
+            Drop(extra, offset++, 1);
         }
         m_picked = true;
         return true;

@@ -40,6 +40,9 @@ public class Player : Humanoid
     public float m_lastToolUseTime;
     public GameObject m_hovering;
 
+    // Whether the last PlacePiece call built its piece.
+    private bool m_placed;
+
     // The selected piece the current ghost was made from.
     private Piece m_ghostPiece;
 
@@ -342,19 +345,22 @@ public class Player : Humanoid
             Message(MessageHud.MessageType.Center, "$msg_missingrequirement");
             return false;
         }
-        ItemDrop.ItemData tool = GetRightItem();
-        if (tool != null && tool.m_shared.m_useDurability && tool.m_durability <= 0f)
-        {
-            Message(MessageHud.MessageType.Center, "$msg_toolbroken");
-            return false;
-        }
+        m_placed = false;
         PlacePiece(piece, m_placementGhost.transform.position, m_placementGhost.transform.rotation, true, NoCostCheat());
+        // Paid after the piece was built, unless the no-cost cheat is on; a placement its patches
+        // refused or took over costs nothing here.
+        if (m_placed && !NoCostCheat())
+        {
+            ConsumeResources(piece.m_resources, 0, -1, 1);
+            UseStamina(GetBuildStamina());
+        }
         return true;
     }
 
-    // Builds the piece (its terrain op or modifier wakes inside Instantiate) and, unless cheated, pays for it.
+    // Builds the piece; its terrain op or modifier wakes inside Instantiate.
     public void PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack, bool cheated)
     {
+        m_placed = true;
         GameObject placed = Object.Instantiate(piece.gameObject, pos, rot);
         Piece placedPiece = placed != null ? placed.GetComponent<Piece>() : null;
         if (placedPiece != null)
@@ -366,16 +372,6 @@ public class Player : Humanoid
         if (doAttack)
         {
             m_zanim.SetTrigger(tool?.m_shared.m_attack?.m_attackAnimation ?? "attack");
-        }
-        if (cheated)
-        {
-            return;
-        }
-        ConsumeResources(piece.m_resources, 0, -1, 1);
-        UseStamina(GetBuildStamina());
-        if (tool != null && tool.m_shared.m_useDurability)
-        {
-            tool.m_durability = Mathf.Max(0f, tool.m_durability - tool.m_shared.m_durabilityDrain);
         }
     }
 
