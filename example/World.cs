@@ -141,6 +141,8 @@ namespace Host
             playerObject.transform.position = new Vector3(0f, Ground, 0f);
             Player = playerObject.AddComponent<Player>();
             Player.m_playerID = 1;
+            // The player has built walls before, so the hammer's menu knows one.
+            Player.m_knownRecipes.Add("$piece_woodwall");
             foreach (string name in new[] { "Hoe", "Cultivator", "Hammer", "AxeBronze", "PickaxeAntler" })
             {
                 Player.GetInventory().AddItem(_items[name].gameObject, 1);

@@ -41,15 +41,13 @@ namespace BepInEx.Configuration
     public abstract class ConfigEntryBase
     {
         public ConfigFile ConfigFile { get; }
-        public ConfigDefinition Definition { get; }
         public ConfigDescription Description { get; }
         public abstract Type SettingType { get; }
         public abstract object BoxedValue { get; set; }
 
-        protected ConfigEntryBase(ConfigFile configFile, ConfigDefinition definition, ConfigDescription description)
+        protected ConfigEntryBase(ConfigFile configFile, ConfigDescription description)
         {
             ConfigFile = configFile;
-            Definition = definition;
             Description = description;
         }
 
@@ -73,8 +71,8 @@ namespace BepInEx.Configuration
 
         public event EventHandler SettingChanged;
 
-        internal ConfigEntry(ConfigFile configFile, ConfigDefinition definition, T defaultValue, ConfigDescription description)
-            : base(configFile, definition, description)
+        internal ConfigEntry(ConfigFile configFile, T defaultValue, ConfigDescription description)
+            : base(configFile, description)
         {
             _value = Clamp(defaultValue);
         }
@@ -146,7 +144,7 @@ namespace BepInEx.Configuration
             if (_entries.TryGetValue(definition, out var existing))
                 return (ConfigEntry<T>)existing;
 
-            var entry = new ConfigEntry<T>(this, definition, defaultValue, configDescription);
+            var entry = new ConfigEntry<T>(this, defaultValue, configDescription);
             _entries[definition] = entry;
             if (_unbound.Remove(definition, out string text))
             {

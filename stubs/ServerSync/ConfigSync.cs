@@ -1,12 +1,10 @@
-// Stand-in for the ServerSync library: keeps a plug-in's synced entries and its lock switch, without network.
-using System.Collections.Generic;
+// Stand-in for the ServerSync library: hands out a plug-in's synced entries and keeps its lock switch, without network.
 using BepInEx.Configuration;
 
 namespace ServerSync
 {
     public class ConfigSync
     {
-        private readonly Dictionary<ConfigDefinition, SyncedConfigEntry> _entries = new Dictionary<ConfigDefinition, SyncedConfigEntry>();
         private ConfigEntry<bool> _lockingEntry;
 
         public string DisplayName { get; set; }
@@ -19,7 +17,7 @@ namespace ServerSync
         // A server grants admin rights; with no network the host or a test sets this.
         public bool IsAdmin { get; set; }
 
-        // Local values rule until a server's values have been applied.
+        // Local values rule: with no network, no server's values are ever applied.
         public bool IsSourceOfTruth { get; private set; } = true;
 
         public ConfigSync(string name)
@@ -28,35 +26,17 @@ namespace ServerSync
 
         public SyncedConfigEntry AddConfigEntry<T>(ConfigEntry<T> configEntry)
         {
-            var synced = new SyncedConfigEntry(configEntry);
-            _entries[configEntry.Definition] = synced;
-            return synced;
+            return new SyncedConfigEntry();
         }
 
         public void AddLockingConfigEntry(ConfigEntry<bool> lockingConfig)
         {
             _lockingEntry = lockingConfig;
         }
-
-        // Stand-in only: a value as received from a server; entries kept local are left alone.
-        public void ApplyServerValue(string section, string key, string value)
-        {
-            if (_entries.TryGetValue(new ConfigDefinition(section, key), out var entry) && entry.SynchronizedConfig)
-            {
-                entry.BaseConfig.SetSerializedValue(value);
-            }
-            IsSourceOfTruth = false;
-        }
     }
 
     public class SyncedConfigEntry
     {
-        public ConfigEntryBase BaseConfig { get; }
         public bool SynchronizedConfig { get; set; } = true;
-
-        public SyncedConfigEntry(ConfigEntryBase baseConfig)
-        {
-            BaseConfig = baseConfig;
-        }
     }
 }

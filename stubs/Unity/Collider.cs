@@ -17,7 +17,6 @@ namespace UnityEngine
             hitInfo = default;
             float travelled = 0f;
             Vector3 p = ray.origin;
-            Vector3 outside = p - ray.direction;
             for (int i = 0; i < 128 && travelled <= maxDistance; i++)
             {
                 float gap = Vector3.Distance(ClosestPoint(p), p);
@@ -28,11 +27,9 @@ namespace UnityEngine
                         // As in Unity, a ray starting inside a collider does not hit it.
                         return false;
                     }
-                    Vector3 normal = (outside - ClosestPoint(outside)).normalized;
-                    hitInfo = new RaycastHit { collider = this, point = p, normal = normal, distance = travelled };
+                    hitInfo = new RaycastHit { collider = this, point = p, distance = travelled };
                     return true;
                 }
-                outside = p;
                 travelled += gap;
                 p = ray.GetPoint(travelled);
             }

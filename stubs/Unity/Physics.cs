@@ -34,16 +34,12 @@ namespace UnityEngine
     {
         public Collider collider { get; set; }
         public Vector3 point { get; set; }
-        public Vector3 normal { get; set; }
         public float distance { get; set; }
-        public Transform transform => collider != null ? collider.transform : null;
     }
 
     public enum QueryTriggerInteraction
     {
-        UseGlobal,
         Ignore,
-        Collide,
     }
 
     public static class LayerMask

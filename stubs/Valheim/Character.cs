@@ -4,7 +4,6 @@ using UnityEngine;
 public class Character : MonoBehaviour
 {
     public float m_health = 100f;
-    public float m_noise;
 
     public bool IsDead()
     {
@@ -21,9 +20,9 @@ public class Character : MonoBehaviour
     {
     }
 
+    // Nothing here listens for noise.
     public void AddNoise(float range)
     {
-        m_noise = Mathf.Max(m_noise, range);
     }
 }
 
@@ -43,7 +42,7 @@ public class Humanoid : Character
         return m_rightItem;
     }
 
-    public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
+    public bool EquipItem(ItemDrop.ItemData item)
     {
         if (item == null || !m_inventory.GetAllItems().Contains(item))
         {
@@ -54,7 +53,7 @@ public class Humanoid : Character
         return true;
     }
 
-    public void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
+    public void UnequipItem(ItemDrop.ItemData item)
     {
         if (item == null || item != m_rightItem)
         {

@@ -288,7 +288,7 @@ public class HeightmapCollider : Collider
                 }
             }
             Vector3 hit = ray.GetPoint(hi);
-            hitInfo = new RaycastHit { collider = this, point = hit, normal = Normal(hit), distance = hi };
+            hitInfo = new RaycastHit { collider = this, point = hit, distance = hi };
             return true;
         }
         return false;
@@ -306,15 +306,5 @@ public class HeightmapCollider : Collider
         enter = Mathf.Max(enter, Mathf.Min(t0, t1));
         exit = Mathf.Min(exit, Mathf.Max(t0, t1));
         return enter <= exit;
-    }
-
-    private Vector3 Normal(Vector3 point)
-    {
-        float d = m_heightmap.m_scale;
-        float hx0 = m_heightmap.GetWorldHeight(point - Vector3.right * d);
-        float hx1 = m_heightmap.GetWorldHeight(point + Vector3.right * d);
-        float hz0 = m_heightmap.GetWorldHeight(point - Vector3.forward * d);
-        float hz1 = m_heightmap.GetWorldHeight(point + Vector3.forward * d);
-        return new Vector3(hx0 - hx1, 2f * d, hz0 - hz1).normalized;
     }
 }

@@ -10,7 +10,6 @@ public class Hud : MonoBehaviour
     public TMP_Text m_pieceDescription;
     public GameObject[] m_requirementItems;
     public BuildUi m_buildUi = new BuildUi();
-    public float m_staminaFlashTime = -1f;
 
     // The description label and four requirement slots, each with a "res_amount" label.
     private void Awake()
@@ -81,9 +80,9 @@ public class Hud : MonoBehaviour
         }
     }
 
+    // No stamina bar is drawn here.
     public void StaminaBarEmptyFlash()
     {
-        m_staminaFlashTime = Time.time;
     }
 }
 

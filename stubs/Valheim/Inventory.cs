@@ -44,12 +44,8 @@ public class Inventory
         }
     }
 
-    public bool CanAddItem(ItemDrop.ItemData item, int stack = -1)
+    public bool CanAddItem(ItemDrop.ItemData item)
     {
-        if (stack < 0)
-        {
-            stack = item.m_stack;
-        }
         int room = (m_slots - m_inventory.Count) * item.m_shared.m_maxStackSize;
         foreach (ItemDrop.ItemData held in m_inventory)
         {
@@ -58,7 +54,7 @@ public class Inventory
                 room += item.m_shared.m_maxStackSize - held.m_stack;
             }
         }
-        return room >= stack;
+        return room >= item.m_stack;
     }
 
     // Fills existing stacks of the same item first, then free slots.

@@ -16,17 +16,14 @@ public class UserInfo
 
     public static UserInfo GetLocalUser()
     {
-        return new UserInfo { UserId = new Splatform.PlatformUserID("Steam", System.Environment.UserName) };
+        return new UserInfo();
     }
 }
 
-// Drives a character's animator; here it remembers the last trigger.
+// Drives a character's animator; there is no animator here.
 public class ZSyncAnimation
 {
-    public string m_lastTrigger;
-
     public void SetTrigger(string name)
     {
-        m_lastTrigger = name;
     }
 }

@@ -8,11 +8,10 @@ public class Pickable : MonoBehaviour
     public bool m_harvestable = true;
     public bool m_picked;
     public DropTable m_extraDrops = new DropTable();
-    public ZNetView m_nview;
 
+    // Nothing to set up here; the plug-in patches it.
     private void Awake()
     {
-        m_nview = GetComponent<ZNetView>();
     }
 
     public bool CanBePicked()
@@ -101,10 +100,9 @@ public class Plant : MonoBehaviour
     public float m_growRadius = 0.5f;
     public Heightmap.Biome m_biome;
     public bool m_needCultivatedGround;
-    public ZNetView m_nview;
 
+    // Nothing to set up here; the plug-in patches it.
     private void Awake()
     {
-        m_nview = GetComponent<ZNetView>();
     }
 }

@@ -11,7 +11,6 @@ public class Piece : MonoBehaviour
     [System.Flags]
     public enum UsageTagFlags
     {
-        None = 0,
     }
 
     public class Requirement
@@ -43,12 +42,10 @@ public class Piece : MonoBehaviour
     public bool m_harvest;
     public float m_harvestRadius;
     public long m_creator;
-    public Splatform.PlatformUserID m_creatorPlatformID;
 
     public void SetCreator(long uid, Splatform.PlatformUserID platformUserID)
     {
         m_creator = uid;
-        m_creatorPlatformID = platformUserID;
     }
 
     public bool IsPlacedByPlayer()

@@ -31,7 +31,6 @@ public class Player : Humanoid
     public PieceTable m_buildPieces;
     public GameObject m_placementGhost;
     public PlacementStatus m_placementStatus = PlacementStatus.Invalid;
-    public bool m_placementGhostValid;
     public int m_placeRotation;
     public float m_placeRotationDegrees = 22.5f;
     public float m_maxPlaceDistance = 8f;
@@ -284,9 +283,9 @@ public class Player : Humanoid
         SetPlacementGhostValid(m_placementStatus == PlacementStatus.Valid);
     }
 
+    // The ghost isn't tinted here; m_placementStatus holds the verdict.
     public void SetPlacementGhostValid(bool valid)
     {
-        m_placementGhostValid = valid;
     }
 
     public void UpdatePlacement(bool takeInput, float dt)

@@ -3,19 +3,6 @@ namespace Splatform
 {
     public struct PlatformUserID
     {
-        public string m_platform;
-        public string m_userID;
-
-        public PlatformUserID(string platform, string userID)
-        {
-            m_platform = platform;
-            m_userID = userID;
-        }
-
-        public override string ToString()
-        {
-            return m_platform + "_" + m_userID;
-        }
     }
 
     public class PlatformUser

@@ -29,11 +29,6 @@ public struct ZDOID
         m_userID = userID;
         m_id = id;
     }
-
-    public override string ToString()
-    {
-        return m_userID + ":" + m_id;
-    }
 }
 
 // A networked object's record: owner and named values.
