@@ -1,4 +1,3 @@
-using HarmonyLib;
 using Xunit;
 
 namespace SmarterHoe.Tests
@@ -67,8 +66,6 @@ namespace SmarterHoe.Tests
         [Fact]
         public void FreebuildTakesNothingOnceTheConfigIsUnlocked()
         {
-            // No admin (the sync object is process-wide, and another test may have made us one).
-            Traverse.Create<Plugin>().Field("_configSync").GetValue<ServerSync.ConfigSync>().IsAdmin = false;
             Run("equip Hoe", "select Raise ground", "aim 4 4");
             Assert.Contains("Cost mode is locked by the server", Run("press B"));
 

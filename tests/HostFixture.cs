@@ -21,10 +21,11 @@ namespace SmarterHoe.Tests
         protected HostTest(params string[] otherMods)
         {
             System.Console.SetOut(_output);
-            // The plug-in keeps its brush and altitude lock in statics across game sessions; a fresh game starts from the defaults.
+            // The plug-in keeps its brush, altitude lock and sync object in statics across game sessions; a fresh game starts from the defaults.
             Plugin.BrushRadius = 3.5f;
             Plugin.BrushShape = BrushShape.Circle;
             Plugin.AltitudeLockEnabled = false;
+            HarmonyLib.Traverse.Create<Plugin>().Field("_configSync").GetValue<ServerSync.ConfigSync>().IsAdmin = false;
             Game.Start(ConfigPath, otherMods);
         }
 

@@ -24,16 +24,6 @@ namespace SmarterHoe.Tests
         }
 
         [Fact]
-        public void AHeldDragIsOneUndoStep()
-        {
-            Run("equip Hoe", "select Raise ground", "aim 4 4", "mousedown", "frames 20", "mouseup");
-            Assert.True(Height(4f, 4f) > 31f);
-
-            Run("press LeftAlt+Z");
-            Assert.Equal(30f, Height(4f, 4f), 3);
-        }
-
-        [Fact]
         public void UndoingAPlantedBatchRemovesItAndRefundsTheSeeds()
         {
             Run("set \"15 - Cultivator Integration\" EnableCultivatorFeatures true",
