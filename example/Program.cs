@@ -15,7 +15,15 @@ namespace Host
             var mods = args.SkipWhile(a => a != "--mod").Where(a => a != "--mod").ToList();
             string script = args.TakeWhile(a => a != "--mod").FirstOrDefault();
             var game = new Game();
-            game.Start(Path.Combine(AppContext.BaseDirectory, "config"), mods);
+            try
+            {
+                game.Start(Path.Combine(AppContext.BaseDirectory, "config"), mods);
+            }
+            catch (ArgumentException ex)
+            {
+                System.Console.WriteLine($"error: {ex.Message}");
+                return;
+            }
             using TextReader input = script != null ? File.OpenText(script) : System.Console.In;
             game.Run(input);
         }
