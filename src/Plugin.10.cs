@@ -357,9 +357,9 @@ namespace SmarterHoe
                     break;
             }
 
-            // Stone is charged only for paved paint in survival mode, and it is taken here, before
-            // any vertex has been selected. If nothing is selected further down, the stone is
-            // already spent.
+            // Stone is charged only for paved paint in survival mode. It is checked here and taken
+            // with the stamina, once vertices are known to be selected.
+            int stoneToTake = 0;
             if (enforceCosts && paintMask == Heightmap.m_paintMaskPaved && applyPaint)
             {
                 if (_requireCraftingStation!.Value && !CheckCraftingStationInRange(center, "piece_stonecutter", player!))
@@ -386,14 +386,7 @@ namespace SmarterHoe
                         return;
                     }
 
-                    if (PullSeedsFromNearbyChests)
-                    {
-                        NearbyChestsCompat.PullSeeds(player!, "$item_stone", "Stone", requiredStone, out _, out _);
-                    }
-                    else
-                    {
-                        player!.GetInventory()?.RemoveItem("$item_stone", requiredStone);
-                    }
+                    stoneToTake = requiredStone;
                 }
             }
 
@@ -564,6 +557,18 @@ namespace SmarterHoe
                 float staminaCost = Mathf.Clamp(_staminaCostLevel!.Value * (radius / 3.4f), 5f, 25f);
                 player!.UseStamina(staminaCost);
                 DrainToolDurability(player!, _durabilityCostLevel!.Value, false);
+
+                if (stoneToTake > 0)
+                {
+                    if (PullSeedsFromNearbyChests)
+                    {
+                        NearbyChestsCompat.PullSeeds(player!, "$item_stone", "Stone", stoneToTake, out _, out _);
+                    }
+                    else
+                    {
+                        player!.GetInventory()?.RemoveItem("$item_stone", stoneToTake);
+                    }
+                }
             }
 
             (int, int)[] neighborOffsets = new (int, int)[]
@@ -733,11 +738,10 @@ namespace SmarterHoe
                                         tc.m_modifiedHeight[vertexIndex] = true;
                                     }
 
-                                    if (applyPaint)
+                                    // Paint fades with the same taper as the height; vertices
+                                    // outside the brush have no taper and are not painted.
+                                    if (applyPaint && tapers.TryGetValue(key, out float localT))
                                     {
-                                        // Paint fades with the same taper as the height, and
-                                        // vertices outside the brush get full strength.
-                                        float localT = tapers.TryGetValue(key, out float t) ? t : 1.0f;
                                         ApplyPaintToVertex(tc, hm, vertexIndex, paintMask, localT, true);
                                     }
 

@@ -298,7 +298,7 @@ namespace SmarterHoe
                 GUILayout.BeginArea(new Rect(panelX, panelY, panelWidth, panelHeight), GUI.skin.box);
                 GUILayout.Label($"<color=#FFDD55><b>--- Tool: Instant Plateau Leveling ---</b></color>");
                 GUILayout.Label($"Click or <b>hold left-click</b> to instantly carve a razor-flat plateau.");
-                string altitudeStatusStr = AltitudeLockEnabled ? $"Flattening to Locked Altitude: <b>{LockedAltitude:F2}m</b> (PgUp/Dn to fine-tune)" : "Flattening to <b>Cursor Elevation</b> (Press [L] or Middle-Click to lock height)";
+                string altitudeStatusStr = AltitudeLockEnabled ? $"Flattening to Locked Altitude: <b>{LockedAltitude:F2}m</b> (PgUp/Dn to fine-tune)" : $"Flattening to <b>Cursor Elevation</b> (Press [{_altitudeLockKey!.Value}] or Middle-Click to lock height)";
                 GUILayout.Label($"{altitudeStatusStr}");
                 GUILayout.Label($"{brushDimensionStr}");
                 GUILayout.Label($"Cost: <b>{costText}</b> {costHint} | <color=#AAAAFF>{undoRedoText}</color>");

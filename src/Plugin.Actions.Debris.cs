@@ -39,8 +39,8 @@ namespace SmarterHoe
             bool hasAxe = false;
             bool hasPickaxe = false;
             // Tool ownership is scanned once, before the collider loop. The check matches on skill
-            // type or on a name substring, so any carried item whose name contains "axe" counts as
-            // an axe.
+            // type or on a name substring; a pickaxe's name also contains "axe", so it is kept out
+            // of the axe match.
             if (useResources && _requireToolsForDebris.Value)
             {
                 var invItems = player.GetInventory()?.GetAllItems();
@@ -50,7 +50,7 @@ namespace SmarterHoe
                     {
                         var itm = invItems[ii];
                         if (itm == null) continue;
-                        if (itm.m_shared.m_skillType == Skills.SkillType.Axes || itm.m_shared.m_name.ToLower().Contains("axe")) hasAxe = true;
+                        if (itm.m_shared.m_skillType == Skills.SkillType.Axes || (itm.m_shared.m_name.ToLower().Contains("axe") && !itm.m_shared.m_name.ToLower().Contains("pickaxe"))) hasAxe = true;
                         if (itm.m_shared.m_skillType == Skills.SkillType.Pickaxes || itm.m_shared.m_name.ToLower().Contains("pickaxe")) hasPickaxe = true;
                     }
                 }

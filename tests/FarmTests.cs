@@ -35,6 +35,18 @@ namespace SmarterHoe.Tests
         }
 
         [Fact]
+        public void GridHeldStillRevalidatesAPointThatACropTakesMeanwhile()
+        {
+            Run("set \"15 - Cultivator Integration\" EnableCultivatorFeatures true", "equip Cultivator",
+                "select Cultivate", "aim 0 4", "click", "select Carrot sapling", "press F8", "aim 0 4", "frames 5");
+            // A sapling comes up at the grid's centre while the cursor holds still.
+            Object.Instantiate(Game.Player.m_buildPieces.GetSelectedPiece().gameObject, new Vector3(0f, 30f, 4f), Quaternion.identity);
+            string output = Run("frames 5", "click");
+
+            Assert.Contains("Planted <b>12x Carrot sapling</b>", output);
+        }
+
+        [Fact]
         public void ShiftEHarvestsRipeCropsInRangePicksUpDropsAndReplants()
         {
             Run("equip Cultivator", $"set {Harvest} EnableAreaHarvest true", $"set {Harvest} EnableHarvestReplant true");

@@ -30,11 +30,14 @@ namespace SmarterHoe.Tests
             float outside = Height(4f, -4f);
             Assert.True(spike > 30.4f);
 
-            Run("select Soften Terrain", "press RightBracket", "press RightBracket", "press RightBracket",
-                "press RightBracket", "press RightBracket", "aim 4 4", "click");
+            Run("set \"2 - Ramp Settings\" TerrainPaintMode AlwaysDirt", "select Soften Terrain", "press RightBracket",
+                "press RightBracket", "press RightBracket", "press RightBracket", "press RightBracket", "aim 4 4", "click");
             Assert.True(Height(4f, 4f) < spike - 0.1f);
             Assert.True(Height(5f, 4f) > 30f);
             Assert.Equal(outside, Height(4f, -4f));
+            // Paint fades out to the brush's rim; the corners of its box, outside the circle, keep theirs.
+            Assert.Contains("= dirt", Run("paint 4 4"));
+            Assert.Contains("= grass", Run("paint 8 8"));
         }
 
         [Fact]
@@ -51,8 +54,8 @@ namespace SmarterHoe.Tests
         [Fact]
         public void ClearDebrisNeedsAnAxeInSurvivalAndDropsResourcesWhenAsked()
         {
+            // A pickaxe is no axe, though its name holds one.
             Game.Player.GetInventory().RemoveItem("$item_axe_bronze", 1);
-            Game.Player.GetInventory().RemoveItem("$item_pickaxe_antler", 1);
             string output = Run("equip Hoe", "select Clear Debris", "aim -8 1", "click");
             Assert.Contains("Need an <b>Axe</b>", output);
             Assert.Contains("Beech1", Run("aim -8 0", "hover"));

@@ -569,6 +569,15 @@ namespace SmarterHoe.CustomPieces
                 {
                     hoeTable.m_categoryLabels = new List<string>();
                 }
+
+                // Keeps m_categoryLabels at least as long as m_categories, since labels are read
+                // by category position. For example, 3 categories and 1 label get 2 enum-name
+                // labels appended. Padding comes first, so a merged category's label below lands
+                // at the category's own index.
+                while (hoeTable.m_categoryLabels.Count < hoeTable.m_categories.Count)
+                {
+                    hoeTable.m_categoryLabels.Add(hoeTable.m_categories[hoeTable.m_categoryLabels.Count].ToString());
+                }
                 for (int i = 0; i < cultivatorTable.m_categories.Count; i++)
                 {
                     Piece.PieceCategory cultivatorCat = cultivatorTable.m_categories[i];
@@ -582,14 +591,6 @@ namespace SmarterHoe.CustomPieces
                             : cultivatorCat.ToString();
                         hoeTable.m_categoryLabels.Add(label);
                     }
-                }
-
-                // Keeps m_categoryLabels at least as long as m_categories, since labels are read
-                // by category position. For example, 3 categories and 1 label get 2 enum-name
-                // labels appended.
-                while (hoeTable.m_categoryLabels.Count < hoeTable.m_categories.Count)
-                {
-                    hoeTable.m_categoryLabels.Add(hoeTable.m_categories[hoeTable.m_categoryLabels.Count].ToString());
                 }
             }
             // The hoe is marked as carrying injected pieces, so RemoveCustomPiecesFrom will clean

@@ -26,7 +26,7 @@ namespace SmarterHoe.CustomPieces
         public static Sprite GetRestoreIcon(Sprite fallback = null)
         {
             if (_restoreSprite == null)
-                _restoreSprite = LoadIcon("icon_restore_terrain", fallback);
+                _restoreSprite = LoadIcon("icon_restore_terrain", null);
             // When loading failed, the caller's fallback is returned but never cached, so a
             // different fallback can be passed on the next call.
             return _restoreSprite ?? fallback;
@@ -35,42 +35,42 @@ namespace SmarterHoe.CustomPieces
         public static Sprite GetRampIcon(Sprite fallback = null)
         {
             if (_rampSprite == null)
-                _rampSprite = LoadIcon("icon_smooth_ramp", fallback);
+                _rampSprite = LoadIcon("icon_smooth_ramp", null);
             return _rampSprite ?? fallback;
         }
 
         public static Sprite GetAltitudeLockIcon(Sprite fallback = null)
         {
             if (_altitudeLockSprite == null)
-                _altitudeLockSprite = LoadIcon("icon_altitude_lock", fallback);
+                _altitudeLockSprite = LoadIcon("icon_altitude_lock", null);
             return _altitudeLockSprite ?? fallback;
         }
 
         public static Sprite GetSoftenIcon(Sprite fallback = null)
         {
             if (_softenSprite == null)
-                _softenSprite = LoadIcon("icon_soften_terrain", fallback);
+                _softenSprite = LoadIcon("icon_soften_terrain", null);
             return _softenSprite ?? fallback;
         }
 
         public static Sprite GetInstantPlateauIcon(Sprite fallback = null)
         {
             if (_instantPlateauSprite == null)
-                _instantPlateauSprite = LoadIcon("icon_instant_plateau", fallback);
+                _instantPlateauSprite = LoadIcon("icon_instant_plateau", null);
             return _instantPlateauSprite ?? fallback;
         }
 
         public static Sprite GetClearDebrisIcon(Sprite fallback = null)
         {
             if (_clearDebrisSprite == null)
-                _clearDebrisSprite = LoadIcon("icon_clear_debris", fallback);
+                _clearDebrisSprite = LoadIcon("icon_clear_debris", null);
             return _clearDebrisSprite ?? fallback;
         }
 
         public static Sprite GetQuenchLavaIcon(Sprite fallback = null)
         {
             if (_quenchLavaSprite == null)
-                _quenchLavaSprite = LoadIcon("icon_quench_lava", fallback);
+                _quenchLavaSprite = LoadIcon("icon_quench_lava", null);
             return _quenchLavaSprite ?? fallback;
         }
 

@@ -41,8 +41,8 @@ namespace SmarterHoe.I18n
             if (l.StartsWith("zh") || l.Contains("chinese") || l.Contains("中文") || l.Contains("sim") || l.Contains("chn")) return "Chinese";
             if (l.StartsWith("pt") || l.Contains("portuguese") || l.Contains("brazil") || l.Contains("português")) return "Portuguese";
             if (l.StartsWith("pl") || l.Contains("polish") || l.Contains("polski")) return "Polish";
-            // Both "sv" and "se" prefixes map to Swedish.
-            if (l.StartsWith("sv") || l.StartsWith("se") || l.Contains("swedish") || l.Contains("svenska")) return "Swedish";
+            // Both "sv" and "se" prefixes map to Swedish, but not "serbian".
+            if (l.StartsWith("sv") || (l.StartsWith("se") && !l.StartsWith("serb")) || l.Contains("swedish") || l.Contains("svenska")) return "Swedish";
             return "English";
         }
 

@@ -313,7 +313,7 @@ public static class HoePlacementPatch
                 __instance.SetPlacementGhostValid(true);
             }
         }
-        else if (Plugin.CostMode == ResourceCostMode.BalancedSurvival)
+        else if (currentCostMode == (int)ResourceCostMode.BalancedSurvival)
         {
             // In balanced survival mode only ramp and paint pieces cost stone. Chest stone counts
             // only when the inventory falls short.

@@ -213,7 +213,7 @@ namespace SmarterHoe.Patches
 
             // ── Balanced Survival: Tool Durability Wear & Tear ──────────────────────────────────
             // Drain tool durability for heavier raise/flatten operations before the original method runs.
-            if (Plugin.CostMode == ResourceCostMode.BalancedSurvival && !__instance.NoCostCheat() && !cheated)
+            if (costMode == ResourceCostMode.BalancedSurvival && !__instance.NoCostCheat() && !cheated)
             {
                 int stoneCost = Plugin.GetTerrainPieceStoneCost(piece, out bool isRaise, out bool isFlatten);
 

@@ -511,7 +511,8 @@ namespace SmarterHoe.Visuals
                                plantPrefabName != _lastGridPlantName;
             int currentFrame = Time.frameCount;
             // The throttled path re-runs seed assignment only, so a change in seed count shows up
-            // immediately without revalidating points.
+            // immediately without revalidating points. It leaves the validation frame alone, so a
+            // cursor held still is still revalidated every few frames.
             if (!gridChanged && (currentFrame - _lastGridValidationFrame) < GridThrottleFrames && CurrentPoints.Count > 0)
             {
                 AssignSeedsAndRender(player, piece, plant, ghostObj, actualAvailableSeeds, reqPerPlant, isSquare, halfSteps, plantSpacing, gridCenter, cursorRot, effectiveRadius);
@@ -520,7 +521,6 @@ namespace SmarterHoe.Visuals
                 _lastGridRadius = effectiveRadius;
                 _lastGridSpacing = plantSpacing;
                 _lastGridPlantName = plantPrefabName;
-                _lastGridValidationFrame = currentFrame;
                 return;
             }
 
@@ -754,7 +754,7 @@ namespace SmarterHoe.Visuals
             Pickable pickable = col.GetComponentInParent<Pickable>();
             if (pickable != null)
             {
-                string goName = col.gameObject.name;
+                string goName = pickable.gameObject.name;
                 // Pickables count as crops unless they are loose stone, branch or flint pickups
                 // that are not harvestable.
                 if (pickable.m_harvestable || pickable.GetComponent<Plant>() != null || 

@@ -42,6 +42,8 @@ public class RampVisualizer : MonoBehaviour
     private float _lastRampWidth;
     private bool _lastUseCurvedSpline;
     private bool _lastDynamicSlopeColor;
+    private Color? _lastBorderColor;
+    private Color? _lastCenterColor;
     private bool _isRampShowing;
 
     private void Awake()
@@ -178,6 +180,8 @@ public class RampVisualizer : MonoBehaviour
             Mathf.Abs(rampWidth - _lastRampWidth) < 0.001f &&
             useCurvedSpline == _lastUseCurvedSpline &&
             dynamicSlopeColor == _lastDynamicSlopeColor &&
+            borderColor == _lastBorderColor &&
+            centerColor == _lastCenterColor &&
             rawPoints.Count == _lastRawPoints.Count)
         {
             bool sameGeometry = true;
@@ -202,6 +206,8 @@ public class RampVisualizer : MonoBehaviour
         _lastRampWidth = rampWidth;
         _lastUseCurvedSpline = useCurvedSpline;
         _lastDynamicSlopeColor = dynamicSlopeColor;
+        _lastBorderColor = borderColor;
+        _lastCenterColor = centerColor;
         _isRampShowing = true;
 
         // With only two points the raw list is used directly, so the spline buffer is untouched.
@@ -252,8 +258,7 @@ public class RampVisualizer : MonoBehaviour
             Vector2 planarDir = new Vector2(e.x - s.x, e.z - s.z);
             float mag = planarDir.magnitude;
             // Below 5 cm of horizontal length the direction is unreliable, so no border is drawn
-            // for this segment, but the existing border renderer at this index keeps its old
-            // state.
+            // for this segment, and a border renderer left at this index is switched off.
             if (mag >= 0.05f)
             {
                 planarDir /= mag;
@@ -276,6 +281,10 @@ public class RampVisualizer : MonoBehaviour
                 // The fifth point repeats the first to close the outline.
                 borderLr.SetPosition(4, ptLeftFront);
                 borderLr.enabled = true;
+            }
+            else if (i < _segmentRenderers.Count)
+            {
+                _segmentRenderers[i].enabled = false;
             }
         }
 
