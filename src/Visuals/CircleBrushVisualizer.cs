@@ -71,9 +71,9 @@ namespace SmarterHoe.Visuals
             _mat = shader != null ? new Material(shader) : new Material(Shader.Find("Hidden/Internal-Colored"));
 
             // Outline 1: Hugging the terrain surface underlying the brush
-            GameObject termObj = new GameObject("Circle_TerrainOutline");
-            termObj.transform.SetParent(transform);
-            _terrainOutline = termObj.AddComponent<LineRenderer>();
+            GameObject terrainObj = new GameObject("Circle_TerrainOutline");
+            terrainObj.transform.SetParent(transform);
+            _terrainOutline = terrainObj.AddComponent<LineRenderer>();
             ConfigureLineRenderer(_terrainOutline, 0.08f);
 
             // Outline 2: Dynamic Plane Outline fixed at the Locked Altitude
@@ -193,9 +193,9 @@ namespace SmarterHoe.Visuals
         {
             // The game's ground-height query is tried first; the physics raycast is only a
             // fallback for when it fails.
-            if (ZoneSystem.instance != null && ZoneSystem.instance.GetGroundHeight(pos, out float ly))
+            if (ZoneSystem.instance != null && ZoneSystem.instance.GetGroundHeight(pos, out float groundY))
             {
-                return ly;
+                return groundY;
             }
 
             // The ray starts 25 m above and runs 50 m down, so it finds ground within 25 m above
