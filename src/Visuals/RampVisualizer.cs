@@ -80,10 +80,10 @@ public class RampVisualizer : MonoBehaviour
             lr.enabled = false;
             _centerSegmentRenderers.Add(lr);
         }
-        LineRenderer lr2 = _centerSegmentRenderers[index];
-        lr2.startColor = color;
-        lr2.endColor = color;
-        return lr2;
+        LineRenderer centerSegLr = _centerSegmentRenderers[index];
+        centerSegLr.startColor = color;
+        centerSegLr.endColor = color;
+        return centerSegLr;
     }
 
     private LineRenderer GetOrCreateSegmentRenderer(int index, Color borderColor)
@@ -101,10 +101,10 @@ public class RampVisualizer : MonoBehaviour
             lr.enabled = false;
             _segmentRenderers.Add(lr);
         }
-        LineRenderer lr2 = _segmentRenderers[index];
-        lr2.startColor = borderColor;
-        lr2.endColor = borderColor;
-        return lr2;
+        LineRenderer borderLr = _segmentRenderers[index];
+        borderLr.startColor = borderColor;
+        borderLr.endColor = borderColor;
+        return borderLr;
     }
 
     /// <summary>Evaluates a Catmull-Rom spline curve point.</summary>
