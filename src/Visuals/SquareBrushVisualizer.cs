@@ -53,8 +53,8 @@ namespace SmarterHoe.Visuals
         {
             // Falls back through shaders so the line material still gets built if a shader is
             // missing from the build.
-            Shader s = Shader.Find("Sprites/Default") ?? Shader.Find("Unlit/Color");
-            _mat = s != null ? new Material(s) : new Material(Shader.Find("Hidden/Internal-Colored"));
+            Shader shader = Shader.Find("Sprites/Default") ?? Shader.Find("Unlit/Color");
+            _mat = shader != null ? new Material(shader) : new Material(Shader.Find("Hidden/Internal-Colored"));
 
             var terrainGo = new GameObject("Square_TerrainOutline");
             terrainGo.transform.SetParent(transform);
