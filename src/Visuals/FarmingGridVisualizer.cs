@@ -238,8 +238,8 @@ namespace SmarterHoe.Visuals
         {
             // Fallback shader chain, so the line still gets a material when a shader is missing
             // from the build.
-            Shader s = Shader.Find("Sprites/Default") ?? Shader.Find("Unlit/Color");
-            _lineMaterial = s != null ? new Material(s) : new Material(Shader.Find("Hidden/Internal-Colored"));
+            Shader shader = Shader.Find("Sprites/Default") ?? Shader.Find("Unlit/Color");
+            _lineMaterial = shader != null ? new Material(shader) : new Material(Shader.Find("Hidden/Internal-Colored"));
 
             GameObject boundaryObj = new GameObject("FarmingGrid_Boundary");
             boundaryObj.transform.SetParent(transform);
@@ -532,7 +532,7 @@ namespace SmarterHoe.Visuals
                 // A 5 cm tolerance keeps points that lie exactly on the circle edge despite float
                 // rounding.
                 float radiusSq = (effectiveRadius + 0.05f) * (effectiveRadius + 0.05f);
-                int poolIndex0 = 0;
+                int poolIndex = 0;
                 for (int i = -halfSteps; i <= halfSteps; i++)
                 {
                     for (int j = -halfSteps; j <= halfSteps; j++)
@@ -545,7 +545,7 @@ namespace SmarterHoe.Visuals
                         if (!isSquare && sqrDist > radiusSq) continue;
                         Vector3 worldPos = gridCenter + (cursorRot * new Vector3(dx, 0f, dz));
                         worldPos.y = GetGroundYCached(worldPos);
-                        var p = GetOrCreatePoint(poolIndex0++);
+                        var p = GetOrCreatePoint(poolIndex++);
                         p.Position = worldPos; p.Rotation = cursorRot;
                         p.IsValid = false; p.HasSeed = false; p.InvalidReason = "";
                         p.SqrDistFromCenter = sqrDist;
@@ -556,9 +556,9 @@ namespace SmarterHoe.Visuals
 
             // Reached when the grid changed or the throttle expired; existing points are
             // revalidated in place, since wards, crops or water may have changed.
-            int n = CurrentPoints.Count;
+            int pointCount = CurrentPoints.Count;
             ValidPointCount = 0;
-            for (int i = 0; i < n; i++)
+            for (int i = 0; i < pointCount; i++)
             {
                 var p = CurrentPoints[i];
                 bool isValid = ValidatePoint(player, piece, plant, p.Position, skipWardCheck, needsBiome, out string invalidReason);
@@ -623,8 +623,8 @@ namespace SmarterHoe.Visuals
 
             // The square boundary sits half a step beyond the outermost points, so the points lie
             // inside the line.
-            float bRadius = isSquare ? (halfSteps * spacing) + (spacing * 0.5f) : radius;
-            RenderBoundary(gridCenter, cursorRot, bRadius, isSquare);
+            float boundaryExtent = isSquare ? (halfSteps * spacing) + (spacing * 0.5f) : radius;
+            RenderBoundary(gridCenter, cursorRot, boundaryExtent, isSquare);
 
             RenderGhosts(piece.gameObject, ghostObj);
         }
@@ -829,10 +829,10 @@ namespace SmarterHoe.Visuals
                 if (col == null) continue;
 
                 // Skip temporary placement ghosts (blueprints) and local player itself
-                int gl = GhostLayer;
+                int ghostLayer = GhostLayer;
                 // Ghost copies, the player's own body and their placement ghost would otherwise
                 // block every point.
-                if (gl != -1 && col.gameObject.layer == gl) continue;
+                if (ghostLayer != -1 && col.gameObject.layer == ghostLayer) continue;
 
                 Transform colRoot = col.transform.root;
                 if (colRoot == localPlayerRoot) continue;
