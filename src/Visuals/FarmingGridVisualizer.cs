@@ -464,11 +464,11 @@ namespace SmarterHoe.Visuals
                 HasAnySeed = hasSeed;
 
                 var validColor = new Color(0.35f, 1f, 0.45f, 0.65f);
-                var invalidColor = new Color(1f, 0.85f, 0.2f, 0.65f);
-                var outOfSeedsColor = new Color(1f, 0.2f, 0.2f, 0.65f);
+                var outOfSeedsColor = new Color(1f, 0.85f, 0.2f, 0.65f);
+                var invalidColor = new Color(1f, 0.2f, 0.2f, 0.65f);
                 // Invalid points are shown red and valid points with no seed are shown yellow,
                 // matching the colors used in RenderGhosts.
-                Color activeColor = isValid ? (hasSeed ? validColor : invalidColor) : outOfSeedsColor;
+                Color activeColor = isValid ? (hasSeed ? validColor : outOfSeedsColor) : invalidColor;
                 // The renderer list is refreshed only when the ghost object changes, and the color
                 // is reset so it is reapplied.
                 if (ghostObj != _cachedMainGhostObj)
@@ -988,8 +988,8 @@ namespace SmarterHoe.Visuals
             }
 
             var validColor = new Color(0.35f, 1f, 0.45f, 0.65f);
-            var invalidColor = new Color(1f, 0.85f, 0.2f, 0.65f);
-            var outOfSeedsColor = new Color(1f, 0.2f, 0.2f, 0.65f);
+            var outOfSeedsColor = new Color(1f, 0.85f, 0.2f, 0.65f);
+            var invalidColor = new Color(1f, 0.2f, 0.2f, 0.65f);
 
             if (CurrentPoints.Count > 0 && mainGhost != null)
             {
@@ -997,7 +997,7 @@ namespace SmarterHoe.Visuals
                 mainGhost.transform.position = p0.Position;
                 mainGhost.transform.rotation = p0.Rotation;
 
-                Color activeColor = p0.IsValid ? (p0.HasSeed ? validColor : invalidColor) : outOfSeedsColor;
+                Color activeColor = p0.IsValid ? (p0.HasSeed ? validColor : outOfSeedsColor) : invalidColor;
                 if (mainGhost != _cachedMainGhostObj)
                 {
                     _cachedMainGhostObj = mainGhost;
@@ -1080,7 +1080,7 @@ namespace SmarterHoe.Visuals
                     ghost.Transform.position = p.Position;
                     ghost.Transform.rotation = p.Rotation;
 
-                    Color activeColor = p.IsValid ? (p.HasSeed ? validColor : invalidColor) : outOfSeedsColor;
+                    Color activeColor = p.IsValid ? (p.HasSeed ? validColor : outOfSeedsColor) : invalidColor;
                     ApplyGhostColor(ghost.Renderers, ref ghost.LastColor, ref ghost.HasColor, activeColor);
 
                     if (!ghost.GameObject.activeSelf)
