@@ -43,12 +43,11 @@ namespace SmarterHoe
         public static bool IsHoeEquipped(Player player)
         {
             if (player == null) return false;
-            // Reads the item from GetRightItem even though the variable is called leftItem.
-            ItemDrop.ItemData leftItem = player.GetRightItem();
-            if (leftItem == null || leftItem.m_shared == null) return false;
+            ItemDrop.ItemData rightItem = player.GetRightItem();
+            if (rightItem == null || rightItem.m_shared == null) return false;
 
-            string itemName = leftItem.m_shared.m_name ?? "";
-            string itemPrefabName = leftItem.m_dropPrefab != null ? leftItem.m_dropPrefab.name : "";
+            string itemName = rightItem.m_shared.m_name ?? "";
+            string itemPrefabName = rightItem.m_dropPrefab != null ? rightItem.m_dropPrefab.name : "";
 
             // Hammer and cultivator names are rejected before the "hoe" match runs, so an item
             // whose name or prefab matches both is never treated as a hoe.
@@ -71,7 +70,7 @@ namespace SmarterHoe
                 return true;
             }
 
-            if (leftItem.m_shared.m_buildPieces != null && CustomPieceManager.IsHoePieceTable(leftItem.m_shared.m_buildPieces))
+            if (rightItem.m_shared.m_buildPieces != null && CustomPieceManager.IsHoePieceTable(rightItem.m_shared.m_buildPieces))
             {
                 return true;
             }
@@ -82,11 +81,11 @@ namespace SmarterHoe
         public static bool IsCultivatorEquipped(Player player)
         {
             if (player == null) return false;
-            ItemDrop.ItemData leftItem = player.GetRightItem();
-            if (leftItem == null || leftItem.m_shared == null) return false;
+            ItemDrop.ItemData rightItem = player.GetRightItem();
+            if (rightItem == null || rightItem.m_shared == null) return false;
 
-            string itemName = leftItem.m_shared.m_name ?? "";
-            string itemPrefabName = leftItem.m_dropPrefab != null ? leftItem.m_dropPrefab.name : "";
+            string itemName = rightItem.m_shared.m_name ?? "";
+            string itemPrefabName = rightItem.m_dropPrefab != null ? rightItem.m_dropPrefab.name : "";
 
             if (itemName.IndexOf("cultivator", StringComparison.OrdinalIgnoreCase) >= 0 ||
                 itemPrefabName.IndexOf("cultivator", StringComparison.OrdinalIgnoreCase) >= 0)
@@ -104,11 +103,11 @@ namespace SmarterHoe
                 }
             }
 
-            if (leftItem.m_shared.m_buildPieces != null)
+            if (rightItem.m_shared.m_buildPieces != null)
             {
-                if (!CustomPieceManager.IsHoePieceTable(leftItem.m_shared.m_buildPieces))
+                if (!CustomPieceManager.IsHoePieceTable(rightItem.m_shared.m_buildPieces))
                 {
-                    if (leftItem.m_shared.m_buildPieces.name.IndexOf("cultivator", StringComparison.OrdinalIgnoreCase) >= 0) return true;
+                    if (rightItem.m_shared.m_buildPieces.name.IndexOf("cultivator", StringComparison.OrdinalIgnoreCase) >= 0) return true;
                 }
             }
 
