@@ -171,10 +171,10 @@ namespace SmarterHoe
         public static void FlushTerrainCompZDO(TerrainComp comp)
         {
             if (comp?.m_nview == null || !comp.m_nview.IsValid()) return;
-            ZDO zDO = comp.m_nview.GetZDO();
-            if (zDO != null && ZDOMan.instance != null)
+            ZDO zdo = comp.m_nview.GetZDO();
+            if (zdo != null && ZDOMan.instance != null)
             {
-                ZDOMan.instance.ForceSendZDO(zDO.m_uid);
+                ZDOMan.instance.ForceSendZDO(zdo.m_uid);
             }
         }
 
@@ -359,10 +359,10 @@ namespace SmarterHoe
         {
             if (string.IsNullOrWhiteSpace(hexOrName)) return fallback;
             hexOrName = hexOrName.Trim();
-            if (ColorUtility.TryParseHtmlString(hexOrName, out Color c)) return c;
+            if (ColorUtility.TryParseHtmlString(hexOrName, out Color color)) return color;
             // The value is retried with a "#" prefix, so a value like "FF8800" parses the same as
             // "#FF8800". Empty or unparseable input gives the fallback colour.
-            if (!hexOrName.StartsWith("#") && ColorUtility.TryParseHtmlString("#" + hexOrName, out Color c2)) return c2;
+            if (!hexOrName.StartsWith("#") && ColorUtility.TryParseHtmlString("#" + hexOrName, out Color prefixedColor)) return prefixedColor;
             return fallback;
         }
     }
