@@ -205,10 +205,10 @@ namespace SmarterHoe
                         _measurePointB = pointB;
                         // For example, points 10 m apart horizontally with a 1 m rise give a Δh of
                         // 1.00 m. The distance is 3D, so it reads slightly above 10 m.
-                        var calc = CalculateSlope(_measurePointA.Value, pointB);
+                        var slope = CalculateSlope(_measurePointA.Value, pointB);
                         float dist = Vector3.Distance(_measurePointA.Value, pointB);
-                        ShowHudNotice($"<color=#88FFFF>[SmarterHoe]</color> Measure: <b>{dist:F1}m</b> | Δh {calc.verticalDelta:F2}m | Slope {calc.angleDeg:F1}° ({calc.gradePct:F0}%)");
-                        LogDebugAction($"Measure Point B set: {pointB}. Distance {_measurePointA.Value}-{pointB}: {dist:F2}m, slope {calc.angleDeg:F1}°");
+                        ShowHudNotice($"<color=#88FFFF>[SmarterHoe]</color> Measure: <b>{dist:F1}m</b> | Δh {slope.verticalDelta:F2}m | Slope {slope.angleDeg:F1}° ({slope.gradePct:F0}%)");
+                        LogDebugAction($"Measure Point B set: {pointB}. Distance {_measurePointA.Value}-{pointB}: {dist:F2}m, slope {slope.angleDeg:F1}°");
                     }
                     else
                     {
@@ -260,11 +260,11 @@ namespace SmarterHoe
                 else if (!isShiftHeld && Input.GetKeyDown(_heightKey.Value))
                 {
                     ActiveAdjustMode = ActiveAdjustMode == AdjustMode.Height ? AdjustMode.None : AdjustMode.Height;
-                    string hText = SelectedRaiseHeight < 0f
+                    string heightText = SelectedRaiseHeight < 0f
                         ? $"Lower Depth: {Mathf.Abs(SelectedRaiseHeight):F2}m (Excavate)"
                         : $"Raise Height: {SelectedRaiseHeight:F2}m";
-                    ShowHudNotice($"<color=#88FFFF>[SmarterHoe]</color> {HoeLocalization.Localize("Adjusting: Height")}{(ActiveAdjustMode == AdjustMode.Height ? $" ({hText} - Scroll to change, negative to dig)" : ": <b>OFF</b>")}");
-                    LogDebugAction($"Adjust Mode set to Height ({hText})");
+                    ShowHudNotice($"<color=#88FFFF>[SmarterHoe]</color> {HoeLocalization.Localize("Adjusting: Height")}{(ActiveAdjustMode == AdjustMode.Height ? $" ({heightText} - Scroll to change, negative to dig)" : ": <b>OFF</b>")}");
+                    LogDebugAction($"Adjust Mode set to Height ({heightText})");
                 }
             }
             else if (isFarmingTool)
@@ -282,8 +282,8 @@ namespace SmarterHoe
                     else
                     {
                         ActiveAdjustMode = ActiveAdjustMode == AdjustMode.Area ? AdjustMode.None : AdjustMode.Area;
-                        string aState = ActiveAdjustMode == AdjustMode.Area ? "ACTIVE (Scroll to resize)" : "OFF";
-                        ShowHudNotice($"<color=#88FFFF>[SmarterHoe]</color> Farming Grid Area Adjust: <b>{aState}</b>");
+                        string areaState = ActiveAdjustMode == AdjustMode.Area ? "ACTIVE (Scroll to resize)" : "OFF";
+                        ShowHudNotice($"<color=#88FFFF>[SmarterHoe]</color> Farming Grid Area Adjust: <b>{areaState}</b>");
                     }
                     // This log runs even when the grid is off and the mode did not change.
                     LogDebugAction($"Farming Grid Area Adjust mode toggled: {ActiveAdjustMode} (Radius: {FarmingGridRadius:F1}m)");
@@ -354,16 +354,16 @@ namespace SmarterHoe
 
                         if (scroll > 0.01f)
                         {
-                            float minV = IsBeyondGameLimitAllowed() ? -MaxTerrainDelta : _minRaise.Value;
+                            float minHeight = IsBeyondGameLimitAllowed() ? -MaxTerrainDelta : _minRaise.Value;
                             // The value is rounded to 0.01 m after stepping. For example, 0.3 +
                             // 0.25 gives 0.55. It is then clamped to the config range, or to
                             // ±MaxTerrainDelta when exceeding the game limit is allowed.
-                            SelectedRaiseHeight = Mathf.Clamp(Mathf.Round((SelectedRaiseHeight + step) * 100f) / 100f, minV, IsBeyondGameLimitAllowed() ? MaxTerrainDelta : _maxRaise.Value);
+                            SelectedRaiseHeight = Mathf.Clamp(Mathf.Round((SelectedRaiseHeight + step) * 100f) / 100f, minHeight, IsBeyondGameLimitAllowed() ? MaxTerrainDelta : _maxRaise.Value);
                         }
                         else
                         {
-                            float minV = IsBeyondGameLimitAllowed() ? -MaxTerrainDelta : _minRaise.Value;
-                            SelectedRaiseHeight = Mathf.Clamp(Mathf.Round((SelectedRaiseHeight - step) * 100f) / 100f, minV, IsBeyondGameLimitAllowed() ? MaxTerrainDelta : _maxRaise.Value);
+                            float minHeight = IsBeyondGameLimitAllowed() ? -MaxTerrainDelta : _minRaise.Value;
+                            SelectedRaiseHeight = Mathf.Clamp(Mathf.Round((SelectedRaiseHeight - step) * 100f) / 100f, minHeight, IsBeyondGameLimitAllowed() ? MaxTerrainDelta : _maxRaise.Value);
                         }
 
                         // The result is written back to config so it persists and the cost resync
@@ -523,8 +523,8 @@ namespace SmarterHoe
                     // shape too.
                     BrushShape = BrushShape == BrushShape.Square ? BrushShape.Circle : BrushShape.Square;
                     _brushShapeConfig.Value = BrushShape;
-                    string sText = BrushShape == BrushShape.Square ? HoeLocalization.Localize("Square") : HoeLocalization.Localize("Circle");
-                    ShowHudNotice($"<color=#88FFFF>[SmarterHoe]</color> Grid Shape: <b>{sText.ToUpper()}</b>");
+                    string shapeText = BrushShape == BrushShape.Square ? HoeLocalization.Localize("Square") : HoeLocalization.Localize("Circle");
+                    ShowHudNotice($"<color=#88FFFF>[SmarterHoe]</color> Grid Shape: <b>{shapeText.ToUpper()}</b>");
                     LogDebugAction($"Farming Grid Shape toggled to {BrushShape}");
                 }
 
@@ -629,8 +629,8 @@ namespace SmarterHoe
 
                 _brushShapeConfig.Value = BrushShape;
                 SyncTerrainPieceRequirements(player, currentPiece);
-                string sText = BrushShape == BrushShape.Square ? HoeLocalization.Localize("Square") : HoeLocalization.Localize("Circle");
-                ShowHudNotice($"<color=#88FFFF>[SmarterHoe]</color> Brush Shape: <b>{sText.ToUpper()}</b>");
+                string shapeText = BrushShape == BrushShape.Square ? HoeLocalization.Localize("Square") : HoeLocalization.Localize("Circle");
+                ShowHudNotice($"<color=#88FFFF>[SmarterHoe]</color> Brush Shape: <b>{shapeText.ToUpper()}</b>");
                 LogDebugAction($"Brush Shape toggled to {BrushShape}");
             }
 
@@ -697,8 +697,8 @@ namespace SmarterHoe
                         {
                             SyncTerrainPieceRequirements(player, currentPiece);
                         }
-                        string sText = _scaleStoneCostWithBrush.Value ? "DYNAMIC (Radius & Height)" : "FLAT (Vanilla 2 Stone)";
-                        ShowHudNotice($"<color=#88FFFF>[SmarterHoe]</color> Stone Cost Scaling: <b>{sText}</b>");
+                        string scalingText = _scaleStoneCostWithBrush.Value ? "DYNAMIC (Radius & Height)" : "FLAT (Vanilla 2 Stone)";
+                        ShowHudNotice($"<color=#88FFFF>[SmarterHoe]</color> Stone Cost Scaling: <b>{scalingText}</b>");
                         LogDebugAction($"Stone cost scaling toggled to {_scaleStoneCostWithBrush.Value}");
                     }
                 }
@@ -803,10 +803,10 @@ namespace SmarterHoe
             // 9. Adjust Locked Altitude (fine-tuning)
             if (AltitudeLockEnabled)
             {
-                bool isUpDown = Input.GetKey(AltitudeUpKey);
-                bool isDownDown = Input.GetKey(AltitudeDownKey);
+                bool isUpHeld = Input.GetKey(AltitudeUpKey);
+                bool isDownHeld = Input.GetKey(AltitudeDownKey);
 
-                if (isUpDown || isDownDown)
+                if (isUpHeld || isDownHeld)
                 {
                     // Holding a key repeats it: the first press steps at once, then waits for the
                     // hold delay, then repeats at the repeat rate. Floors of 0.1 s and 0.02 s cap
@@ -823,13 +823,13 @@ namespace SmarterHoe
                         float appliedStep = _altitudeStep.Value * multiplier;
 
                         // If both keys are held, up wins.
-                        if (isUpDown)
+                        if (isUpHeld)
                         {
                             LockedAltitude += appliedStep;
                             ShowHudNotice($"<color=#88FF88>[SmarterHoe]</color> Altitude: <b>{LockedAltitude:F2}m</b> (+{appliedStep:F2}m)");
                             LogDebugAction($"Altitude fine-tuned UP to {LockedAltitude:F2}m (+{appliedStep:F2}m)");
                         }
-                        else if (isDownDown)
+                        else if (isDownHeld)
                         {
                             LockedAltitude -= appliedStep;
                             ShowHudNotice($"<color=#88FF88>[SmarterHoe]</color> Altitude: <b>{LockedAltitude:F2}m</b> (-{appliedStep:F2}m)");
@@ -893,9 +893,9 @@ namespace SmarterHoe
                         else
                         {
                             float totalDist = GetTotalWaypointsDistance();
-                            var calc = CalculateSlope(RampWaypoints[RampWaypoints.Count - 2], pos);
-                            ShowHudNotice($"<color=#88FFFF>[SmarterHoe]</color> <b>Waypoint {RampWaypoints.Count} Added!</b> ({totalDist:F1}m total, Slope: {calc.angleDeg:F1}° {calc.status}). Press [{_rampKey.Value}] for next turn, or [{_autoCarveKey.Value}] to AUTO-CARVE!");
-                            LogDebugAction($"Ramp Waypoint #{RampWaypoints.Count} added at {pos:F1} (Total: {totalDist:F1}m, Slope: {calc.angleDeg:F1}°)");
+                            var slope = CalculateSlope(RampWaypoints[RampWaypoints.Count - 2], pos);
+                            ShowHudNotice($"<color=#88FFFF>[SmarterHoe]</color> <b>Waypoint {RampWaypoints.Count} Added!</b> ({totalDist:F1}m total, Slope: {slope.angleDeg:F1}° {slope.status}). Press [{_rampKey.Value}] for next turn, or [{_autoCarveKey.Value}] to AUTO-CARVE!");
+                            LogDebugAction($"Ramp Waypoint #{RampWaypoints.Count} added at {pos:F1} (Total: {totalDist:F1}m, Slope: {slope.angleDeg:F1}°)");
                         }
                     }
                 }
