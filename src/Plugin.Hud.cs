@@ -168,11 +168,11 @@ namespace SmarterHoe
             string costQuickHint = lockedToggleCost ? "<color=#FF6666>[Locked]</color>" : $"([{_toggleCostKey.Value}])";
 
             // Undo/Redo Status text strings
-            string undedModStr = _undoModifier!.Value == Undo.UndoModifierMode.LeftAlt ? "Alt" : (_undoModifier.Value == Undo.UndoModifierMode.None ? "" : _undoModifier.Value.ToString().Replace("Left", ""));
+            string undoModifierStr = _undoModifier!.Value == Undo.UndoModifierMode.LeftAlt ? "Alt" : (_undoModifier.Value == Undo.UndoModifierMode.None ? "" : _undoModifier.Value.ToString().Replace("Left", ""));
             // Builds a key label such as "[Alt+Z]". The Left mode displays as "Alt". Other modes
             // drop their "Left" text, and None shows the bare key.
-            string undoStr = string.IsNullOrEmpty(undedModStr) ? $"[{_undoKey!.Value}]" : $"[{undedModStr}+{_undoKey.Value}]";
-            string redoStr = string.IsNullOrEmpty(undedModStr) ? $"[{_redoKey!.Value}]" : $"[{undedModStr}+{_redoKey.Value}]";
+            string undoStr = string.IsNullOrEmpty(undoModifierStr) ? $"[{_undoKey!.Value}]" : $"[{undoModifierStr}+{_undoKey.Value}]";
+            string redoStr = string.IsNullOrEmpty(undoModifierStr) ? $"[{_redoKey!.Value}]" : $"[{undoModifierStr}+{_redoKey.Value}]";
 
             string undoRedoText = $"<b>{undoStr}</b> Undo ({Undo.UndoManager.UndoCount})";
             if (Undo.UndoManager.RedoCount > 0)
@@ -214,11 +214,11 @@ namespace SmarterHoe
                 // Converts the metre radius into a count of grid cells, capped by the maximum
                 // brush radius and never below 8. For example, with a radius of 2.0 and spacing
                 // 0.5, you get 4 cells, which is a 9x9 grid.
-                int maxRaw = Mathf.Max(8, Mathf.FloorToInt(MaxBrushRadius / plantSpacing));
-                int effectiveRadius = Mathf.Clamp(Mathf.FloorToInt(FarmingGridRadius / plantSpacing), 0, maxRaw);
-                int grid = effectiveRadius * 2 + 1;
+                int maxCellRadius = Mathf.Max(8, Mathf.FloorToInt(MaxBrushRadius / plantSpacing));
+                int effectiveRadius = Mathf.Clamp(Mathf.FloorToInt(FarmingGridRadius / plantSpacing), 0, maxCellRadius);
+                int gridSize = effectiveRadius * 2 + 1;
 
-                string modeDesc = effectiveRadius == 0 ? "1x1 Single Plant" : (BrushShape == BrushShape.Square ? $"{grid}x{grid} Square" : $"{FarmingGridRadius:F1}m Circle");
+                string modeDesc = effectiveRadius == 0 ? "1x1 Single Plant" : (BrushShape == BrushShape.Square ? $"{gridSize}x{gridSize} Square" : $"{FarmingGridRadius:F1}m Circle");
                 GUILayout.Label($"Radius: <b>{FarmingGridRadius:F1}m</b> ({modeDesc}) | [Q] Area / Scroll / [ ]");
                 GUILayout.Label($"Safe Spacing: <b>{plantSpacing:F2}m</b> | Snapping: <b>{(FarmingGridSnapping ? "<color=#88FF88>ON</color> (Shift=Free)" : "<color=#CCCCCC>OFF</color>")}</b>");
 
@@ -233,9 +233,9 @@ namespace SmarterHoe
                 bool seedsFree = (CultivatorCostMode == ResourceCostMode.Freebuild || player.NoCostCheat() || string.IsNullOrEmpty(primSeedName));
                 // The value 999 is a display figure for free seeds. Chest seeds are zeroed so the
                 // "inv + chest" breakdown is not shown.
-                int freeSeedsCount = (seedsFree ? 999 : FarmingGridVisualizer.Instance.InventorySeeds);
+                int inventorySeedsCount = (seedsFree ? 999 : FarmingGridVisualizer.Instance.InventorySeeds);
                 int chestSeedsCount = (seedsFree ? 0 : FarmingGridVisualizer.Instance.ChestSeeds);
-                int totalSeedsAvailable = (seedsFree ? 999 : (freeSeedsCount + chestSeedsCount));
+                int totalSeedsAvailable = (seedsFree ? 999 : (inventorySeedsCount + chestSeedsCount));
 
                 int valid = FarmingGridVisualizer.Instance.GetValidPointCount();
                 // Total needed is valid grid spots multiplied by seeds per plant. For example, 12
@@ -244,7 +244,7 @@ namespace SmarterHoe
                 int totalNeeded = valid * primSeedRequired;
                 string neededDisplayName = string.IsNullOrEmpty(primSeedName) || Localization.instance == null ? primSeedName ?? "Seeds" : Localization.instance.Localize(primSeedName);
                 string neededColorText = seedsFree ? "<color=#88FF88>FREE</color>" : (totalSeedsAvailable >= totalNeeded ? $"<color=#88FF88><b>{totalNeeded}</b></color>" : $"<color=#FF5555><b>{totalNeeded}</b> (short {totalNeeded - totalSeedsAvailable})</color>");
-                string availText = seedsFree ? "FREE" : (chestSeedsCount > 0 ? $"{totalSeedsAvailable} ({freeSeedsCount} inv + {chestSeedsCount} chest)" : $"{totalSeedsAvailable}");
+                string availText = seedsFree ? "FREE" : (chestSeedsCount > 0 ? $"{totalSeedsAvailable} ({inventorySeedsCount} inv + {chestSeedsCount} chest)" : $"{totalSeedsAvailable}");
 
                 GUILayout.Label($"Seeds Needed: {neededColorText} <b>{neededDisplayName}</b> | Available: <b>{availText}</b> | Valid Spots: <b>{valid}</b>");
 
@@ -410,16 +410,16 @@ namespace SmarterHoe
                 statusStripHeight = DrawStatusStrip(player, panelX, panelY + panelHeight + 6f, panelWidth, piece, cultivatorActive);
             }
 
-            float menuH = 0f;
+            float measurePanelSpace = 0f;
             if (MeasureModeActive)
             {
                 // Stacks under the panel with a 6 pixel gap, plus the strip height and a 4 pixel
                 // gap only when a strip was drawn.
-                float my = panelY + panelHeight + 6f + statusStripHeight + (statusStripHeight > 0f ? 4f : 0f);
-                DrawMeasurePanel(player, my);
+                float measurePanelY = panelY + panelHeight + 6f + statusStripHeight + (statusStripHeight > 0f ? 4f : 0f);
+                DrawMeasurePanel(player, measurePanelY);
                 // The measure panel is taken as 110 pixels tall plus a 12 pixel margin, so the
                 // notice below clears it.
-                menuH = 110f + 12f;
+                measurePanelSpace = 110f + 12f;
             }
 
             // The notice box is shown for 2.5 seconds after ShowHudNotice, the same time as the
@@ -427,7 +427,7 @@ namespace SmarterHoe
             // failed.
             if (!string.IsNullOrEmpty(_lastNoticeText) && (Time.time - _lastNoticeTime < 2.5f))
             {
-                float noticeY = panelY + panelHeight + 6f + statusStripHeight + (statusStripHeight > 0f ? 4f : 0f) + menuH;
+                float noticeY = panelY + panelHeight + 6f + statusStripHeight + (statusStripHeight > 0f ? 4f : 0f) + measurePanelSpace;
                 GUI.backgroundColor = new Color(0.05f, 0.12f, 0.18f, 0.92f);
                 GUI.Box(new Rect(panelX, noticeY, panelWidth, 28f), GUIContent.none);
                 GUI.Label(new Rect(panelX + 10f, noticeY + 4f, panelWidth - 20f, 22f), _lastNoticeText);
