@@ -65,10 +65,10 @@ namespace SmarterHoe
         /// MinimumRequiredVersion are rejected. ModRequired false lets players without the mod
         /// join, so server-synced values only bind clients that have it.
         /// </summary>
-        private static readonly ConfigSync _configSync = new ConfigSync("com.garvania.smarterhoe")
+        private static readonly ConfigSync _configSync = new ConfigSync(PluginGuid)
         {
-            DisplayName = "SmarterHoe",
-            CurrentVersion = "1.2.8",
+            DisplayName = PluginName,
+            CurrentVersion = PluginVersion,
             MinimumRequiredVersion = "1.2.8",
             ModRequired = false
         };
