@@ -35,7 +35,6 @@ namespace SmarterHoe
         private static Vector3? _measurePointA;
         private static Vector3? _measurePointB;
 
-        // Adaptive Measurement Globals
         private static PieceTable _lastCheckedPieceTable;
 
         private static Color _cachedCorridorColor;
