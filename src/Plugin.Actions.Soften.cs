@@ -111,17 +111,17 @@ namespace SmarterHoe
             {
                 // Counts hit areas whose health is still above zero, so the table is rolled once
                 // per unbroken piece. Three intact areas give three rolls.
-                int piecesRemoved = 0;
+                int intactPieces = 0;
                 if (rock5.m_hitAreas != null && rock5.m_hitAreas.Count > 0)
                 {
                     for (int k = 0; k < rock5.m_hitAreas.Count; k++)
                     {
-                        if (rock5.m_hitAreas[k].m_health > 0f) piecesRemoved++;
+                        if (rock5.m_hitAreas[k].m_health > 0f) intactPieces++;
                     }
                 }
                 // With no hit areas, or none with health left, the table is still rolled once.
-                if (piecesRemoved == 0) piecesRemoved = 1;
-                for (int k = 0; k < piecesRemoved; k++)
+                if (intactPieces == 0) intactPieces = 1;
+                for (int k = 0; k < intactPieces; k++)
                 {
                     SpawnDropList(rock5.m_dropItems.GetDropList(), dropPos);
                     dropped = true;
