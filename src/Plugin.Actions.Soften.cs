@@ -444,10 +444,10 @@ namespace SmarterHoe
             // Phase 2: Build merged vertex height map spanning all chunks
             // in the terrain area so we see correct surrounding terrain.
             // ---------------------------------------------------------------
-            float ls = writableHeightmaps[0].m_scale;
+            float gridScale = writableHeightmaps[0].m_scale;
             // Every chunk is assumed to share the first chunk's scale. A near-zero scale would
             // blow up the divisions below, so it becomes 1.
-            if (ls <= 0.001f) ls = 1f;
+            if (gridScale <= 0.001f) gridScale = 1f;
 
             Dictionary<Vector2Int, float> vertexHeights = new Dictionary<Vector2Int, float>();
             int smoothRange = 2;
@@ -462,19 +462,19 @@ namespace SmarterHoe
 
                 // Two extra vertices of margin on each side give the smoothing real neighbour
                 // heights beyond the brush.
-                int minX = Mathf.Clamp(Mathf.FloorToInt((center.x - maxReach - pos.x) / ls) + h - smoothRange, 0, w);
-                int maxX = Mathf.Clamp(Mathf.CeilToInt((center.x + maxReach - pos.x) / ls) + h + smoothRange, 0, w);
-                int minZ = Mathf.Clamp(Mathf.FloorToInt((center.z - maxReach - pos.z) / ls) + h - smoothRange, 0, w);
-                int maxZ = Mathf.Clamp(Mathf.CeilToInt((center.z + maxReach - pos.z) / ls) + h + smoothRange, 0, w);
+                int minX = Mathf.Clamp(Mathf.FloorToInt((center.x - maxReach - pos.x) / gridScale) + h - smoothRange, 0, w);
+                int maxX = Mathf.Clamp(Mathf.CeilToInt((center.x + maxReach - pos.x) / gridScale) + h + smoothRange, 0, w);
+                int minZ = Mathf.Clamp(Mathf.FloorToInt((center.z - maxReach - pos.z) / gridScale) + h - smoothRange, 0, w);
+                int maxZ = Mathf.Clamp(Mathf.CeilToInt((center.z + maxReach - pos.z) / gridScale) + h + smoothRange, 0, w);
 
                 for (int z = minZ; z <= maxZ; z++)
                 {
                     // Heights are keyed by global vertex coordinates, so a vertex shared by two
                     // chunks maps to one key and the first chunk read wins.
-                    int globalVz = Mathf.RoundToInt((pos.z + (z - h) * ls) / ls);
+                    int globalVz = Mathf.RoundToInt((pos.z + (z - h) * gridScale) / gridScale);
                     for (int x = minX; x <= maxX; x++)
                     {
-                        int globalVx = Mathf.RoundToInt((pos.x + (x - h) * ls) / ls);
+                        int globalVx = Mathf.RoundToInt((pos.x + (x - h) * gridScale) / gridScale);
                         Vector2Int key = new Vector2Int(globalVx, globalVz);
                         if (!vertexHeights.ContainsKey(key))
                         {
@@ -496,22 +496,22 @@ namespace SmarterHoe
                 int h = w / 2;
                 Vector3 pos = hm.transform.position;
 
-                int minX = Mathf.Clamp(Mathf.FloorToInt((center.x - maxReach - pos.x) / ls) + h, 0, w);
-                int maxX = Mathf.Clamp(Mathf.CeilToInt((center.x + maxReach - pos.x) / ls) + h, 0, w);
-                int minZ = Mathf.Clamp(Mathf.FloorToInt((center.z - maxReach - pos.z) / ls) + h, 0, w);
-                int maxZ = Mathf.Clamp(Mathf.CeilToInt((center.z + maxReach - pos.z) / ls) + h, 0, w);
+                int minX = Mathf.Clamp(Mathf.FloorToInt((center.x - maxReach - pos.x) / gridScale) + h, 0, w);
+                int maxX = Mathf.Clamp(Mathf.CeilToInt((center.x + maxReach - pos.x) / gridScale) + h, 0, w);
+                int minZ = Mathf.Clamp(Mathf.FloorToInt((center.z - maxReach - pos.z) / gridScale) + h, 0, w);
+                int maxZ = Mathf.Clamp(Mathf.CeilToInt((center.z + maxReach - pos.z) / gridScale) + h, 0, w);
 
                 for (int z = minZ; z <= maxZ; z++)
                 {
-                    float globalVz = pos.z + (z - h) * ls;
+                    float globalVz = pos.z + (z - h) * gridScale;
                     float dz = globalVz - center.z;
-                    int globalZInt = Mathf.RoundToInt(globalVz / ls);
+                    int globalZInt = Mathf.RoundToInt(globalVz / gridScale);
 
                     for (int x = minX; x <= maxX; x++)
                     {
-                        float globalVx = pos.x + (x - h) * ls;
+                        float globalVx = pos.x + (x - h) * gridScale;
                         float dx = globalVx - center.x;
-                        int globalXInt = Mathf.RoundToInt(globalVx / ls);
+                        int globalXInt = Mathf.RoundToInt(globalVx / gridScale);
 
                         float dist;
                         if (isSquareShape)
@@ -588,7 +588,7 @@ namespace SmarterHoe
                     if (!vertexHeights.ContainsKey(bufKey))
                     {
                         float bufY;
-                        if (Heightmap.GetHeight(new Vector3(bufKey.x * ls, 0f, bufKey.y * ls), out bufY))
+                        if (Heightmap.GetHeight(new Vector3(bufKey.x * gridScale, 0f, bufKey.y * gridScale), out bufY))
                         {
                             vertexHeights[bufKey] = bufY;
                         }
@@ -676,19 +676,19 @@ namespace SmarterHoe
                 int h = w / 2;
                 Vector3 pos = hm.transform.position;
 
-                int minX = Mathf.Clamp(Mathf.FloorToInt((center.x - maxReach - pos.x) / ls) + h, 0, w);
-                int maxX = Mathf.Clamp(Mathf.CeilToInt((center.x + maxReach - pos.x) / ls) + h, 0, w);
-                int minZ = Mathf.Clamp(Mathf.FloorToInt((center.z - maxReach - pos.z) / ls) + h, 0, w);
-                int maxZ = Mathf.Clamp(Mathf.CeilToInt((center.z + maxReach - pos.z) / ls) + h, 0, w);
+                int minX = Mathf.Clamp(Mathf.FloorToInt((center.x - maxReach - pos.x) / gridScale) + h, 0, w);
+                int maxX = Mathf.Clamp(Mathf.CeilToInt((center.x + maxReach - pos.x) / gridScale) + h, 0, w);
+                int minZ = Mathf.Clamp(Mathf.FloorToInt((center.z - maxReach - pos.z) / gridScale) + h, 0, w);
+                int maxZ = Mathf.Clamp(Mathf.CeilToInt((center.z + maxReach - pos.z) / gridScale) + h, 0, w);
 
                 bool initialized = false;
 
                 for (int z = minZ; z <= maxZ; z++)
                 {
-                    int globalZInt = Mathf.RoundToInt((pos.z + (z - h) * ls) / ls);
+                    int globalZInt = Mathf.RoundToInt((pos.z + (z - h) * gridScale) / gridScale);
                     for (int x = minX; x <= maxX; x++)
                     {
-                        int globalXInt = Mathf.RoundToInt((pos.x + (x - h) * ls) / ls);
+                        int globalXInt = Mathf.RoundToInt((pos.x + (x - h) * gridScale) / gridScale);
                         Vector2Int key = new Vector2Int(globalXInt, globalZInt);
 
                         float newHeight;
