@@ -114,7 +114,7 @@ namespace SmarterHoe
                 int minY = Mathf.Clamp(Mathf.FloorToInt((bottom - hPos.z) / scale + 0.5f) + halfWidth - 1, 0, res);
                 int maxY = Mathf.Clamp(Mathf.CeilToInt((top - hPos.z) / scale + 0.5f) + halfWidth + 1, 0, res);
 
-                bool hmnModified = false;
+                bool chunkModified = false;
 
                 for (int y = minY; y <= maxY; y++)
                 {
@@ -151,7 +151,7 @@ namespace SmarterHoe
                         {
                             // The comp is prepared once, just before its first write, so chunks
                             // with nothing to reset stay untouched.
-                            if (!hmnModified) PrepareTerrainCompForWrite(comp);
+                            if (!chunkModified) PrepareTerrainCompForWrite(comp);
 
                             comp.m_levelDelta[i] = 0f;
                             comp.m_smoothDelta[i] = 0f;
@@ -186,7 +186,7 @@ namespace SmarterHoe
                                 hm.m_paintMask.SetPixel(x, y, baseColor);
                             }
 
-                            hmnModified = true;
+                            chunkModified = true;
                             totalVerticesReset++;
                         }
                     }
@@ -194,7 +194,7 @@ namespace SmarterHoe
 
                 // Only comps that actually changed are collected, so border synchronization,
                 // saving and poking skip untouched chunks.
-                if (hmnModified)
+                if (chunkModified)
                 {
                     totalChunksModified++;
                     comp.m_lastOpPoint = center;
@@ -299,7 +299,7 @@ namespace SmarterHoe
                 int localMinZ = Mathf.Clamp(Mathf.FloorToInt((minZ - hPos.z) / scale + 0.5f) + halfWidth - 1, 0, res);
                 int localMaxZ = Mathf.Clamp(Mathf.CeilToInt((maxZ - hPos.z) / scale + 0.5f) + halfWidth + 1, 0, res);
 
-                bool hmnModified = false;
+                bool chunkModified = false;
 
                 for (int y = localMinZ; y <= localMaxZ; y++)
                 {
@@ -307,23 +307,23 @@ namespace SmarterHoe
                     for (int x = localMinX; x <= localMaxX; x++)
                     {
                         float vx = hPos.x + (x - halfWidth) * scale;
-                        Vector2 pntV = new Vector2(vx, vz);
+                        Vector2 vertexXZ = new Vector2(vx, vz);
 
                         // t is the vertex's projection onto the segment as a fraction of its
                         // length; values outside 0..1 lie past an endpoint, so the corridor has
                         // flat ends.
-                        float t = Vector2.Dot(pntV - a2d, line) / lineLenSq;
+                        float t = Vector2.Dot(vertexXZ - a2d, line) / lineLenSq;
                         if (t < 0f || t > 1f) continue;
 
                         Vector2 projPoint = a2d + t * line;
-                        float distToLine = Vector2.Distance(pntV, projPoint);
+                        float distToLine = Vector2.Distance(vertexXZ, projPoint);
 
                         if (distToLine <= halfW + margin)
                         {
                             int i = y * stride + x;
                             if (i < 0 || i >= comp.m_levelDelta.Length) continue;
 
-                            if (!hmnModified) PrepareTerrainCompForWrite(comp);
+                            if (!chunkModified) PrepareTerrainCompForWrite(comp);
 
                             comp.m_levelDelta[i] = 0f;
                             comp.m_smoothDelta[i] = 0f;
@@ -341,13 +341,13 @@ namespace SmarterHoe
                                 hm.m_paintMask.SetPixel(x, y, baseColor);
                             }
 
-                            hmnModified = true;
+                            chunkModified = true;
                             totalVerticesReset++;
                         }
                     }
                 }
 
-                if (hmnModified)
+                if (chunkModified)
                 {
                     totalChunksModified++;
                     comp.m_operations++;
