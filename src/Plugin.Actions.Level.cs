@@ -346,9 +346,9 @@ namespace SmarterHoe
 
                     if (PullSeedsFromNearbyChests)
                     {
-                        SmarterHoe.Compatibility.NearbyChestsCompat.PullSeeds(player, "$item_stone", "Stone", requiredStone, out int pInv, out int pCh);
-                        if (pCh > 0)
-                            ShowHudNotice($"<color=#88FF88>[SmarterHoe]</color> Leveled plateau (Used <b>{requiredStone} stone</b>: {pInv} inv, {pCh} chests)");
+                        SmarterHoe.Compatibility.NearbyChestsCompat.PullSeeds(player, "$item_stone", "Stone", requiredStone, out int pulledInv, out int pulledChests);
+                        if (pulledChests > 0)
+                            ShowHudNotice($"<color=#88FF88>[SmarterHoe]</color> Leveled plateau (Used <b>{requiredStone} stone</b>: {pulledInv} inv, {pulledChests} chests)");
                         else
                             ShowHudNotice($"<color=#88FF88>[SmarterHoe]</color> Leveled plateau (Used <b>{requiredStone} stone</b>)");
                     }
