@@ -472,7 +472,7 @@ namespace SmarterHoe
 
                 // Grausten is preferred whenever there is enough of it. Otherwise stone must cover
                 // the full cost, because the two are never mixed.
-                int seedCount = PullSeedsFromNearbyChests ? (int)NearbyChestsCompat.CountTotalSeeds(player, "$item_grausten", "Grausten", seedCost) : player.GetInventory()?.CountItems("$item_grausten") ?? 0;
+                int seedCount = PullSeedsFromNearbyChests ? NearbyChestsCompat.CountTotalSeeds(player, "$item_grausten", "Grausten", seedCost) : player.GetInventory()?.CountItems("$item_grausten") ?? 0;
 
                 if (seedCount >= seedCost)
                 {
@@ -480,7 +480,7 @@ namespace SmarterHoe
                 }
                 else
                 {
-                    int stoneCount = PullSeedsFromNearbyChests ? (int)NearbyChestsCompat.CountTotalSeeds(player, "$item_stone", "Stone", seedCost) : player.GetInventory()?.CountItems("$item_stone") ?? 0;
+                    int stoneCount = PullSeedsFromNearbyChests ? NearbyChestsCompat.CountTotalSeeds(player, "$item_stone", "Stone", seedCost) : player.GetInventory()?.CountItems("$item_stone") ?? 0;
                     if (stoneCount < seedCost)
                     {
                         ShowHudNotice($"<color=#FF5555>[SmarterHoe]</color> <b>Not enough stone or grausten!</b> Need {seedCost} (have {seedCount} grausten, {stoneCount} stone).");
