@@ -68,11 +68,11 @@ namespace SmarterHoe
             // The capsule reaches 2.5 m below center and half the radius above it, clamped to
             // 2.5-5 m. For example, radius 4 gives a 2.5 m cap and radius 12 gives a 5 m cap.
             float capHeight = Mathf.Clamp(radius * 0.5f, 2.5f, 5f);
-            Vector3 p1 = center - Vector3.up * 2.5f;
-            Vector3 p2 = center + Vector3.up * capHeight;
+            Vector3 capsuleBottom = center - Vector3.up * 2.5f;
+            Vector3 capsuleTop = center + Vector3.up * capHeight;
 
             // ---- Native Zero-Garbage OverlapCapsule collider check into cached buffer ----
-            int colliderCount = Physics.OverlapCapsuleNonAlloc(p1, p2, overlapRadius, _debrisColliderBuffer, Physics.AllLayers, QueryTriggerInteraction.Ignore);
+            int colliderCount = Physics.OverlapCapsuleNonAlloc(capsuleBottom, capsuleTop, overlapRadius, _debrisColliderBuffer, Physics.AllLayers, QueryTriggerInteraction.Ignore);
             // When colliderCount is zero, no buffer slots were written, so returning before the
             // try/finally leaves nothing to clear.
             if (colliderCount == 0)
@@ -208,7 +208,7 @@ namespace SmarterHoe
                     }
                     else
                     {
-                        Vector3 closest = c.bounds.center;
+                        Vector3 boundsCenter = c.bounds.center;
                         float minExtent = Mathf.Min(c.bounds.extents.x, c.bounds.extents.z);
                         // Bounds narrower than 1.5 m on either horizontal axis count as small
                         // debris. Wider ones get a buffer of 35% of their smaller extent, capped
@@ -216,12 +216,12 @@ namespace SmarterHoe
                         // 0.8 m.
                         if (minExtent > 1.5f)
                         {
-                            targetPos = closest; // It's a massive rock/cliff, use the exact center!
+                            targetPos = boundsCenter; // It's a massive rock/cliff, use the exact center!
                             objRadiusBuffer = Mathf.Min(minExtent * 0.35f, 0.8f);
                         }
                         else
                         {
-                            targetPos = closest;
+                            targetPos = boundsCenter;
                             objRadiusBuffer = 0.25f;
                         }
                     }
@@ -299,7 +299,7 @@ namespace SmarterHoe
                         // Plain debris costs a fixed 2 stamina and 0.2 wear. Trees and rocks use
                         // the configured values.
                         float cost = (isTreeVeg || isRockVeg) ? _staminaPerDebris.Value : 2.0f;
-                        float hitRange = (isTreeVeg || isRockVeg) ? _durabilityCostLevel.Value : 0.2f;
+                        float durabilityCost = (isTreeVeg || isRockVeg) ? _durabilityCostLevel.Value : 0.2f;
 
                         // Running out of stamina stops the whole sweep at this object. Objects
                         // already cleared stay cleared, and this target stays in the set but is
@@ -310,7 +310,7 @@ namespace SmarterHoe
                             break;
                         }
                         player.UseStamina(cost);
-                        DrainToolDurability(player, hitRange);
+                        DrainToolDurability(player, durabilityCost);
                     }
 
                     if (isTreeVeg) treesDestroyed++;
