@@ -450,7 +450,7 @@ namespace SmarterHoe
             // clamped to 5-25, and stone is quadratic with a minimum of 1. For example, a 6.8 m
             // brush needs 4 stone.
             float staminaCost = Mathf.Clamp(_staminaCostLevel.Value * (BrushRadius / 3.4f), 5f, 25f);
-            int seedCost = Mathf.Max(1, Mathf.RoundToInt(BrushRadius / 3.4f * (BrushRadius / 3.4f)));
+            int materialCost = Mathf.Max(1, Mathf.RoundToInt(BrushRadius / 3.4f * (BrushRadius / 3.4f)));
 
             // Cost/Stamina Check
             bool useGrausten = false;
@@ -472,18 +472,18 @@ namespace SmarterHoe
 
                 // Grausten is preferred whenever there is enough of it. Otherwise stone must cover
                 // the full cost, because the two are never mixed.
-                int seedCount = PullSeedsFromNearbyChests ? NearbyChestsCompat.CountTotalSeeds(player, "$item_grausten", "Grausten", seedCost) : player.GetInventory()?.CountItems("$item_grausten") ?? 0;
+                int graustenCount = PullSeedsFromNearbyChests ? NearbyChestsCompat.CountTotalSeeds(player, "$item_grausten", "Grausten", materialCost) : player.GetInventory()?.CountItems("$item_grausten") ?? 0;
 
-                if (seedCount >= seedCost)
+                if (graustenCount >= materialCost)
                 {
                     useGrausten = true;
                 }
                 else
                 {
-                    int stoneCount = PullSeedsFromNearbyChests ? NearbyChestsCompat.CountTotalSeeds(player, "$item_stone", "Stone", seedCost) : player.GetInventory()?.CountItems("$item_stone") ?? 0;
-                    if (stoneCount < seedCost)
+                    int stoneCount = PullSeedsFromNearbyChests ? NearbyChestsCompat.CountTotalSeeds(player, "$item_stone", "Stone", materialCost) : player.GetInventory()?.CountItems("$item_stone") ?? 0;
+                    if (stoneCount < materialCost)
                     {
-                        ShowHudNotice($"<color=#FF5555>[SmarterHoe]</color> <b>Not enough stone or grausten!</b> Need {seedCost} (have {seedCount} grausten, {stoneCount} stone).");
+                        ShowHudNotice($"<color=#FF5555>[SmarterHoe]</color> <b>Not enough stone or grausten!</b> Need {materialCost} (have {graustenCount} grausten, {stoneCount} stone).");
                         return;
                     }
                 }
@@ -533,24 +533,24 @@ namespace SmarterHoe
                 int halfW = width / 2;
                 Vector3 hmPos = hm.transform.position;
 
-                float hmMinX = center.x - searchRadius;
-                float hmMaxX = center.x + searchRadius;
-                float hmMinZ = center.z - searchRadius;
-                float hmMaxZ = center.z + searchRadius;
+                float searchMinX = center.x - searchRadius;
+                float searchMaxX = center.x + searchRadius;
+                float searchMinZ = center.z - searchRadius;
+                float searchMaxZ = center.z + searchRadius;
 
                 // Heightmaps whose extent does not overlap the search square are skipped.
-                if (hmMaxX < hmPos.x - halfW * scale || hmMinX > hmPos.x + halfW * scale ||
-                    hmMaxZ < hmPos.z - halfW * scale || hmMinZ > hmPos.z + halfW * scale)
+                if (searchMaxX < hmPos.x - halfW * scale || searchMinX > hmPos.x + halfW * scale ||
+                    searchMaxZ < hmPos.z - halfW * scale || searchMinZ > hmPos.z + halfW * scale)
                 {
                     continue;
                 }
 
                 // Each world coordinate is converted to a vertex index, padded by one vertex on
                 // each side and clamped to 0..width. The grid has width+1 columns.
-                int localMinX = Mathf.Clamp(Mathf.FloorToInt((hmMinX - hmPos.x) / scale + 0.5f) + halfW - 1, 0, width);
-                int localMaxX = Mathf.Clamp(Mathf.CeilToInt((hmMaxX - hmPos.x) / scale + 0.5f) + halfW + 1, 0, width);
-                int localMinZ = Mathf.Clamp(Mathf.FloorToInt((hmMinZ - hmPos.z) / scale + 0.5f) + halfW - 1, 0, width);
-                int localMaxZ = Mathf.Clamp(Mathf.CeilToInt((hmMaxZ - hmPos.z) / scale + 0.5f) + halfW + 1, 0, width);
+                int localMinX = Mathf.Clamp(Mathf.FloorToInt((searchMinX - hmPos.x) / scale + 0.5f) + halfW - 1, 0, width);
+                int localMaxX = Mathf.Clamp(Mathf.CeilToInt((searchMaxX - hmPos.x) / scale + 0.5f) + halfW + 1, 0, width);
+                int localMinZ = Mathf.Clamp(Mathf.FloorToInt((searchMinZ - hmPos.z) / scale + 0.5f) + halfW - 1, 0, width);
+                int localMaxZ = Mathf.Clamp(Mathf.CeilToInt((searchMaxZ - hmPos.z) / scale + 0.5f) + halfW + 1, 0, width);
 
                 bool modifiedThisMap = false;
 
@@ -674,20 +674,20 @@ namespace SmarterHoe
 
                     if (PullSeedsFromNearbyChests)
                     {
-                        SmarterHoe.Compatibility.NearbyChestsCompat.PullSeeds(player, itemKey, typeName, seedCost, out int pulledInv, out int pulledChests);
+                        SmarterHoe.Compatibility.NearbyChestsCompat.PullSeeds(player, itemKey, typeName, materialCost, out int pulledInv, out int pulledChests);
                         if (pulledChests > 0)
                         {
-                            ShowHudNotice($"<color=#88FF88>[SmarterHoe]</color> Quenched Lava (Used <b>{seedCost} {typeName}</b>: {pulledInv} inv, {pulledChests} chests)");
+                            ShowHudNotice($"<color=#88FF88>[SmarterHoe]</color> Quenched Lava (Used <b>{materialCost} {typeName}</b>: {pulledInv} inv, {pulledChests} chests)");
                         }
                         else
                         {
-                            ShowHudNotice($"<color=#88FF88>[SmarterHoe]</color> Quenched Lava (Used <b>{seedCost} {typeName}</b>)");
+                            ShowHudNotice($"<color=#88FF88>[SmarterHoe]</color> Quenched Lava (Used <b>{materialCost} {typeName}</b>)");
                         }
                     }
                     else
                     {
-                        player.GetInventory()?.RemoveItem(itemKey, seedCost);
-                        ShowHudNotice($"<color=#88FF88>[SmarterHoe]</color> Quenched Lava (Used <b>{seedCost} {typeName}</b>)");
+                        player.GetInventory()?.RemoveItem(itemKey, materialCost);
+                        ShowHudNotice($"<color=#88FF88>[SmarterHoe]</color> Quenched Lava (Used <b>{materialCost} {typeName}</b>)");
                     }
 
                     player.UseStamina(staminaCost);
