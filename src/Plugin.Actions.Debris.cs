@@ -138,7 +138,7 @@ namespace SmarterHoe
                         continue;
                     }
 
-                    // ---- Fix: Duplicate Resource Drops ----
+                    // ---- Duplicate Resource Drops ----
                     // Some rock models (like MineRock5 stalagmites) have multiple RayMask colliders attached to them.
                     // This leads to OverlapCapsuleNonAlloc returning multiple colliders for the same object.
                     // By normalizing all detected components to their parent ZNetView object's GameObject,
