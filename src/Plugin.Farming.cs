@@ -164,8 +164,6 @@ public partial class Plugin : BaseUnityPlugin
         string localizedName = req.m_resItem.m_itemData?.m_shared?.m_name ?? "";
         string pieceName = piece != null ? piece.name : "";
 
-        // Expanded robust seed detection
-
         // 1. Vanilla seeds checks
         if (
             itemName.IndexOf("seed", StringComparison.OrdinalIgnoreCase) >= 0 ||
