@@ -479,9 +479,9 @@ public partial class Plugin : BaseUnityPlugin
         {
             // Validate if any previously cached items were destroyed (e.g. Cultivator item disposed)
             bool isCacheValid = true;
-            foreach (var val in _grownNameToPlantPiece.Values)
+            foreach (var cachedPrefab in _grownNameToPlantPiece.Values)
             {
-                if (val == null)
+                if (cachedPrefab == null)
                 {
                     isCacheValid = false;
                     break;
@@ -522,13 +522,13 @@ public partial class Plugin : BaseUnityPlugin
                 var plant = pieceObj.GetComponent<Plant>() ?? pieceObj.GetComponentInChildren<Plant>();
                 if (plant?.m_grownPrefabs != null)
                 {
-                    foreach (var gp in plant.m_grownPrefabs)
+                    foreach (var grownPrefab in plant.m_grownPrefabs)
                     {
                         // The first table to claim a grown name wins, and later duplicates are
                         // ignored. Keys are compared without regard to case.
-                        if (gp != null && !_grownNameToPlantPiece.ContainsKey(gp.name))
+                        if (grownPrefab != null && !_grownNameToPlantPiece.ContainsKey(grownPrefab.name))
                         {
-                            _grownNameToPlantPiece[gp.name] = pieceObj;
+                            _grownNameToPlantPiece[grownPrefab.name] = pieceObj;
                         }
                     }
                 }
