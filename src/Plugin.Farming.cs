@@ -560,8 +560,7 @@ public partial class Plugin : BaseUnityPlugin
         _harvestCropOptions.Clear();
 
         var uniqueCrops = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        int mask = HarvestFilterMask;
-        int count = Physics.OverlapSphereNonAlloc(player.transform.position, AreaHarvestRadius, _harvestColliderBuffer, mask);
+        int count = Physics.OverlapSphereNonAlloc(player.transform.position, AreaHarvestRadius, _harvestColliderBuffer, HarvestFilterMask);
 
         for (int i = 0; i < count; i++)
         {
