@@ -432,7 +432,7 @@ namespace SmarterHoe
 
                 if (realPlanted > 0)
                 {
-                    int deductedChestForThisGroup = 0;
+                    int deductedSeedsForThisGroup = 0;
                     if (!free && !string.IsNullOrEmpty(reqItem))
                     {
                         // Seeds are charged after spawning, at realPlanted × reqAmount.
@@ -441,31 +441,31 @@ namespace SmarterHoe
                         {
                             // PullSeeds returns the total taken and reports the inventory and
                             // chest shares separately.
-                            deductedChestForThisGroup = SmarterHoe.Compatibility.NearbyChestsCompat.PullSeeds(player, reqItem, reqToken, totalRequiredSeeds, out int takenInv, out int takenChest);
+                            deductedSeedsForThisGroup = SmarterHoe.Compatibility.NearbyChestsCompat.PullSeeds(player, reqItem, reqToken, totalRequiredSeeds, out int takenInv, out int takenChest);
                             deductedSeedsInventory += takenInv;
                             deductedSeedsChest += takenChest;
                             if (takenChest > 0)
                             {
-                                LogDebugAction($"Replant: Deducted {deductedChestForThisGroup} seeds for '{grownName}' ({takenInv} from inventory, {takenChest} from nearby containers)");
+                                LogDebugAction($"Replant: Deducted {deductedSeedsForThisGroup} seeds for '{grownName}' ({takenInv} from inventory, {takenChest} from nearby containers)");
                             }
                         }
                         else
                         {
                             // Without chest pulling, the full amount is counted as removed from
                             // the inventory. This total is what the undo batch records.
-                            deductedChestForThisGroup = totalRequiredSeeds;
-                            player.GetInventory()?.RemoveItem(reqItem, deductedChestForThisGroup);
-                            deductedSeedsInventory += deductedChestForThisGroup;
+                            deductedSeedsForThisGroup = totalRequiredSeeds;
+                            player.GetInventory()?.RemoveItem(reqItem, deductedSeedsForThisGroup);
+                            deductedSeedsInventory += deductedSeedsForThisGroup;
                         }
                     }
 
                     string cropName = Localization.instance != null ? Localization.instance.Localize(plantPiece.m_name) : plantPiece.m_name;
                     // Undo works per crop group. Each group registers its own planted IDs and the
                     // seeds charged for it.
-                    SmarterHoe.Undo.UndoManager.RegisterPlantedBatch(cropName, justPlanted, reqItem, reqToken, deductedChestForThisGroup);
+                    SmarterHoe.Undo.UndoManager.RegisterPlantedBatch(cropName, justPlanted, reqItem, reqToken, deductedSeedsForThisGroup);
 
                     replantedCount += realPlanted;
-                    LogDebugAction($"Replant: Replanted {realPlanted}x '{cropName}' ('{grownName}'). Seeds deducted: {deductedChestForThisGroup}");
+                    LogDebugAction($"Replant: Replanted {realPlanted}x '{cropName}' ('{grownName}'). Seeds deducted: {deductedSeedsForThisGroup}");
                 }
             }
 
