@@ -92,8 +92,8 @@ namespace SmarterHoe
 
             // The sets stop a crop that has several colliders, or that is found by both sweeps,
             // from being harvested twice or queued twice for replanting.
-            HashSet<Pickable> residentSet = new HashSet<Pickable>();
-            HashSet<PickableItem> residentDrops = new HashSet<PickableItem>();
+            HashSet<Pickable> pickablesToHarvest = new HashSet<Pickable>();
+            HashSet<PickableItem> dropsToCollect = new HashSet<PickableItem>();
 
             for (int i = 0; i < count; i++)
             {
@@ -107,7 +107,7 @@ namespace SmarterHoe
                     bool isPlant = plantMap.ContainsKey(grownName);
                     if (PassesHarvestFilter(grownName, isPlant))
                     {
-                        if (residentSet.Add(pickable))
+                        if (pickablesToHarvest.Add(pickable))
                         {
                             // Only crops whose grown name maps to a plantable piece get a replant
                             // spot. Other pickables are harvested but not replanted.
@@ -132,7 +132,7 @@ namespace SmarterHoe
                     {
                         if (HarvestFilterIndex <= 0)
                         {
-                            residentDrops.Add(droppedItem);
+                            dropsToCollect.Add(droppedItem);
                         }
                     }
                 }
@@ -162,7 +162,7 @@ namespace SmarterHoe
                             bool isPlant = plantMap.ContainsKey(grownName);
                             if (PassesHarvestFilter(grownName, isPlant))
                             {
-                                if (residentSet.Add(pickable))
+                                if (pickablesToHarvest.Add(pickable))
                                 {
                                     if (isPlant)
                                     {
@@ -183,7 +183,7 @@ namespace SmarterHoe
                             {
                                 if (HarvestFilterIndex <= 0)
                                 {
-                                    residentDrops.Add(droppedItem);
+                                    dropsToCollect.Add(droppedItem);
                                 }
                             }
                         }
@@ -192,7 +192,7 @@ namespace SmarterHoe
                 }
             }
 
-            if (residentSet.Count == 0 && residentDrops.Count == 0)
+            if (pickablesToHarvest.Count == 0 && dropsToCollect.Count == 0)
             {
                 return;
             }
@@ -200,7 +200,7 @@ namespace SmarterHoe
             int harvestedCount = 0;
             // Each target is checked again just before Interact. The count includes only objects
             // that were actually interacted with.
-            foreach (Pickable pickable in residentSet)
+            foreach (Pickable pickable in pickablesToHarvest)
             {
                 if (pickable != null && pickable.CanBePicked() && !pickable.m_picked)
                 {
@@ -209,7 +209,7 @@ namespace SmarterHoe
                 }
             }
 
-            foreach (PickableItem droppedItem in residentDrops)
+            foreach (PickableItem droppedItem in dropsToCollect)
             {
                 if (droppedItem != null && !droppedItem.m_picked)
                 {
