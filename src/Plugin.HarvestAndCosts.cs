@@ -527,7 +527,7 @@ namespace SmarterHoe
             }
 
             float radiusSq = radius * radius;
-            float total3DExcavatedVolume = 0;
+            float totalRaisedVolume = 0;
 
             // Every second vertex is sampled, and each sample stands for stepSize² cells. Example:
             // a rise of 0.5 with scale 1 adds 0.5 × 1 × 4 = 2 m³.
@@ -601,7 +601,7 @@ namespace SmarterHoe
 
                         // The brush target is measured from the heightmap's origin height.
                         float brushDelta_vanilla = targetY - hPos.y;
-                        float hVal = hmap.GetHeight(ix, iy);
+                        float currentHeight = hmap.GetHeight(ix, iy);
                         float currentDelta = 0f;
 
                         if (compiler != null && compiler.m_levelDelta != null)
@@ -618,20 +618,20 @@ namespace SmarterHoe
                         // Removing the existing level and smooth deltas gives the unmodified
                         // height. The new height is that height plus the delta limited by
                         // ClampDelta, and the cost counts only the change from the current height.
-                        float staticHeight = hVal - currentDelta;
+                        float staticHeight = currentHeight - currentDelta;
                         float continuousNewHeight = staticHeight + ClampDelta(brushDelta_vanilla - staticHeight);
-                        float finalDelta = continuousNewHeight - hVal;
+                        float finalDelta = continuousNewHeight - currentHeight;
 
                         if (finalDelta > 0.05f)
                         {
-                            total3DExcavatedVolume += finalDelta * (scale * scale) * (stepSize * stepSize);
+                            totalRaisedVolume += finalDelta * (scale * scale) * (stepSize * stepSize);
                         }
                     }
                 }
             }
 
             // Rounded up, so any counted volume costs at least one stone.
-            int totalStone = Mathf.CeilToInt(total3DExcavatedVolume * StonePerCubicMeter);
+            int totalStone = Mathf.CeilToInt(totalRaisedVolume * StonePerCubicMeter);
 
             if (includePavedCost)
             {
