@@ -679,7 +679,7 @@ namespace SmarterHoe
             }
 
             // For a square brush, BrushRadius is the half-side.
-            float areaVolume = (BrushShape == BrushShape.Square) ? (4f * BrushRadius * BrushRadius) : (Mathf.PI * BrushRadius * BrushRadius);
+            float brushArea = (BrushShape == BrushShape.Square) ? (4f * BrushRadius * BrushRadius) : (Mathf.PI * BrushRadius * BrushRadius);
 
             if (isVanillaRaise)
             {
@@ -699,7 +699,7 @@ namespace SmarterHoe
                 float selectedH = Mathf.Max(0.05f, SelectedRaiseHeight);
                 // Example: circle radius 4 at height 1 gives 50.27 / 6.28 ≈ 8. At 0.25 stone per
                 // m³ the cost is 2 × 8 × 1 = 16 stone, never less than 1.
-                float scaleVol = (areaVolume * selectedH) / refVol;
+                float scaleVol = (brushArea * selectedH) / refVol;
                 float perUnit = Mathf.Max(0f, StonePerCubicMeter / 0.25f);
                 return Mathf.Max(1, Mathf.RoundToInt(2 * scaleVol * perUnit));
             }
@@ -712,7 +712,7 @@ namespace SmarterHoe
                 }
 
                 float refPavedArea = 3.4f * 3.4f * Mathf.PI;
-                float scaleArea = areaVolume / refPavedArea;
+                float scaleArea = brushArea / refPavedArea;
                 float perUnit = Mathf.Max(0f, StonePerPavedSquare / 0.03f);
                 // Example: at 0.03 per square, radius 3.4 costs 1 stone and radius 6.8 costs 4.
                 return Mathf.Max(1, Mathf.RoundToInt(1 * scaleArea * perUnit));
