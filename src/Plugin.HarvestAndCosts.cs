@@ -270,8 +270,7 @@ namespace SmarterHoe
                         // already that close is not moved.
                         if (player.GetInventory() != null && player.GetInventory().CanAddItem(itemDrop.m_itemData))
                         {
-                            bool picked = player.Pickup(itemDrop.gameObject, false, false);
-                            if (picked)
+                            if (player.Pickup(itemDrop.gameObject, false, false))
                             {
                                 pickedUp++;
                             }
@@ -303,8 +302,7 @@ namespace SmarterHoe
                         {
                             if (player.GetInventory() != null && player.GetInventory().CanAddItem(itemDrop.m_itemData))
                             {
-                                bool picked = player.Pickup(itemDrop.gameObject, false, false);
-                                if (picked)
+                                if (player.Pickup(itemDrop.gameObject, false, false))
                                 {
                                     pickedUp++;
                                 }
