@@ -310,8 +310,8 @@ namespace SmarterHoe
                             else
                             {
                                 // Skip inventory-full teleport update if item is already close to player
-                                Vector3 diff2 = (player.transform.position + Vector3.up * 0.2f) - itemDrop.transform.position;
-                                if (diff2.sqrMagnitude > 1f)
+                                Vector3 diff = (player.transform.position + Vector3.up * 0.2f) - itemDrop.transform.position;
+                                if (diff.sqrMagnitude > 1f)
                                 {
                                     itemDrop.transform.position = player.transform.position + Vector3.up * 0.2f + UnityEngine.Random.insideUnitSphere * 0.3f;
                                 }
