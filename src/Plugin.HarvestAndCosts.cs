@@ -598,7 +598,7 @@ namespace SmarterHoe
                         }
 
                         // The brush target is measured from the heightmap's origin height.
-                        float brushDelta_vanilla = targetY - hPos.y;
+                        float brushDelta = targetY - hPos.y;
                         float currentHeight = hmap.GetHeight(ix, iy);
                         float currentDelta = 0f;
 
@@ -617,7 +617,7 @@ namespace SmarterHoe
                         // height. The new height is that height plus the delta limited by
                         // ClampDelta, and the cost counts only the change from the current height.
                         float staticHeight = currentHeight - currentDelta;
-                        float continuousNewHeight = staticHeight + ClampDelta(brushDelta_vanilla - staticHeight);
+                        float continuousNewHeight = staticHeight + ClampDelta(brushDelta - staticHeight);
                         float finalDelta = continuousNewHeight - currentHeight;
 
                         if (finalDelta > 0.05f)
