@@ -256,7 +256,7 @@ namespace SmarterHoe
 
             // The key is the world position rounded to 0.1 units, so the same border point seen
             // from two tiles maps to one entry. When tiles disagree, the last tile visited wins.
-            var borderVertices = new Dictionary<(int worldX10, int worldZ10), (float deltaY, Color paint, bool hasPaint)>();
+            var borderVertices = new Dictionary<(int worldX10, int worldZ10), (float worldY, Color paint, bool hasPaint)>();
 
             foreach (TerrainComp comp in touchedComps)
             {
@@ -290,25 +290,25 @@ namespace SmarterHoe
                         int worldX10 = Mathf.RoundToInt(worldX * 10f);
                         var key = (worldX10, worldZ10);
 
-                        float currentHeight;
+                        float baseHeight;
                         // The base height comes from the build data when it exists. Otherwise it
                         // is rebuilt by removing this comp's level and smooth deltas from the
                         // current sampled height.
                         if (h.m_buildData != null && h.m_buildData.m_baseHeights != null && index < h.m_buildData.m_baseHeights.Count)
                         {
-                            currentHeight = h.m_buildData.m_baseHeights[index];
+                            baseHeight = h.m_buildData.m_baseHeights[index];
                         }
                         else
                         {
                             float smooth = comp.m_smoothDelta != null ? comp.m_smoothDelta[index] : 0f;
                             float delta = comp.m_levelDelta[index] + smooth;
                             float rawHeight = h.GetHeight(tx, ty);
-                            currentHeight = rawHeight - delta;
+                            baseHeight = rawHeight - delta;
                         }
 
                         // The world height is base + level + smooth deltas + tile origin Y.
-                        float currentDeltaY = currentHeight + comp.m_levelDelta[index] + (comp.m_smoothDelta != null ? comp.m_smoothDelta[index] : 0f);
-                        float deltaY = pos.y + currentDeltaY;
+                        float tileY = baseHeight + comp.m_levelDelta[index] + (comp.m_smoothDelta != null ? comp.m_smoothDelta[index] : 0f);
+                        float worldY = pos.y + tileY;
                         Color paint = Color.clear;
                         bool hasPaint = false;
                         if (comp.m_paintMask != null && index < comp.m_paintMask.Length && comp.m_modifiedPaint != null && comp.m_modifiedPaint[index])
@@ -317,7 +317,7 @@ namespace SmarterHoe
                             hasPaint = true;
                         }
 
-                        borderVertices[key] = (deltaY, paint, hasPaint);
+                        borderVertices[key] = (worldY, paint, hasPaint);
                     }
                 }
             }
@@ -330,7 +330,7 @@ namespace SmarterHoe
             {
                 float worldX = kvp.Key.worldX10 * 0.1f;
                 float worldZ = kvp.Key.worldZ10 * 0.1f;
-                float deltaY = kvp.Value.deltaY;
+                float worldY = kvp.Value.worldY;
                 Color paintVal = kvp.Value.paint;
                 bool hasPaint = kvp.Value.hasPaint;
 
@@ -369,24 +369,24 @@ namespace SmarterHoe
                     int index = ty * verts + tx;
                     if (comp.m_levelDelta == null || index < 0 || index >= comp.m_levelDelta.Length) continue;
 
-                    float currentHeight;
+                    float baseHeight;
                     if (h.m_buildData != null && h.m_buildData.m_baseHeights != null && index < h.m_buildData.m_baseHeights.Count)
                     {
-                        currentHeight = h.m_buildData.m_baseHeights[index];
+                        baseHeight = h.m_buildData.m_baseHeights[index];
                     }
                     else
                     {
                         float smooth = comp.m_smoothDelta != null ? comp.m_smoothDelta[index] : 0f;
                         float delta = comp.m_levelDelta[index] + smooth;
                         float rawHeight = h.GetHeight(tx, ty);
-                        currentHeight = rawHeight - delta;
+                        baseHeight = rawHeight - delta;
                     }
 
-                    float currentDeltaY = pos.y + currentHeight + comp.m_levelDelta[index] + (comp.m_smoothDelta != null ? comp.m_smoothDelta[index] : 0f);
+                    float currentWorldY = pos.y + baseHeight + comp.m_levelDelta[index] + (comp.m_smoothDelta != null ? comp.m_smoothDelta[index] : 0f);
                     
                     // A tolerance of 0.001 avoids rewriting vertices that already agree, which
                     // keeps unchanged tiles out of the touched sets.
-                    bool heightNeedsSync = Mathf.Abs(currentDeltaY - deltaY) > 0.001f;
+                    bool heightNeedsSync = Mathf.Abs(currentWorldY - worldY) > 0.001f;
                     bool paintNeedsSync = hasPaint && (comp.m_paintMask == null || !comp.m_modifiedPaint[index] || comp.m_paintMask[index] != paintVal);
 
                     if (heightNeedsSync || paintNeedsSync)
@@ -394,9 +394,9 @@ namespace SmarterHoe
                         if (heightNeedsSync)
                         {
                             // All of the difference goes into the level delta and the smooth delta
-                            // is cleared, so the stored world height comes out as deltaY, subject
+                            // is cleared, so the stored world height comes out as worldY, subject
                             // to ClampDelta.
-                            float newLayerDelta = deltaY - pos.y - currentHeight;
+                            float newLayerDelta = worldY - pos.y - baseHeight;
                             if (comp.m_smoothDelta != null && index < comp.m_smoothDelta.Length)
                             {
                                 comp.m_smoothDelta[index] = 0f;
