@@ -62,12 +62,12 @@ namespace SmarterHoe
 
             LogDebugAction(string.Format("ResetAllWaypoints: Starting reset for {0} points (width={1:F1}m)", masterPoints.Count, rampWidth));
 
-            int vertexCount = masterPoints.Count - 1;
-            var segments = new List<RoadSegment>(vertexCount);
+            int segmentCount = masterPoints.Count - 1;
+            var segments = new List<RoadSegment>(segmentCount);
             float minX = float.MaxValue, maxX = float.MinValue;
             float minZ = float.MaxValue, maxZ = float.MinValue;
 
-            for (int i = 0; i < vertexCount; i++)
+            for (int i = 0; i < segmentCount; i++)
             {
                 Vector3 a = masterPoints[i];
                 Vector3 b = masterPoints[i + 1];
