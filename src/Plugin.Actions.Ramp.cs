@@ -161,19 +161,19 @@ namespace SmarterHoe
 
                         for (int j = 0; j < segments.Count; j++)
                         {
-                            var segHc = segments[j];
+                            var seg = segments[j];
                             // Segment boxes are padded by 1.5 spacings so a vertex near a box edge
                             // still reaches the exact distance test.
                             float segPadding = vertexSpacing * 1.5f;
-                            if (wx < segHc.minX - segPadding || wx > segHc.maxX + segPadding || px < segHc.minZ - segPadding || px > segHc.maxZ + segPadding)
+                            if (wx < seg.minX - segPadding || wx > seg.maxX + segPadding || px < seg.minZ - segPadding || px > seg.maxZ + segPadding)
                                 continue;
 
-                            Vector2 ap = point2D - segHc.a2D;
+                            Vector2 ap = point2D - seg.a2D;
                             // t is the projection of the vertex onto the segment, clamped to 0..1
                             // so the distance is measured to the nearest endpoint beyond either
                             // end.
-                            float t = Mathf.Clamp01((ap.x * segHc.ab.x + ap.y * segHc.ab.y) / segHc.abLenSqr);
-                            Vector2 paramPoint = segHc.a2D + t * segHc.ab;
+                            float t = Mathf.Clamp01((ap.x * seg.ab.x + ap.y * seg.ab.y) / seg.abLenSqr);
+                            Vector2 paramPoint = seg.a2D + t * seg.ab;
                             float dx = wx - paramPoint.x;
                             float dz = px - paramPoint.y;
                             float distSqr = dx * dx + dz * dz;
