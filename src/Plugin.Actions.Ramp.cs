@@ -151,12 +151,12 @@ namespace SmarterHoe
                 bool tcAffected = false;
                 for (int vz = minVz; vz <= maxVz; vz++)
                 {
-                    // This is the world Z of the vertex row, despite the name.
-                    float px = hmPos.z + (vz - halfW) * vertexSpacing;
+                    // This is the world Z of the vertex row.
+                    float wz = hmPos.z + (vz - halfW) * vertexSpacing;
                     for (int vx = minVx; vx <= maxVx; vx++)
                     {
                         float wx = hmPos.x + (vx - halfW) * vertexSpacing;
-                        Vector2 point2D = new Vector2(wx, px);
+                        Vector2 point2D = new Vector2(wx, wz);
                         float minDistSqr = float.MaxValue;
 
                         for (int j = 0; j < segments.Count; j++)
@@ -165,7 +165,7 @@ namespace SmarterHoe
                             // Segment boxes are padded by 1.5 spacings so a vertex near a box edge
                             // still reaches the exact distance test.
                             float segPadding = vertexSpacing * 1.5f;
-                            if (wx < seg.minX - segPadding || wx > seg.maxX + segPadding || px < seg.minZ - segPadding || px > seg.maxZ + segPadding)
+                            if (wx < seg.minX - segPadding || wx > seg.maxX + segPadding || wz < seg.minZ - segPadding || wz > seg.maxZ + segPadding)
                                 continue;
 
                             Vector2 ap = point2D - seg.a2D;
@@ -175,7 +175,7 @@ namespace SmarterHoe
                             float t = Mathf.Clamp01((ap.x * seg.ab.x + ap.y * seg.ab.y) / seg.abLenSqr);
                             Vector2 paramPoint = seg.a2D + t * seg.ab;
                             float dx = wx - paramPoint.x;
-                            float dz = px - paramPoint.y;
+                            float dz = wz - paramPoint.y;
                             float distSqr = dx * dx + dz * dz;
                             if (distSqr < minDistSqr) minDistSqr = distSqr;
                         }
