@@ -109,7 +109,7 @@ namespace SmarterHoe
             UndoManager.BeginMultiPointOperation("Reset Ramp Corridor", masterPoints, halfWidth + marginWidth, affectedHeightmaps);
 
             var affectedTerrainComps = new HashSet<TerrainComp>();
-            var affectedHeightmaps2 = new HashSet<Heightmap>();
+            var resetHeightmaps = new HashSet<Heightmap>();
             int totalResetVertices = 0;
 
             foreach (var hm in affectedHeightmaps)
@@ -236,13 +236,13 @@ namespace SmarterHoe
                 if (tcAffected)
                 {
                     affectedTerrainComps.Add(tc);
-                    if (hm != null) affectedHeightmaps2.Add(hm);
+                    if (hm != null) resetHeightmaps.Add(hm);
                 }
             }
 
             // Borders are synced before saving so neighbouring chunks agree on shared edge
             // vertices.
-            SynchronizeChunkBorders(affectedTerrainComps, affectedHeightmaps2);
+            SynchronizeChunkBorders(affectedTerrainComps, resetHeightmaps);
 
             foreach (var w in affectedTerrainComps)
             {
@@ -252,7 +252,7 @@ namespace SmarterHoe
                 SaveAndSyncTerrainComp(w, false);
             }
 
-            foreach (var hm in affectedHeightmaps2) hm.Poke(0, false);
+            foreach (var hm in resetHeightmaps) hm.Poke(0, false);
 
             // Stamina and durability are charged only after the work and only if at least one
             // vertex was reset; wear grows by 0.2 per metre, held between 1 and 8.
