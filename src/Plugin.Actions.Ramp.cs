@@ -244,12 +244,12 @@ namespace SmarterHoe
             // vertices.
             SynchronizeChunkBorders(affectedTerrainComps, resetHeightmaps);
 
-            foreach (var w in affectedTerrainComps)
+            foreach (var comp in affectedTerrainComps)
             {
                 // Raising the operation count marks the chunk as changed before it is saved and
                 // synced.
-                w.m_operations++;
-                SaveAndSyncTerrainComp(w, false);
+                comp.m_operations++;
+                SaveAndSyncTerrainComp(comp, false);
             }
 
             foreach (var hm in resetHeightmaps) hm.Poke(0, false);
