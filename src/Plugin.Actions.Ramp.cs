@@ -343,7 +343,7 @@ namespace SmarterHoe
             float radius = BrushRadius;
             if (!SmarterHoe.Protection.WardProtectionManager.CheckAccess(Player.m_localPlayer, pos, radius, true))
             {
-                (Player.m_localPlayer as Character)?.Message(MessageHud.MessageType.Center, "$msg_privatezone");
+                Player.m_localPlayer?.Message(MessageHud.MessageType.Center, "$msg_privatezone");
                 LogDebugAction(string.Format("ExecuteAltitudeLockClick: Blocked by ward protection at {0:F1}", pos));
                 return;
             }
@@ -361,7 +361,7 @@ namespace SmarterHoe
             float radius = BrushRadius;
             if (!SmarterHoe.Protection.WardProtectionManager.CheckAccess(Player.m_localPlayer, pos, radius, true))
             {
-                (Player.m_localPlayer as Character)?.Message(MessageHud.MessageType.Center, "$msg_privatezone");
+                Player.m_localPlayer?.Message(MessageHud.MessageType.Center, "$msg_privatezone");
                 LogDebugAction(string.Format("ExecuteInstantPlateauClick: Blocked by ward protection at {0:F1}", pos));
                 return;
             }
