@@ -62,12 +62,12 @@ namespace SmarterHoe
 
             LogDebugAction(string.Format("ResetAllWaypoints: Starting reset for {0} points (width={1:F1}m)", masterPoints.Count, rampWidth));
 
-            int vertexCount = masterPoints.Count - 1;
-            var segments = new List<RoadSegment>(vertexCount);
+            int segmentCount = masterPoints.Count - 1;
+            var segments = new List<RoadSegment>(segmentCount);
             float minX = float.MaxValue, maxX = float.MinValue;
             float minZ = float.MaxValue, maxZ = float.MinValue;
 
-            for (int i = 0; i < vertexCount; i++)
+            for (int i = 0; i < segmentCount; i++)
             {
                 Vector3 a = masterPoints[i];
                 Vector3 b = masterPoints[i + 1];
@@ -109,7 +109,7 @@ namespace SmarterHoe
             UndoManager.BeginMultiPointOperation("Reset Ramp Corridor", masterPoints, halfWidth + marginWidth, affectedHeightmaps);
 
             var affectedTerrainComps = new HashSet<TerrainComp>();
-            var affectedHeightmaps2 = new HashSet<Heightmap>();
+            var resetHeightmaps = new HashSet<Heightmap>();
             int totalResetVertices = 0;
 
             foreach (var hm in affectedHeightmaps)
@@ -151,31 +151,31 @@ namespace SmarterHoe
                 bool tcAffected = false;
                 for (int vz = minVz; vz <= maxVz; vz++)
                 {
-                    // This is the world Z of the vertex row, despite the name.
-                    float px = hmPos.z + (vz - halfW) * vertexSpacing;
+                    // This is the world Z of the vertex row.
+                    float wz = hmPos.z + (vz - halfW) * vertexSpacing;
                     for (int vx = minVx; vx <= maxVx; vx++)
                     {
                         float wx = hmPos.x + (vx - halfW) * vertexSpacing;
-                        Vector2 point2D = new Vector2(wx, px);
+                        Vector2 point2D = new Vector2(wx, wz);
                         float minDistSqr = float.MaxValue;
 
                         for (int j = 0; j < segments.Count; j++)
                         {
-                            var segHc = segments[j];
+                            var seg = segments[j];
                             // Segment boxes are padded by 1.5 spacings so a vertex near a box edge
                             // still reaches the exact distance test.
                             float segPadding = vertexSpacing * 1.5f;
-                            if (wx < segHc.minX - segPadding || wx > segHc.maxX + segPadding || px < segHc.minZ - segPadding || px > segHc.maxZ + segPadding)
+                            if (wx < seg.minX - segPadding || wx > seg.maxX + segPadding || wz < seg.minZ - segPadding || wz > seg.maxZ + segPadding)
                                 continue;
 
-                            Vector2 ap = point2D - segHc.a2D;
+                            Vector2 ap = point2D - seg.a2D;
                             // t is the projection of the vertex onto the segment, clamped to 0..1
                             // so the distance is measured to the nearest endpoint beyond either
                             // end.
-                            float t = Mathf.Clamp01((ap.x * segHc.ab.x + ap.y * segHc.ab.y) / segHc.abLenSqr);
-                            Vector2 paramPoint = segHc.a2D + t * segHc.ab;
+                            float t = Mathf.Clamp01((ap.x * seg.ab.x + ap.y * seg.ab.y) / seg.abLenSqr);
+                            Vector2 paramPoint = seg.a2D + t * seg.ab;
                             float dx = wx - paramPoint.x;
-                            float dz = px - paramPoint.y;
+                            float dz = wz - paramPoint.y;
                             float distSqr = dx * dx + dz * dz;
                             if (distSqr < minDistSqr) minDistSqr = distSqr;
                         }
@@ -236,23 +236,23 @@ namespace SmarterHoe
                 if (tcAffected)
                 {
                     affectedTerrainComps.Add(tc);
-                    if (hm != null) affectedHeightmaps2.Add(hm);
+                    if (hm != null) resetHeightmaps.Add(hm);
                 }
             }
 
             // Borders are synced before saving so neighbouring chunks agree on shared edge
             // vertices.
-            SynchronizeChunkBorders(affectedTerrainComps, affectedHeightmaps2);
+            SynchronizeChunkBorders(affectedTerrainComps, resetHeightmaps);
 
-            foreach (var w in affectedTerrainComps)
+            foreach (var comp in affectedTerrainComps)
             {
                 // Raising the operation count marks the chunk as changed before it is saved and
                 // synced.
-                w.m_operations++;
-                SaveAndSyncTerrainComp(w, false);
+                comp.m_operations++;
+                SaveAndSyncTerrainComp(comp, false);
             }
 
-            foreach (var hm in affectedHeightmaps2) hm.Poke(0, false);
+            foreach (var hm in resetHeightmaps) hm.Poke(0, false);
 
             // Stamina and durability are charged only after the work and only if at least one
             // vertex was reset; wear grows by 0.2 per metre, held between 1 and 8.
@@ -343,7 +343,7 @@ namespace SmarterHoe
             float radius = BrushRadius;
             if (!SmarterHoe.Protection.WardProtectionManager.CheckAccess(Player.m_localPlayer, pos, radius, true))
             {
-                (Player.m_localPlayer as Character)?.Message(MessageHud.MessageType.Center, "$msg_privatezone");
+                Player.m_localPlayer?.Message(MessageHud.MessageType.Center, "$msg_privatezone");
                 LogDebugAction(string.Format("ExecuteAltitudeLockClick: Blocked by ward protection at {0:F1}", pos));
                 return;
             }
@@ -361,7 +361,7 @@ namespace SmarterHoe
             float radius = BrushRadius;
             if (!SmarterHoe.Protection.WardProtectionManager.CheckAccess(Player.m_localPlayer, pos, radius, true))
             {
-                (Player.m_localPlayer as Character)?.Message(MessageHud.MessageType.Center, "$msg_privatezone");
+                Player.m_localPlayer?.Message(MessageHud.MessageType.Center, "$msg_privatezone");
                 LogDebugAction(string.Format("ExecuteInstantPlateauClick: Blocked by ward protection at {0:F1}", pos));
                 return;
             }

@@ -164,8 +164,6 @@ public partial class Plugin : BaseUnityPlugin
         string localizedName = req.m_resItem.m_itemData?.m_shared?.m_name ?? "";
         string pieceName = piece != null ? piece.name : "";
 
-        // Expanded robust seed detection
-
         // 1. Vanilla seeds checks
         if (
             itemName.IndexOf("seed", StringComparison.OrdinalIgnoreCase) >= 0 ||
@@ -481,9 +479,9 @@ public partial class Plugin : BaseUnityPlugin
         {
             // Validate if any previously cached items were destroyed (e.g. Cultivator item disposed)
             bool isCacheValid = true;
-            foreach (var val in _grownNameToPlantPiece.Values)
+            foreach (var cachedPrefab in _grownNameToPlantPiece.Values)
             {
-                if (val == null)
+                if (cachedPrefab == null)
                 {
                     isCacheValid = false;
                     break;
@@ -524,13 +522,13 @@ public partial class Plugin : BaseUnityPlugin
                 var plant = pieceObj.GetComponent<Plant>() ?? pieceObj.GetComponentInChildren<Plant>();
                 if (plant?.m_grownPrefabs != null)
                 {
-                    foreach (var gp in plant.m_grownPrefabs)
+                    foreach (var grownPrefab in plant.m_grownPrefabs)
                     {
                         // The first table to claim a grown name wins, and later duplicates are
                         // ignored. Keys are compared without regard to case.
-                        if (gp != null && !_grownNameToPlantPiece.ContainsKey(gp.name))
+                        if (grownPrefab != null && !_grownNameToPlantPiece.ContainsKey(grownPrefab.name))
                         {
-                            _grownNameToPlantPiece[gp.name] = pieceObj;
+                            _grownNameToPlantPiece[grownPrefab.name] = pieceObj;
                         }
                     }
                 }
@@ -562,8 +560,7 @@ public partial class Plugin : BaseUnityPlugin
         _harvestCropOptions.Clear();
 
         var uniqueCrops = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        int mask = HarvestFilterMask;
-        int count = Physics.OverlapSphereNonAlloc(player.transform.position, AreaHarvestRadius, _harvestColliderBuffer, mask);
+        int count = Physics.OverlapSphereNonAlloc(player.transform.position, AreaHarvestRadius, _harvestColliderBuffer, HarvestFilterMask);
 
         for (int i = 0; i < count; i++)
         {

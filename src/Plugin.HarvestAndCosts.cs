@@ -92,8 +92,8 @@ namespace SmarterHoe
 
             // The sets stop a crop that has several colliders, or that is found by both sweeps,
             // from being harvested twice or queued twice for replanting.
-            HashSet<Pickable> residentSet = new HashSet<Pickable>();
-            HashSet<PickableItem> residentDrops = new HashSet<PickableItem>();
+            HashSet<Pickable> pickablesToHarvest = new HashSet<Pickable>();
+            HashSet<PickableItem> dropsToCollect = new HashSet<PickableItem>();
 
             for (int i = 0; i < count; i++)
             {
@@ -107,7 +107,7 @@ namespace SmarterHoe
                     bool isPlant = plantMap.ContainsKey(grownName);
                     if (PassesHarvestFilter(grownName, isPlant))
                     {
-                        if (residentSet.Add(pickable))
+                        if (pickablesToHarvest.Add(pickable))
                         {
                             // Only crops whose grown name maps to a plantable piece get a replant
                             // spot. Other pickables are harvested but not replanted.
@@ -132,7 +132,7 @@ namespace SmarterHoe
                     {
                         if (HarvestFilterIndex <= 0)
                         {
-                            residentDrops.Add(droppedItem);
+                            dropsToCollect.Add(droppedItem);
                         }
                     }
                 }
@@ -162,7 +162,7 @@ namespace SmarterHoe
                             bool isPlant = plantMap.ContainsKey(grownName);
                             if (PassesHarvestFilter(grownName, isPlant))
                             {
-                                if (residentSet.Add(pickable))
+                                if (pickablesToHarvest.Add(pickable))
                                 {
                                     if (isPlant)
                                     {
@@ -183,7 +183,7 @@ namespace SmarterHoe
                             {
                                 if (HarvestFilterIndex <= 0)
                                 {
-                                    residentDrops.Add(droppedItem);
+                                    dropsToCollect.Add(droppedItem);
                                 }
                             }
                         }
@@ -192,7 +192,7 @@ namespace SmarterHoe
                 }
             }
 
-            if (residentSet.Count == 0 && residentDrops.Count == 0)
+            if (pickablesToHarvest.Count == 0 && dropsToCollect.Count == 0)
             {
                 return;
             }
@@ -200,7 +200,7 @@ namespace SmarterHoe
             int harvestedCount = 0;
             // Each target is checked again just before Interact. The count includes only objects
             // that were actually interacted with.
-            foreach (Pickable pickable in residentSet)
+            foreach (Pickable pickable in pickablesToHarvest)
             {
                 if (pickable != null && pickable.CanBePicked() && !pickable.m_picked)
                 {
@@ -209,7 +209,7 @@ namespace SmarterHoe
                 }
             }
 
-            foreach (PickableItem droppedItem in residentDrops)
+            foreach (PickableItem droppedItem in dropsToCollect)
             {
                 if (droppedItem != null && !droppedItem.m_picked)
                 {
@@ -270,8 +270,7 @@ namespace SmarterHoe
                         // already that close is not moved.
                         if (player.GetInventory() != null && player.GetInventory().CanAddItem(itemDrop.m_itemData))
                         {
-                            bool picked = player.Pickup(itemDrop.gameObject, false, false);
-                            if (picked)
+                            if (player.Pickup(itemDrop.gameObject, false, false))
                             {
                                 pickedUp++;
                             }
@@ -303,8 +302,7 @@ namespace SmarterHoe
                         {
                             if (player.GetInventory() != null && player.GetInventory().CanAddItem(itemDrop.m_itemData))
                             {
-                                bool picked = player.Pickup(itemDrop.gameObject, false, false);
-                                if (picked)
+                                if (player.Pickup(itemDrop.gameObject, false, false))
                                 {
                                     pickedUp++;
                                 }
@@ -312,8 +310,8 @@ namespace SmarterHoe
                             else
                             {
                                 // Skip inventory-full teleport update if item is already close to player
-                                Vector3 diff2 = (player.transform.position + Vector3.up * 0.2f) - itemDrop.transform.position;
-                                if (diff2.sqrMagnitude > 1f)
+                                Vector3 diff = (player.transform.position + Vector3.up * 0.2f) - itemDrop.transform.position;
+                                if (diff.sqrMagnitude > 1f)
                                 {
                                     itemDrop.transform.position = player.transform.position + Vector3.up * 0.2f + UnityEngine.Random.insideUnitSphere * 0.3f;
                                 }
@@ -432,7 +430,7 @@ namespace SmarterHoe
 
                 if (realPlanted > 0)
                 {
-                    int deductedChestForThisGroup = 0;
+                    int deductedSeedsForThisGroup = 0;
                     if (!free && !string.IsNullOrEmpty(reqItem))
                     {
                         // Seeds are charged after spawning, at realPlanted × reqAmount.
@@ -441,31 +439,31 @@ namespace SmarterHoe
                         {
                             // PullSeeds returns the total taken and reports the inventory and
                             // chest shares separately.
-                            deductedChestForThisGroup = SmarterHoe.Compatibility.NearbyChestsCompat.PullSeeds(player, reqItem, reqToken, totalRequiredSeeds, out int takenInv, out int takenChest);
+                            deductedSeedsForThisGroup = SmarterHoe.Compatibility.NearbyChestsCompat.PullSeeds(player, reqItem, reqToken, totalRequiredSeeds, out int takenInv, out int takenChest);
                             deductedSeedsInventory += takenInv;
                             deductedSeedsChest += takenChest;
                             if (takenChest > 0)
                             {
-                                LogDebugAction($"Replant: Deducted {deductedChestForThisGroup} seeds for '{grownName}' ({takenInv} from inventory, {takenChest} from nearby containers)");
+                                LogDebugAction($"Replant: Deducted {deductedSeedsForThisGroup} seeds for '{grownName}' ({takenInv} from inventory, {takenChest} from nearby containers)");
                             }
                         }
                         else
                         {
                             // Without chest pulling, the full amount is counted as removed from
                             // the inventory. This total is what the undo batch records.
-                            deductedChestForThisGroup = totalRequiredSeeds;
-                            player.GetInventory()?.RemoveItem(reqItem, deductedChestForThisGroup);
-                            deductedSeedsInventory += deductedChestForThisGroup;
+                            deductedSeedsForThisGroup = totalRequiredSeeds;
+                            player.GetInventory()?.RemoveItem(reqItem, deductedSeedsForThisGroup);
+                            deductedSeedsInventory += deductedSeedsForThisGroup;
                         }
                     }
 
                     string cropName = Localization.instance != null ? Localization.instance.Localize(plantPiece.m_name) : plantPiece.m_name;
                     // Undo works per crop group. Each group registers its own planted IDs and the
                     // seeds charged for it.
-                    SmarterHoe.Undo.UndoManager.RegisterPlantedBatch(cropName, justPlanted, reqItem, reqToken, deductedChestForThisGroup);
+                    SmarterHoe.Undo.UndoManager.RegisterPlantedBatch(cropName, justPlanted, reqItem, reqToken, deductedSeedsForThisGroup);
 
                     replantedCount += realPlanted;
-                    LogDebugAction($"Replant: Replanted {realPlanted}x '{cropName}' ('{grownName}'). Seeds deducted: {deductedChestForThisGroup}");
+                    LogDebugAction($"Replant: Replanted {realPlanted}x '{cropName}' ('{grownName}'). Seeds deducted: {deductedSeedsForThisGroup}");
                 }
             }
 
@@ -527,7 +525,7 @@ namespace SmarterHoe
             }
 
             float radiusSq = radius * radius;
-            float total3DExcavatedVolume = 0;
+            float totalRaisedVolume = 0;
 
             // Every second vertex is sampled, and each sample stands for stepSize² cells. Example:
             // a rise of 0.5 with scale 1 adds 0.5 × 1 × 4 = 2 m³.
@@ -600,8 +598,8 @@ namespace SmarterHoe
                         }
 
                         // The brush target is measured from the heightmap's origin height.
-                        float brushDelta_vanilla = targetY - hPos.y;
-                        float hVal = hmap.GetHeight(ix, iy);
+                        float brushDelta = targetY - hPos.y;
+                        float currentHeight = hmap.GetHeight(ix, iy);
                         float currentDelta = 0f;
 
                         if (compiler != null && compiler.m_levelDelta != null)
@@ -618,20 +616,20 @@ namespace SmarterHoe
                         // Removing the existing level and smooth deltas gives the unmodified
                         // height. The new height is that height plus the delta limited by
                         // ClampDelta, and the cost counts only the change from the current height.
-                        float staticHeight = hVal - currentDelta;
-                        float continuousNewHeight = staticHeight + ClampDelta(brushDelta_vanilla - staticHeight);
-                        float finalDelta = continuousNewHeight - hVal;
+                        float staticHeight = currentHeight - currentDelta;
+                        float continuousNewHeight = staticHeight + ClampDelta(brushDelta - staticHeight);
+                        float finalDelta = continuousNewHeight - currentHeight;
 
                         if (finalDelta > 0.05f)
                         {
-                            total3DExcavatedVolume += finalDelta * (scale * scale) * (stepSize * stepSize);
+                            totalRaisedVolume += finalDelta * (scale * scale) * (stepSize * stepSize);
                         }
                     }
                 }
             }
 
             // Rounded up, so any counted volume costs at least one stone.
-            int totalStone = Mathf.CeilToInt(total3DExcavatedVolume * StonePerCubicMeter);
+            int totalStone = Mathf.CeilToInt(totalRaisedVolume * StonePerCubicMeter);
 
             if (includePavedCost)
             {
@@ -679,7 +677,7 @@ namespace SmarterHoe
             }
 
             // For a square brush, BrushRadius is the half-side.
-            float areaVolume = (BrushShape == BrushShape.Square) ? (4f * BrushRadius * BrushRadius) : (Mathf.PI * BrushRadius * BrushRadius);
+            float brushArea = (BrushShape == BrushShape.Square) ? (4f * BrushRadius * BrushRadius) : (Mathf.PI * BrushRadius * BrushRadius);
 
             if (isVanillaRaise)
             {
@@ -699,7 +697,7 @@ namespace SmarterHoe
                 float selectedH = Mathf.Max(0.05f, SelectedRaiseHeight);
                 // Example: circle radius 4 at height 1 gives 50.27 / 6.28 ≈ 8. At 0.25 stone per
                 // m³ the cost is 2 × 8 × 1 = 16 stone, never less than 1.
-                float scaleVol = (areaVolume * selectedH) / refVol;
+                float scaleVol = (brushArea * selectedH) / refVol;
                 float perUnit = Mathf.Max(0f, StonePerCubicMeter / 0.25f);
                 return Mathf.Max(1, Mathf.RoundToInt(2 * scaleVol * perUnit));
             }
@@ -712,7 +710,7 @@ namespace SmarterHoe
                 }
 
                 float refPavedArea = 3.4f * 3.4f * Mathf.PI;
-                float scaleArea = areaVolume / refPavedArea;
+                float scaleArea = brushArea / refPavedArea;
                 float perUnit = Mathf.Max(0f, StonePerPavedSquare / 0.03f);
                 // Example: at 0.03 per square, radius 3.4 costs 1 stone and radius 6.8 costs 4.
                 return Mathf.Max(1, Mathf.RoundToInt(1 * scaleArea * perUnit));
