@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace SmarterHoe.I18n
 {
     /// <summary>
-    /// v1.2.7: Localized UI strings for all 8 game-supported languages.
+    /// Localized UI strings for all 8 game-supported languages.
     /// Note: We use English keys as the dictionary keys (self-documenting and safe).
     /// </summary>
     public static class HoeLocalization
@@ -60,7 +60,7 @@ namespace SmarterHoe.I18n
         /// </summary>
         public static string GetActiveLanguage()
         {
-            // v1.2.7: Always consult the live BepInEx-configured language setting so changes take
+            // Always consult the live BepInEx-configured language setting so changes take
             // effect instantly.
             // Cached for 2s to keep any busy HUD loop (which may repaint labels each frame) cheap.
             float now = UnityEngine.Time.time;
@@ -364,7 +364,7 @@ namespace SmarterHoe.I18n
         }
 
         /// <summary>Like <see cref="Localize(string)"/> but returns <paramref name="fallbackText"/> whenever the
-        /// lookup yields the English source text unchanged (v1.1.15).</summary>
+        /// lookup yields the English source text unchanged.</summary>
         public static string Localize(string englishText, string fallbackText)
         {
             // Here "unchanged" means reference or text equality with the input. That covers
