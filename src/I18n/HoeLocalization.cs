@@ -31,18 +31,18 @@ namespace SmarterHoe.I18n
             // languages gets whichever is listed first. Prefix tests see the trimmed, lower-cased
             // form. For example, "  pt-BR " becomes "pt-br", which matches StartsWith("pt") and
             // gives Portuguese. "Deutsch" becomes "deutsch", which gives German.
-            string l = lang.Trim().ToLowerInvariant();
-            if (l.StartsWith("de") || l.Contains("german") || l.Contains("deutsch")) return "German";
-            if (l.StartsWith("fr") || l.Contains("french") || l.Contains("francais") || l.Contains("français")) return "French";
-            if (l.StartsWith("es") || l.Contains("spanish") || l.Contains("espanol") || l.Contains("español")) return "Spanish";
+            string lower = lang.Trim().ToLowerInvariant();
+            if (lower.StartsWith("de") || lower.Contains("german") || lower.Contains("deutsch")) return "German";
+            if (lower.StartsWith("fr") || lower.Contains("french") || lower.Contains("francais") || lower.Contains("français")) return "French";
+            if (lower.StartsWith("es") || lower.Contains("spanish") || lower.Contains("espanol") || lower.Contains("español")) return "Spanish";
             // "рус" is compared against the lower-cased input, so "Русский" also matches once
             // ToLowerInvariant has run.
-            if (l.StartsWith("ru") || l.Contains("russian") || l.Contains("рус")) return "Russian";
-            if (l.StartsWith("zh") || l.Contains("chinese") || l.Contains("中文") || l.Contains("sim") || l.Contains("chn")) return "Chinese";
-            if (l.StartsWith("pt") || l.Contains("portuguese") || l.Contains("brazil") || l.Contains("português")) return "Portuguese";
-            if (l.StartsWith("pl") || l.Contains("polish") || l.Contains("polski")) return "Polish";
+            if (lower.StartsWith("ru") || lower.Contains("russian") || lower.Contains("рус")) return "Russian";
+            if (lower.StartsWith("zh") || lower.Contains("chinese") || lower.Contains("中文") || lower.Contains("sim") || lower.Contains("chn")) return "Chinese";
+            if (lower.StartsWith("pt") || lower.Contains("portuguese") || lower.Contains("brazil") || lower.Contains("português")) return "Portuguese";
+            if (lower.StartsWith("pl") || lower.Contains("polish") || lower.Contains("polski")) return "Polish";
             // Both "sv" and "se" prefixes map to Swedish, but not "serbian".
-            if (l.StartsWith("sv") || (l.StartsWith("se") && !l.StartsWith("serb")) || l.Contains("swedish") || l.Contains("svenska")) return "Swedish";
+            if (lower.StartsWith("sv") || (lower.StartsWith("se") && !lower.StartsWith("serb")) || lower.Contains("swedish") || lower.Contains("svenska")) return "Swedish";
             return "English";
         }
 
@@ -358,8 +358,8 @@ namespace SmarterHoe.I18n
             // English skips the dictionary lookups entirely, since there is no "English" table.
             // Every other name NormalizeLanguage can return has a table.
             if (lang != "English" && Translations.TryGetValue(lang, out var dict))
-                if (dict.TryGetValue(englishText, out string val)) 
-                    return val;
+                if (dict.TryGetValue(englishText, out string translation)) 
+                    return translation;
             return englishText;
         }
 
@@ -371,10 +371,10 @@ namespace SmarterHoe.I18n
             // English, a missing entry, and a translation that happens to equal the English. For
             // example, German maps "Shift" to "Shift", so Localize("Shift", "X") returns "X" in
             // German as well as in English. French maps "Shift" to "Maj", so it returns "Maj".
-            string t = Localize(englishText);
+            string translated = Localize(englishText);
             // String != compares by value, so a translated string equal to the English text counts
             // as untranslated.
-            return t != englishText ? t : fallbackText;
+            return translated != englishText ? translated : fallbackText;
         }
     }
 }
