@@ -223,17 +223,7 @@ namespace SmarterHoe.CustomPieces
                 return false;
             }
 
-            GameObject temp;
-            if (go != null)
-            {
-                temp = go;
-            }
-            else
-            {
-                temp = piece?.gameObject;
-            }
-
-            GameObject targetGO = temp;
+            GameObject targetGO = go != null ? go : piece?.gameObject;
 
             if (targetGO == null)
             {
@@ -243,8 +233,7 @@ namespace SmarterHoe.CustomPieces
             // The cache key is the Piece's instance id when one is given, else the GameObject's.
             // The same object looked up both ways therefore gets two separate entries.
             int targetId = piece != null ? piece.GetInstanceID() : targetGO.GetInstanceID();
-            bool cachedResult;
-            if (_terrainToolPieceCache.TryGetValue(targetId, out cachedResult))
+            if (_terrainToolPieceCache.TryGetValue(targetId, out bool cachedResult))
             {
                 return cachedResult;
             }
