@@ -184,16 +184,16 @@ namespace SmarterHoe.CustomPieces
 
             string goName = piece.name;
             // m_name may be null, so it is compared as "" and never matches.
-            string prefabName = piece.m_name ?? "";
+            string displayName = piece.m_name ?? "";
 
             return goName.StartsWith("SmarterHoe_") ||
-                   prefabName == "Restore Terrain" ||
-                   prefabName == "Smooth Ramp" ||
-                   prefabName == "Level (Locked Altitude)" ||
-                   prefabName == "Soften Terrain" ||
-                   prefabName == "Instant Plateau" ||
-                   prefabName == "Clear Debris" ||
-                   prefabName == "Quench Lava";
+                   displayName == "Restore Terrain" ||
+                   displayName == "Smooth Ramp" ||
+                   displayName == "Level (Locked Altitude)" ||
+                   displayName == "Soften Terrain" ||
+                   displayName == "Instant Plateau" ||
+                   displayName == "Clear Debris" ||
+                   displayName == "Quench Lava";
         }
 
         public static bool IsCustomPiece(GameObject go)
@@ -249,18 +249,18 @@ namespace SmarterHoe.CustomPieces
             }
 
             string goName = piece != null ? piece.name : targetGO.name;
-            string prefabName = piece != null ? (piece.m_name ?? "") : "";
+            string displayName = piece != null ? (piece.m_name ?? "") : "";
 
             // 1. Check name and prefab name containment
             if (goName.StartsWith("SmarterHoe_") ||
                 targetGO.name.StartsWith("SmarterHoe_") ||
-                prefabName == "Smooth Ramp" ||
-                prefabName == "Restore Terrain" ||
-                prefabName == "Level (Locked Altitude)" ||
-                prefabName == "Soften Terrain" ||
-                prefabName == "Instant Plateau" ||
-                prefabName == "Clear Debris" ||
-                prefabName == "Quench Lava")
+                displayName == "Smooth Ramp" ||
+                displayName == "Restore Terrain" ||
+                displayName == "Level (Locked Altitude)" ||
+                displayName == "Soften Terrain" ||
+                displayName == "Instant Plateau" ||
+                displayName == "Clear Debris" ||
+                displayName == "Quench Lava")
             {
                 _terrainToolPieceCache[targetId] = true;
                 return true;
@@ -274,8 +274,8 @@ namespace SmarterHoe.CustomPieces
                 goName.StartsWith("raise") || targetGO.name.StartsWith("raise") ||
                 goName.StartsWith("cultivate") || targetGO.name.StartsWith("cultivate") ||
                 goName.StartsWith("replant") || targetGO.name.StartsWith("replant") ||
-                prefabName == "$piece_cultivate" || prefabName == "$piece_replant" ||
-                prefabName == "Cultivate" || prefabName == "Replant" ||
+                displayName == "$piece_cultivate" || displayName == "$piece_replant" ||
+                displayName == "Cultivate" || displayName == "Replant" ||
                 (piece != null && piece.m_harvest))
             {
                 _terrainToolPieceCache[targetId] = true;
