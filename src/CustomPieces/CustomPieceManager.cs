@@ -921,8 +921,8 @@ namespace SmarterHoe.CustomPieces
 
             Sprite baseIcon = basePiece != null ? basePiece.m_icon : null;
 
-            Sprite icon2 = null;
-            Sprite icon3 = null;
+            Sprite pavedRoadIcon = null;
+            Sprite pathIcon = null;
 
             // When several pieces share a prefix, the last one in table order supplies the icon. A
             // mud_road icon here replaces the basePiece icon.
@@ -931,11 +931,11 @@ namespace SmarterHoe.CustomPieces
                 if (p == null) continue;
                 if (p.name.StartsWith("paved_road"))
                 {
-                    icon2 = p.GetComponent<Piece>()?.m_icon;
+                    pavedRoadIcon = p.GetComponent<Piece>()?.m_icon;
                 }
                 if (p.name.StartsWith("path"))
                 {
-                    icon3 = p.GetComponent<Piece>()?.m_icon;
+                    pathIcon = p.GetComponent<Piece>()?.m_icon;
                 }
                 if (p.name.StartsWith("mud_road"))
                 {
@@ -945,13 +945,13 @@ namespace SmarterHoe.CustomPieces
 
             // Each icon has a fallback chain, so a missing paved_road or path icon falls back to
             // the base icon.
-            var restoreIcon = IconLoader.GetRestoreIcon(icon3 ?? baseIcon);
-            var rampIcon = IconLoader.GetRampIcon(icon2 ?? icon3 ?? baseIcon);
+            var restoreIcon = IconLoader.GetRestoreIcon(pathIcon ?? baseIcon);
+            var rampIcon = IconLoader.GetRampIcon(pavedRoadIcon ?? pathIcon ?? baseIcon);
             var altitudeLockIcon = IconLoader.GetAltitudeLockIcon(baseIcon);
             var softenIcon = IconLoader.GetSoftenIcon(baseIcon);
             var instantPlateauIcon = IconLoader.GetInstantPlateauIcon(baseIcon);
             var clearDebrisIcon = IconLoader.GetClearDebrisIcon(baseIcon);
-            var quenchLavaIcon = IconLoader.GetQuenchLavaIcon(icon2 ?? baseIcon);
+            var quenchLavaIcon = IconLoader.GetQuenchLavaIcon(pavedRoadIcon ?? baseIcon);
 
             if (ResetTerrainPrefab == null)
             {
