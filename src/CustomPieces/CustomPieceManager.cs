@@ -407,11 +407,11 @@ namespace SmarterHoe.CustomPieces
             // The lava tool is shown under the ten_percent cost mode, with the no-cost cheat, or
             // once the volcanic biome is known. The same three-way test appears in EnsureAvailable
             // and AddAvailableCustomPieces and must stay identical.
-            bool hasDiscoveredAshlands = (SmarterHoe.Plugin.CostMode == ResourceCostMode.Freebuild)
+            bool quenchLavaUnlocked = (SmarterHoe.Plugin.CostMode == ResourceCostMode.Freebuild)
                 || (Player.m_localPlayer != null && Player.m_localPlayer.NoCostCheat())
                 || HasDiscoveredAshlands(Player.m_localPlayer);
 
-            if (hasDiscoveredAshlands && QuenchLavaPrefab != null && !pieceTable.m_pieces.Contains(QuenchLavaPrefab))
+            if (quenchLavaUnlocked && QuenchLavaPrefab != null && !pieceTable.m_pieces.Contains(QuenchLavaPrefab))
             {
                 pieceTable.m_pieces.Add(QuenchLavaPrefab);
             }
@@ -611,7 +611,7 @@ namespace SmarterHoe.CustomPieces
 
             pieceTable.m_pieces.RemoveAll(p => p == null);
 
-            bool hasDiscoveredAshlands = (SmarterHoe.Plugin.CostMode == ResourceCostMode.Freebuild)
+            bool quenchLavaUnlocked = (SmarterHoe.Plugin.CostMode == ResourceCostMode.Freebuild)
                 || (Player.m_localPlayer != null && Player.m_localPlayer.NoCostCheat())
                 || HasDiscoveredAshlands(Player.m_localPlayer);
 
@@ -627,11 +627,11 @@ namespace SmarterHoe.CustomPieces
 
             // When the lava gate is closed, Quench Lava is actively removed from every list.
             // Otherwise an earlier injection would keep showing it.
-            if (hasDiscoveredAshlands && QuenchLavaPrefab != null)
+            if (quenchLavaUnlocked && QuenchLavaPrefab != null)
             {
                 prefabsToEnsure.Add(QuenchLavaPrefab);
             }
-            else if (!hasDiscoveredAshlands && QuenchLavaPrefab != null)
+            else if (!quenchLavaUnlocked && QuenchLavaPrefab != null)
             {
                 pieceTable.m_pieces?.Remove(QuenchLavaPrefab);
                 Piece p = QuenchLavaPrefab.GetComponent<Piece>();
@@ -747,7 +747,7 @@ namespace SmarterHoe.CustomPieces
 
             HoePieceTable = pieceTable;
 
-            bool hasDiscoveredAshlands = (SmarterHoe.Plugin.CostMode == ResourceCostMode.Freebuild)
+            bool quenchLavaUnlocked = (SmarterHoe.Plugin.CostMode == ResourceCostMode.Freebuild)
                 || (Player.m_localPlayer != null && Player.m_localPlayer.NoCostCheat())
                 || HasDiscoveredAshlands(Player.m_localPlayer);
 
@@ -761,11 +761,11 @@ namespace SmarterHoe.CustomPieces
                 ClearDebrisPrefab
             };
 
-            if (hasDiscoveredAshlands && QuenchLavaPrefab != null)
+            if (quenchLavaUnlocked && QuenchLavaPrefab != null)
             {
                 prefabsToInject.Add(QuenchLavaPrefab);
             }
-            else if (!hasDiscoveredAshlands && QuenchLavaPrefab != null)
+            else if (!quenchLavaUnlocked && QuenchLavaPrefab != null)
             {
                 Piece p = QuenchLavaPrefab.GetComponent<Piece>();
                 if (p != null)
