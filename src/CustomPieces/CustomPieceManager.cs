@@ -540,14 +540,14 @@ namespace SmarterHoe.CustomPieces
             int count = 0;
             for (int i = 0; i < cultivatorTable.m_pieces.Count; i++)
             {
-                GameObject cPiece = cultivatorTable.m_pieces[i];
-                if (cPiece == null) continue;
+                GameObject cultivatorPiece = cultivatorTable.m_pieces[i];
+                if (cultivatorPiece == null) continue;
 
                 // Pieces are shared by reference, not cloned, and Contains keeps repeated syncs
                 // from adding duplicates.
-                if (!hoeTable.m_pieces.Contains(cPiece))
+                if (!hoeTable.m_pieces.Contains(cultivatorPiece))
                 {
-                    hoeTable.m_pieces.Add(cPiece);
+                    hoeTable.m_pieces.Add(cultivatorPiece);
                     count++;
                 }
             }
