@@ -302,28 +302,28 @@ namespace SmarterHoe.UI
                     string gridStatus = Plugin.FarmingGridEnabled ? $"<color=#88FF88>{Loc("ON")}</color>" : $"<color=#CCCCCC>{Loc("Single")}</color>";
                     // The Plant may sit on a child object, so the piece's children are searched
                     // when the root has none.
-                    Plant tPlant = piece.GetComponent<Plant>() ?? piece.GetComponentInChildren<Plant>();
+                    Plant plant = piece.GetComponent<Plant>() ?? piece.GetComponentInChildren<Plant>();
                     // Spacing comes from the grid visualizer singleton, which must already exist
                     // when this tooltip is built. A zero spacing would make the divisions below
                     // meaningless.
-                    float tSpacing = Visuals.FarmingGridVisualizer.Instance.GetPlantSpacing(tPlant, piece);
+                    float spacing = Visuals.FarmingGridVisualizer.Instance.GetPlantSpacing(plant, piece);
                     // The row cap is at least 8 even when the maximum brush radius allows fewer
                     // rows.
-                    int tMaxRows = Mathf.Max(8, Mathf.FloorToInt(Plugin.MaxBrushRadius / tSpacing));
+                    int maxRows = Mathf.Max(8, Mathf.FloorToInt(Plugin.MaxBrushRadius / spacing));
                     // Rows on each side of the center, e.g. radius 5m and spacing 2m give 2 rows.
-                    int tRows = Mathf.Clamp(Mathf.FloorToInt(Plugin.FarmingGridRadius / tSpacing), 0, tMaxRows);
+                    int rows = Mathf.Clamp(Mathf.FloorToInt(Plugin.FarmingGridRadius / spacing), 0, maxRows);
                     // Full side count including the center, e.g. 2 rows gives 5.
-                    int tSide = tRows * 2 + 1;
+                    int side = rows * 2 + 1;
                     // Estimated crop count: 1 with no rows; square gives side squared (5 gives
                     // 25); circle gives pi times (radius/spacing) squared, at least 1 (radius 5m,
                     // spacing 2m gives about 20). The circle estimate ignores the row cap.
-                    int tTotal = tRows == 0 ? 1 : (Plugin.BrushShape == BrushShape.Square ? (tSide * tSide) : Mathf.Max(1, Mathf.RoundToInt(Mathf.PI * (Plugin.FarmingGridRadius / tSpacing) * (Plugin.FarmingGridRadius / tSpacing))));
+                    int estimatedCrops = rows == 0 ? 1 : (Plugin.BrushShape == BrushShape.Square ? (side * side) : Mathf.Max(1, Mathf.RoundToInt(Mathf.PI * (Plugin.FarmingGridRadius / spacing) * (Plugin.FarmingGridRadius / spacing))));
                     
                     string chestKeys = Plugin.PullSeedsFromNearbyChests ? $" | <color=#88FF88>{Loc("Chests")}: ON</color>" : "";
                     
                     sb.AppendLine($"{KeyTag(KeyCode.Mouse0)} {Loc("Batch Plant Valid Grid Spots")}");
                     sb.AppendLine($"{KeyTag(Plugin.FarmingGridToggleKey)} {Loc("Toggle Grid")} ({gridStatus}){Sep}{KeyTag(Plugin.ToggleBrushShapeKey)} {Loc("Shape")} ({shapeName})");
-                    sb.AppendLine($"{KeyTag(Plugin.AreaKey)} {Loc("or")} {KeyTag("Alt+Scroll")} / {KeyTag(sizeKeys)} {Loc("Grid Radius")}: <b>{Plugin.FarmingGridRadius:F1}m</b> (~{tTotal} {Loc("crops")}{chestKeys})");
+                    sb.AppendLine($"{KeyTag(Plugin.AreaKey)} {Loc("or")} {KeyTag("Alt+Scroll")} / {KeyTag(sizeKeys)} {Loc("Grid Radius")}: <b>{Plugin.FarmingGridRadius:F1}m</b> (~{estimatedCrops} {Loc("crops")}{chestKeys})");
                     sb.AppendLine($"{KeyTag("Shift+" + FormatKey(Plugin.AreaHarvestKey))} {Loc("Area Harvest")} ({Plugin.AreaHarvestRadius:F1}m)");
                     sb.Append($"<color=#88FF88>{Loc("Row Snapping")}:</color> {Loc("Auto-Aligns (Hold Shift for Free)")}{Sep}{KeyTag(undoKey)} {Loc("Undo Batch (Refunds Seeds)")}");
                     break;
