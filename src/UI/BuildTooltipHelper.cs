@@ -319,11 +319,11 @@ namespace SmarterHoe.UI
                     // spacing 2m gives about 20). The circle estimate ignores the row cap.
                     int estimatedCrops = rows == 0 ? 1 : (Plugin.BrushShape == BrushShape.Square ? (side * side) : Mathf.Max(1, Mathf.RoundToInt(Mathf.PI * (Plugin.FarmingGridRadius / spacing) * (Plugin.FarmingGridRadius / spacing))));
                     
-                    string chestKeys = Plugin.PullSeedsFromNearbyChests ? $" | <color=#88FF88>{Loc("Chests")}: ON</color>" : "";
+                    string chestStatus = Plugin.PullSeedsFromNearbyChests ? $" | <color=#88FF88>{Loc("Chests")}: ON</color>" : "";
                     
                     sb.AppendLine($"{KeyTag(KeyCode.Mouse0)} {Loc("Batch Plant Valid Grid Spots")}");
                     sb.AppendLine($"{KeyTag(Plugin.FarmingGridToggleKey)} {Loc("Toggle Grid")} ({gridStatus}){Sep}{KeyTag(Plugin.ToggleBrushShapeKey)} {Loc("Shape")} ({shapeName})");
-                    sb.AppendLine($"{KeyTag(Plugin.AreaKey)} {Loc("or")} {KeyTag("Alt+Scroll")} / {KeyTag(sizeKeys)} {Loc("Grid Radius")}: <b>{Plugin.FarmingGridRadius:F1}m</b> (~{estimatedCrops} {Loc("crops")}{chestKeys})");
+                    sb.AppendLine($"{KeyTag(Plugin.AreaKey)} {Loc("or")} {KeyTag("Alt+Scroll")} / {KeyTag(sizeKeys)} {Loc("Grid Radius")}: <b>{Plugin.FarmingGridRadius:F1}m</b> (~{estimatedCrops} {Loc("crops")}{chestStatus})");
                     sb.AppendLine($"{KeyTag("Shift+" + FormatKey(Plugin.AreaHarvestKey))} {Loc("Area Harvest")} ({Plugin.AreaHarvestRadius:F1}m)");
                     sb.Append($"<color=#88FF88>{Loc("Row Snapping")}:</color> {Loc("Auto-Aligns (Hold Shift for Free)")}{Sep}{KeyTag(undoKey)} {Loc("Undo Batch (Refunds Seeds)")}");
                     break;
