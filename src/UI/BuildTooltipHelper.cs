@@ -210,8 +210,7 @@ namespace SmarterHoe.UI
             System.Text.StringBuilder sb = new System.Text.StringBuilder();
             sb.AppendLine();
             // Condensed font size down to 80% with tighter 110% line spacing to share screen space between Vanilla Cost list and controls
-            var tooltipStyle = "<size=80%><line-height=110%><color=#55DDFF><b>--- " + Loc("SmarterHoe Controls") + " ---</b></color>";
-            sb.AppendLine(tooltipStyle);
+            sb.AppendLine("<size=80%><line-height=110%><color=#55DDFF><b>--- " + Loc("SmarterHoe Controls") + " ---</b></color>");
 
             // Each case ends with Append rather than AppendLine, so the closing size tag below
             // stays on the last line.
