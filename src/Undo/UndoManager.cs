@@ -339,8 +339,8 @@ namespace SmarterHoe.Undo
                                 GameObject maybePrefab = ObjectDB.instance.m_items[i];
                                 if (maybePrefab != null)
                                 {
-                                    ItemDrop id = maybePrefab.GetComponent<ItemDrop>();
-                                    if (id != null && id.m_itemData != null && id.m_itemData.m_shared != null && id.m_itemData.m_shared.m_name == entry.RefundItemName)
+                                    ItemDrop itemDrop = maybePrefab.GetComponent<ItemDrop>();
+                                    if (itemDrop != null && itemDrop.m_itemData != null && itemDrop.m_itemData.m_shared != null && itemDrop.m_itemData.m_shared.m_name == entry.RefundItemName)
                                     {
                                         refundPrefab = maybePrefab;
                                         break;
