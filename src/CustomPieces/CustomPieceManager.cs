@@ -184,16 +184,16 @@ namespace SmarterHoe.CustomPieces
 
             string goName = piece.name;
             // m_name may be null, so it is compared as "" and never matches.
-            string prefabName = piece.m_name ?? "";
+            string displayName = piece.m_name ?? "";
 
             return goName.StartsWith("SmarterHoe_") ||
-                   prefabName == "Restore Terrain" ||
-                   prefabName == "Smooth Ramp" ||
-                   prefabName == "Level (Locked Altitude)" ||
-                   prefabName == "Soften Terrain" ||
-                   prefabName == "Instant Plateau" ||
-                   prefabName == "Clear Debris" ||
-                   prefabName == "Quench Lava";
+                   displayName == "Restore Terrain" ||
+                   displayName == "Smooth Ramp" ||
+                   displayName == "Level (Locked Altitude)" ||
+                   displayName == "Soften Terrain" ||
+                   displayName == "Instant Plateau" ||
+                   displayName == "Clear Debris" ||
+                   displayName == "Quench Lava";
         }
 
         public static bool IsCustomPiece(GameObject go)
@@ -223,17 +223,7 @@ namespace SmarterHoe.CustomPieces
                 return false;
             }
 
-            GameObject temp;
-            if (go != null)
-            {
-                temp = go;
-            }
-            else
-            {
-                temp = piece?.gameObject;
-            }
-
-            GameObject targetGO = temp;
+            GameObject targetGO = go != null ? go : piece?.gameObject;
 
             if (targetGO == null)
             {
@@ -243,8 +233,7 @@ namespace SmarterHoe.CustomPieces
             // The cache key is the Piece's instance id when one is given, else the GameObject's.
             // The same object looked up both ways therefore gets two separate entries.
             int targetId = piece != null ? piece.GetInstanceID() : targetGO.GetInstanceID();
-            bool cachedResult;
-            if (_terrainToolPieceCache.TryGetValue(targetId, out cachedResult))
+            if (_terrainToolPieceCache.TryGetValue(targetId, out bool cachedResult))
             {
                 return cachedResult;
             }
@@ -260,18 +249,18 @@ namespace SmarterHoe.CustomPieces
             }
 
             string goName = piece != null ? piece.name : targetGO.name;
-            string prefabName = piece != null ? (piece.m_name ?? "") : "";
+            string displayName = piece != null ? (piece.m_name ?? "") : "";
 
             // 1. Check name and prefab name containment
             if (goName.StartsWith("SmarterHoe_") ||
                 targetGO.name.StartsWith("SmarterHoe_") ||
-                prefabName == "Smooth Ramp" ||
-                prefabName == "Restore Terrain" ||
-                prefabName == "Level (Locked Altitude)" ||
-                prefabName == "Soften Terrain" ||
-                prefabName == "Instant Plateau" ||
-                prefabName == "Clear Debris" ||
-                prefabName == "Quench Lava")
+                displayName == "Smooth Ramp" ||
+                displayName == "Restore Terrain" ||
+                displayName == "Level (Locked Altitude)" ||
+                displayName == "Soften Terrain" ||
+                displayName == "Instant Plateau" ||
+                displayName == "Clear Debris" ||
+                displayName == "Quench Lava")
             {
                 _terrainToolPieceCache[targetId] = true;
                 return true;
@@ -285,8 +274,8 @@ namespace SmarterHoe.CustomPieces
                 goName.StartsWith("raise") || targetGO.name.StartsWith("raise") ||
                 goName.StartsWith("cultivate") || targetGO.name.StartsWith("cultivate") ||
                 goName.StartsWith("replant") || targetGO.name.StartsWith("replant") ||
-                prefabName == "$piece_cultivate" || prefabName == "$piece_replant" ||
-                prefabName == "Cultivate" || prefabName == "Replant" ||
+                displayName == "$piece_cultivate" || displayName == "$piece_replant" ||
+                displayName == "Cultivate" || displayName == "Replant" ||
                 (piece != null && piece.m_harvest))
             {
                 _terrainToolPieceCache[targetId] = true;
@@ -418,11 +407,11 @@ namespace SmarterHoe.CustomPieces
             // The lava tool is shown under the ten_percent cost mode, with the no-cost cheat, or
             // once the volcanic biome is known. The same three-way test appears in EnsureAvailable
             // and AddAvailableCustomPieces and must stay identical.
-            bool hasDiscoveredAshlands = (SmarterHoe.Plugin.CostMode == ResourceCostMode.Freebuild)
+            bool quenchLavaUnlocked = (SmarterHoe.Plugin.CostMode == ResourceCostMode.Freebuild)
                 || (Player.m_localPlayer != null && Player.m_localPlayer.NoCostCheat())
                 || HasDiscoveredAshlands(Player.m_localPlayer);
 
-            if (hasDiscoveredAshlands && QuenchLavaPrefab != null && !pieceTable.m_pieces.Contains(QuenchLavaPrefab))
+            if (quenchLavaUnlocked && QuenchLavaPrefab != null && !pieceTable.m_pieces.Contains(QuenchLavaPrefab))
             {
                 pieceTable.m_pieces.Add(QuenchLavaPrefab);
             }
@@ -551,14 +540,14 @@ namespace SmarterHoe.CustomPieces
             int count = 0;
             for (int i = 0; i < cultivatorTable.m_pieces.Count; i++)
             {
-                GameObject cPiece = cultivatorTable.m_pieces[i];
-                if (cPiece == null) continue;
+                GameObject cultivatorPiece = cultivatorTable.m_pieces[i];
+                if (cultivatorPiece == null) continue;
 
                 // Pieces are shared by reference, not cloned, and Contains keeps repeated syncs
                 // from adding duplicates.
-                if (!hoeTable.m_pieces.Contains(cPiece))
+                if (!hoeTable.m_pieces.Contains(cultivatorPiece))
                 {
-                    hoeTable.m_pieces.Add(cPiece);
+                    hoeTable.m_pieces.Add(cultivatorPiece);
                     count++;
                 }
             }
@@ -622,7 +611,7 @@ namespace SmarterHoe.CustomPieces
 
             pieceTable.m_pieces.RemoveAll(p => p == null);
 
-            bool hasDiscoveredAshlands = (SmarterHoe.Plugin.CostMode == ResourceCostMode.Freebuild)
+            bool quenchLavaUnlocked = (SmarterHoe.Plugin.CostMode == ResourceCostMode.Freebuild)
                 || (Player.m_localPlayer != null && Player.m_localPlayer.NoCostCheat())
                 || HasDiscoveredAshlands(Player.m_localPlayer);
 
@@ -638,11 +627,11 @@ namespace SmarterHoe.CustomPieces
 
             // When the lava gate is closed, Quench Lava is actively removed from every list.
             // Otherwise an earlier injection would keep showing it.
-            if (hasDiscoveredAshlands && QuenchLavaPrefab != null)
+            if (quenchLavaUnlocked && QuenchLavaPrefab != null)
             {
                 prefabsToEnsure.Add(QuenchLavaPrefab);
             }
-            else if (!hasDiscoveredAshlands && QuenchLavaPrefab != null)
+            else if (!quenchLavaUnlocked && QuenchLavaPrefab != null)
             {
                 pieceTable.m_pieces?.Remove(QuenchLavaPrefab);
                 Piece p = QuenchLavaPrefab.GetComponent<Piece>();
@@ -758,7 +747,7 @@ namespace SmarterHoe.CustomPieces
 
             HoePieceTable = pieceTable;
 
-            bool hasDiscoveredAshlands = (SmarterHoe.Plugin.CostMode == ResourceCostMode.Freebuild)
+            bool quenchLavaUnlocked = (SmarterHoe.Plugin.CostMode == ResourceCostMode.Freebuild)
                 || (Player.m_localPlayer != null && Player.m_localPlayer.NoCostCheat())
                 || HasDiscoveredAshlands(Player.m_localPlayer);
 
@@ -772,11 +761,11 @@ namespace SmarterHoe.CustomPieces
                 ClearDebrisPrefab
             };
 
-            if (hasDiscoveredAshlands && QuenchLavaPrefab != null)
+            if (quenchLavaUnlocked && QuenchLavaPrefab != null)
             {
                 prefabsToInject.Add(QuenchLavaPrefab);
             }
-            else if (!hasDiscoveredAshlands && QuenchLavaPrefab != null)
+            else if (!quenchLavaUnlocked && QuenchLavaPrefab != null)
             {
                 Piece p = QuenchLavaPrefab.GetComponent<Piece>();
                 if (p != null)
@@ -932,8 +921,8 @@ namespace SmarterHoe.CustomPieces
 
             Sprite baseIcon = basePiece != null ? basePiece.m_icon : null;
 
-            Sprite icon2 = null;
-            Sprite icon3 = null;
+            Sprite pavedRoadIcon = null;
+            Sprite pathIcon = null;
 
             // When several pieces share a prefix, the last one in table order supplies the icon. A
             // mud_road icon here replaces the basePiece icon.
@@ -942,11 +931,11 @@ namespace SmarterHoe.CustomPieces
                 if (p == null) continue;
                 if (p.name.StartsWith("paved_road"))
                 {
-                    icon2 = p.GetComponent<Piece>()?.m_icon;
+                    pavedRoadIcon = p.GetComponent<Piece>()?.m_icon;
                 }
                 if (p.name.StartsWith("path"))
                 {
-                    icon3 = p.GetComponent<Piece>()?.m_icon;
+                    pathIcon = p.GetComponent<Piece>()?.m_icon;
                 }
                 if (p.name.StartsWith("mud_road"))
                 {
@@ -956,13 +945,13 @@ namespace SmarterHoe.CustomPieces
 
             // Each icon has a fallback chain, so a missing paved_road or path icon falls back to
             // the base icon.
-            var restoreIcon = IconLoader.GetRestoreIcon(icon3 ?? baseIcon);
-            var rampIcon = IconLoader.GetRampIcon(icon2 ?? icon3 ?? baseIcon);
+            var restoreIcon = IconLoader.GetRestoreIcon(pathIcon ?? baseIcon);
+            var rampIcon = IconLoader.GetRampIcon(pavedRoadIcon ?? pathIcon ?? baseIcon);
             var altitudeLockIcon = IconLoader.GetAltitudeLockIcon(baseIcon);
             var softenIcon = IconLoader.GetSoftenIcon(baseIcon);
             var instantPlateauIcon = IconLoader.GetInstantPlateauIcon(baseIcon);
             var clearDebrisIcon = IconLoader.GetClearDebrisIcon(baseIcon);
-            var quenchLavaIcon = IconLoader.GetQuenchLavaIcon(icon2 ?? baseIcon);
+            var quenchLavaIcon = IconLoader.GetQuenchLavaIcon(pavedRoadIcon ?? baseIcon);
 
             if (ResetTerrainPrefab == null)
             {
