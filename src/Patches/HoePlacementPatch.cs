@@ -317,8 +317,8 @@ public static class HoePlacementPatch
         {
             // In balanced survival mode only ramp and paint pieces cost stone. Chest stone counts
             // only when the inventory falls short.
-            int requiredStone = Plugin.GetTerrainPieceStoneCost(selectedPiece ?? _cachedPiece, out bool isRamp, out bool isPaint);
-            if (isRamp || isPaint)
+            int requiredStone = Plugin.GetTerrainPieceStoneCost(selectedPiece ?? _cachedPiece, out bool isRaise, out bool isPave);
+            if (isRaise || isPave)
             {
                 int availableStone = __instance.GetInventory()?.CountItems("$item_stone", -1, true) ?? 0;
                 if (availableStone < requiredStone && Plugin.PullSeedsFromNearbyChests)
