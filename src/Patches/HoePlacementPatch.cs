@@ -108,9 +108,9 @@ public static class HoePlacementPatch
                     return;
                 }
 
-                if (Plugin.FarmingGridEnabled && Plugin.IsPlantOrPickablePiece(_cachedPiece, out Plant prePlant, out _))
+                if (Plugin.FarmingGridEnabled && Plugin.IsPlantOrPickablePiece(_cachedPiece, out Plant plant, out _))
                 {
-                    UpdateFarmingGridWithCostCheck(__instance, _cachedPiece, prePlant, ghost);
+                    UpdateFarmingGridWithCostCheck(__instance, _cachedPiece, plant, ghost);
                 }
                 else
                 {
@@ -172,9 +172,9 @@ public static class HoePlacementPatch
                 return;
             }
 
-            if (_cachedPiece != null && Plugin.FarmingGridEnabled && Plugin.IsPlantOrPickablePiece(_cachedPiece, out Plant fgPlant, out _))
+            if (_cachedPiece != null && Plugin.FarmingGridEnabled && Plugin.IsPlantOrPickablePiece(_cachedPiece, out Plant plant, out _))
             {
-                UpdateFarmingGridWithCostCheck(__instance, _cachedPiece, fgPlant, ghost);
+                UpdateFarmingGridWithCostCheck(__instance, _cachedPiece, plant, ghost);
             }
             else
             {
