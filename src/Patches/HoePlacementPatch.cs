@@ -302,10 +302,10 @@ public static class HoePlacementPatch
             }
         }
 
-        int currentCostMode = isCultivatorActive ? (int)Plugin.CultivatorCostMode : (int)Plugin.CostMode;
+        ResourceCostMode currentCostMode = isCultivatorActive ? Plugin.CultivatorCostMode : Plugin.CostMode;
         // With costs waived, the missing crafting-station state is cleared so the piece can still
         // be placed.
-        if (currentCostMode == (int)ResourceCostMode.Freebuild || __instance.NoCostCheat())
+        if (currentCostMode == ResourceCostMode.Freebuild || __instance.NoCostCheat())
         {
             if (__instance.m_placementStatus == Player.PlacementStatus.ExtensionMissingStation)
             {
@@ -313,7 +313,7 @@ public static class HoePlacementPatch
                 __instance.SetPlacementGhostValid(true);
             }
         }
-        else if (currentCostMode == (int)ResourceCostMode.BalancedSurvival)
+        else if (currentCostMode == ResourceCostMode.BalancedSurvival)
         {
             // In balanced survival mode only ramp and paint pieces cost stone. Chest stone counts
             // only when the inventory falls short.
@@ -370,8 +370,7 @@ public static class HoePlacementPatch
         }
         else
         {
-            int currentCostMode = (int)Plugin.CultivatorCostMode;
-            if (currentCostMode == (int)ResourceCostMode.Freebuild || player.NoCostCheat()) return;
+            if (Plugin.CultivatorCostMode == ResourceCostMode.Freebuild || player.NoCostCheat()) return;
 
             if (Plugin.CultivatorCostMode == ResourceCostMode.BalancedSurvival)
             {
