@@ -113,12 +113,12 @@ namespace SmarterHoe.Patches
             }
 
             // 2. Intercept SmarterHoe custom piece names BEFORE any vanilla TerrainComp lookup can fail
-            string pName = piece.name;
-            string pHudName = piece.m_name ?? "";
+            string pieceName = piece.name;
+            string pieceDisplayName = piece.m_name ?? "";
 
             // Custom tools are matched by prefab name prefix or display name, and each returns
             // false so the original never looks for a TerrainComp they do not have.
-            bool isResetPiece = pName.StartsWith("SmarterHoe_ResetTerrain") || pHudName == "Restore Terrain";
+            bool isResetPiece = pieceName.StartsWith("SmarterHoe_ResetTerrain") || pieceDisplayName == "Restore Terrain";
             if (isResetPiece)
             {
                 Plugin.LogDebugAction($"PlacePiece: Intercepted by ResetTerrain at {pos:F1}");
@@ -127,7 +127,7 @@ namespace SmarterHoe.Patches
                 return false; // Skip original
             }
 
-            bool isRampPiece = pName.StartsWith("SmarterHoe_Ramp") || pHudName == "Smooth Ramp";
+            bool isRampPiece = pieceName.StartsWith("SmarterHoe_Ramp") || pieceDisplayName == "Smooth Ramp";
             if (isRampPiece)
             {
                 Plugin.LogDebugAction($"PlacePiece: Intercepted by RampPieceClick at {pos:F1}");
@@ -136,7 +136,7 @@ namespace SmarterHoe.Patches
                 return false; // Skip original
             }
 
-            bool isAltitudeLockPiece = pName.StartsWith("SmarterHoe_AltitudeLock") || pHudName == "Level (Locked Altitude)";
+            bool isAltitudeLockPiece = pieceName.StartsWith("SmarterHoe_AltitudeLock") || pieceDisplayName == "Level (Locked Altitude)";
             if (isAltitudeLockPiece)
             {
                 Plugin.LogDebugAction($"PlacePiece: Intercepted by AltitudeLockClick at {pos:F1} (targetAlt: {(Plugin.AltitudeLockEnabled ? Plugin.LockedAltitude : pos.y):F2}m)");
@@ -145,7 +145,7 @@ namespace SmarterHoe.Patches
                 return false; // Skip original
             }
 
-            bool isSmoothPiece = pName.StartsWith("SmarterHoe_SmoothTerrain") || pHudName == "Soften Terrain";
+            bool isSmoothPiece = pieceName.StartsWith("SmarterHoe_SmoothTerrain") || pieceDisplayName == "Soften Terrain";
             if (isSmoothPiece)
             {
                 Plugin.LogDebugAction($"PlacePiece: Intercepted by SmoothTerrain at {pos:F1}");
@@ -154,7 +154,7 @@ namespace SmarterHoe.Patches
                 return false; // Skip original
             }
 
-            bool isPlateauPiece = pName.StartsWith("SmarterHoe_InstantPlateau") || pHudName == "Instant Plateau";
+            bool isPlateauPiece = pieceName.StartsWith("SmarterHoe_InstantPlateau") || pieceDisplayName == "Instant Plateau";
             if (isPlateauPiece)
             {
                 Plugin.LogDebugAction($"PlacePiece: Intercepted by InstantPlateauClick at {pos:F1}");
@@ -163,7 +163,7 @@ namespace SmarterHoe.Patches
                 return false; // Skip original
             }
 
-            bool isDebrisPiece = pName.StartsWith("SmarterHoe_ClearDebris") || pHudName == "Clear Debris";
+            bool isDebrisPiece = pieceName.StartsWith("SmarterHoe_ClearDebris") || pieceDisplayName == "Clear Debris";
             if (isDebrisPiece)
             {
                 Plugin.LogDebugAction($"PlacePiece: Intercepted by ClearDebris at {pos:F1}");
@@ -172,7 +172,7 @@ namespace SmarterHoe.Patches
                 return false; // Skip original
             }
 
-            bool isQuenchPiece = pName.StartsWith("SmarterHoe_QuenchLava") || pHudName == "Quench Lava";
+            bool isQuenchPiece = pieceName.StartsWith("SmarterHoe_QuenchLava") || pieceDisplayName == "Quench Lava";
             if (isQuenchPiece)
             {
                 Plugin.LogDebugAction($"PlacePiece: Intercepted by QuenchLava at {pos:F1}");
@@ -187,7 +187,7 @@ namespace SmarterHoe.Patches
 
             // Anything counts as level ground if it is the mud road, its display name contains
             // "level", or its terrain op or modifier levels without raising.
-            bool isLevelPiece = pName.StartsWith("mud_road") || pHudName == "$piece_mudroad" || pHudName.IndexOf("level", StringComparison.OrdinalIgnoreCase) >= 0 ||
+            bool isLevelPiece = pieceName.StartsWith("mud_road") || pieceDisplayName == "$piece_mudroad" || pieceDisplayName.IndexOf("level", StringComparison.OrdinalIgnoreCase) >= 0 ||
                                 (pieceTerrainOp != null && pieceTerrainOp.m_settings?.m_level == true && pieceTerrainOp.m_settings?.m_raise != true) ||
                                 (pieceTerrainModifier != null && pieceTerrainModifier.m_level);
 
@@ -197,7 +197,7 @@ namespace SmarterHoe.Patches
             // height wins over the clicked height.
             if (Plugin.AltitudeLockEnabled && isLevelGroundPiece)
             {
-                Plugin.LogDebugAction($"PlacePiece: Terrain tool ({pName}) intercepted for Altitude Lock leveling at {Plugin.LockedAltitude:F2}m (radius: {Plugin.BrushRadius:F1}m)");
+                Plugin.LogDebugAction($"PlacePiece: Terrain tool ({pieceName}) intercepted for Altitude Lock leveling at {Plugin.LockedAltitude:F2}m (radius: {Plugin.BrushRadius:F1}m)");
                 Plugin.LevelTerrainAtAltitude(pos, Plugin.LockedAltitude, Plugin.BrushRadius, piece, rot);
                 TriggerAttackAnimation(__instance, doAttack);
                 return false; // skip original to prevent double terrain modification
@@ -264,13 +264,13 @@ namespace SmarterHoe.Patches
                     vanillaPieceTerrainOp.m_settings.m_paintRadius = Plugin.BrushRadius;
                 }
 
-                Plugin.LogDebugAction($"PlacePiece: Applied custom radius/height to vanilla TerrainOp on '{pName}' (radius: {Plugin.BrushRadius:F1}m, raiseDelta: {Plugin.SelectedRaiseHeight:F2}m)");
+                Plugin.LogDebugAction($"PlacePiece: Applied custom radius/height to vanilla TerrainOp on '{pieceName}' (radius: {Plugin.BrushRadius:F1}m, raiseDelta: {Plugin.SelectedRaiseHeight:F2}m)");
             }
 
             // 5. Register batch undo
             if (IsPlacingTerrainPiece)
             {
-                string undoDescription = !string.IsNullOrEmpty(pHudName) ? pHudName : pName;
+                string undoDescription = !string.IsNullOrEmpty(pieceDisplayName) ? pieceDisplayName : pieceName;
                 // A square brush records 1.45 times the radius so that its corners fall inside the
                 // undo area; a radius of 4 records 5.8.
                 float radius = Plugin.BrushShape == BrushShape.Square ? Plugin.BrushRadius * 1.45f : Plugin.BrushRadius;
