@@ -215,9 +215,9 @@ namespace SmarterHoe.Patches
             // Drain tool durability for heavier raise/flatten operations before the original method runs.
             if (costMode == ResourceCostMode.BalancedSurvival && !__instance.NoCostCheat() && !cheated)
             {
-                int stoneCost = Plugin.GetTerrainPieceStoneCost(piece, out bool isRaise, out bool isFlatten);
+                int stoneCost = Plugin.GetTerrainPieceStoneCost(piece, out bool isRaise, out bool isPave);
 
-                if (isRaise || isFlatten)
+                if (isRaise || isPave)
                 {
                     float polishingFactor = isRaise ? 2.0f : 1.0f;
                     float effectiveStone = stoneCost / polishingFactor;
