@@ -191,11 +191,9 @@ namespace SmarterHoe.Patches
                                 (pieceTerrainOp != null && pieceTerrainOp.m_settings?.m_level == true && pieceTerrainOp.m_settings?.m_raise != true) ||
                                 (pieceTerrainModifier != null && pieceTerrainModifier.m_level);
 
-            bool isLevelGroundPiece = isLevelPiece;
-
             // The locked-altitude check comes before instant flatten, so with both on, the locked
             // height wins over the clicked height.
-            if (Plugin.AltitudeLockEnabled && isLevelGroundPiece)
+            if (Plugin.AltitudeLockEnabled && isLevelPiece)
             {
                 Plugin.LogDebugAction($"PlacePiece: Terrain tool ({pieceName}) intercepted for Altitude Lock leveling at {Plugin.LockedAltitude:F2}m (radius: {Plugin.BrushRadius:F1}m)");
                 Plugin.LevelTerrainAtAltitude(pos, Plugin.LockedAltitude, Plugin.BrushRadius, piece, rot);
@@ -203,7 +201,7 @@ namespace SmarterHoe.Patches
                 return false; // skip original to prevent double terrain modification
             }
 
-            if (isLevelGroundPiece && Plugin.InstantFlattenVanilla)
+            if (isLevelPiece && Plugin.InstantFlattenVanilla)
             {
                 Plugin.LogDebugAction($"PlacePiece: Vanilla Level Ground intercepted for Instant Flatten leveling at {pos.y:F2}m (radius: {Plugin.BrushRadius:F1}m)");
                 Plugin.LevelTerrainAtAltitude(pos, pos.y, Plugin.BrushRadius, piece, rot);
