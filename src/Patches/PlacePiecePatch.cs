@@ -85,7 +85,7 @@ namespace SmarterHoe.Patches
             LastPlaceForward = rot * Vector3.forward;
             LastPlaceTime = Time.time;
 
-            // Robust SmarterHoe terrain tool check covering ResetTerrain, Ramps, Plateaus, and ALL vanilla Hoe terrain pieces
+            // SmarterHoe terrain tool check covering ResetTerrain, Ramps, Plateaus, and ALL vanilla Hoe terrain pieces
             IsPlacingTerrainPiece = CustomPieceManager.IsTerrainToolPiece(piece, piece.gameObject);
 
             ResourceCostMode costMode = cultivatorActive ? Plugin.CultivatorCostMode : Plugin.CostMode;
