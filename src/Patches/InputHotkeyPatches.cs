@@ -218,15 +218,15 @@ namespace SmarterHoe.Patches
                         return false;
                     }
 
-                    ResolvePlantSeedRequirement(__instance, piece, out string rName, out string rFullName, out int seedCountReq);
-                    if (!string.IsNullOrEmpty(rName))
+                    ResolvePlantSeedRequirement(__instance, piece, out string seedItemName, out string seedPrefabName, out int seedCountReq);
+                    if (!string.IsNullOrEmpty(seedItemName))
                     {
-                        int inventoryCount = __instance.GetInventory()?.CountItems(rName, -1, true) ?? 0;
+                        int inventoryCount = __instance.GetInventory()?.CountItems(seedItemName, -1, true) ?? 0;
                         // A lookup by name that finds nothing is retried with the full name, if
                         // that name differs.
-                        if (inventoryCount <= 0 && !string.IsNullOrEmpty(rFullName) && rFullName != rName)
+                        if (inventoryCount <= 0 && !string.IsNullOrEmpty(seedPrefabName) && seedPrefabName != seedItemName)
                         {
-                            inventoryCount = __instance.GetInventory()?.CountItems(rFullName, -1, true) ?? 0;
+                            inventoryCount = __instance.GetInventory()?.CountItems(seedPrefabName, -1, true) ?? 0;
                         }
 
                         int totalCount = inventoryCount;
@@ -234,7 +234,7 @@ namespace SmarterHoe.Patches
                         // required amount.
                         if (totalCount < seedCountReq && Plugin.PullSeedsFromNearbyChests)
                         {
-                            totalCount += SmarterHoe.Compatibility.NearbyChestsCompat.CountContainerSeeds(__instance, rName, rFullName);
+                            totalCount += SmarterHoe.Compatibility.NearbyChestsCompat.CountContainerSeeds(__instance, seedItemName, seedPrefabName);
                         }
 
                         if (totalCount < seedCountReq)
@@ -379,26 +379,26 @@ namespace SmarterHoe.Patches
                 // This is a single-plant placement
                 if (piece != null)
                 {
-                    ResolvePlantSeedRequirement(__instance, piece, out string rName, out string rFullName, out int rAmount);
+                    ResolvePlantSeedRequirement(__instance, piece, out string seedItemName, out string seedPrefabName, out int seedAmount);
                     
                     // Modify requirement amount dynamically to match the scaled amount
                     if (requirements != null && requirements.Length > 0 && requirements[0] != null)
                     {
                         // The requirement array is edited in place, so the original method
                         // consumes the scaled seed amount when it runs.
-                        if (requirements[0].m_amount != rAmount)
+                        if (requirements[0].m_amount != seedAmount)
                         {
-                            requirements[0].m_amount = rAmount;
+                            requirements[0].m_amount = seedAmount;
                         }
                     }
 
                     // Pull seeds from inventory and nearby chests unless an external container mod handles it
-                    if (Plugin.PullSeedsFromNearbyChests && !SmarterHoe.Compatibility.NearbyChestsCompat.IsExternalContainerModLoaded() && !string.IsNullOrEmpty(rName))
+                    if (Plugin.PullSeedsFromNearbyChests && !SmarterHoe.Compatibility.NearbyChestsCompat.IsExternalContainerModLoaded() && !string.IsNullOrEmpty(seedItemName))
                     {
                         // This path consumes seeds itself and skips the original, which would
                         // otherwise charge the inventory a second time.
-                        SmarterHoe.Compatibility.NearbyChestsCompat.PullSeeds(__instance, rName, rFullName, rAmount, out int invPulled, out int containerPulled);
-                        Plugin.LogDebugAction($"ResourceCost: ConsumeResources for single plant '{piece.name}' -> consumed {rAmount} '{rName}' ({invPulled} inv, {containerPulled} chests)");
+                        SmarterHoe.Compatibility.NearbyChestsCompat.PullSeeds(__instance, seedItemName, seedPrefabName, seedAmount, out int invPulled, out int containerPulled);
+                        Plugin.LogDebugAction($"ResourceCost: ConsumeResources for single plant '{piece.name}' -> consumed {seedAmount} '{seedItemName}' ({invPulled} inv, {containerPulled} chests)");
                         return false;
                     }
                 }
