@@ -118,11 +118,9 @@ namespace SmarterHoe.Patches
                 return true;
             }
 
-            Plant plant = null;
-            Pickable pickable;
             // A grid needs at least one active point. With no points the call goes on as a normal
             // single placement.
-            if (Plugin.IsPlantOrPickablePiece(piece, out plant, out pickable) && FarmingGridEnabled && Visuals.FarmingGridVisualizer.Instance.ActivePointCount >= 1)
+            if (Plugin.IsPlantOrPickablePiece(piece, out Plant plant, out _) && FarmingGridEnabled && Visuals.FarmingGridVisualizer.Instance.ActivePointCount >= 1)
             {
                 // This is a valid plant piece, and we have an active Farming Grid.
                 // Run the batch planting loop and skip the original method!
@@ -196,10 +194,8 @@ namespace SmarterHoe.Patches
             }
 
             // 1. Handle plant seeds cost
-            Plant plant = null;
-            Pickable pickable;
             if (!CustomPieces.CustomPieceManager.IsTerrainToolPiece(piece, piece.gameObject) &&
-                Plugin.IsPlantOrPickablePiece(piece, out plant, out pickable))
+                Plugin.IsPlantOrPickablePiece(piece, out _, out _))
             {
                 if (mode == Player.RequirementMode.CanBuild)
                 {
@@ -354,9 +350,7 @@ namespace SmarterHoe.Patches
             Piece piece = __instance.m_buildPieces?.GetSelectedPiece();
             
             // First, handle plant seed consumption
-            Plant plant = null;
-            Pickable pickable;
-            if (piece != null && !CustomPieces.CustomPieceManager.IsTerrainToolPiece(piece, piece.gameObject) && Plugin.IsPlantOrPickablePiece(piece, out plant, out pickable))
+            if (piece != null && !CustomPieces.CustomPieceManager.IsTerrainToolPiece(piece, piece.gameObject) && Plugin.IsPlantOrPickablePiece(piece, out _, out _))
             {
                 if (!IsHoeEquipped(__instance) && !IsCultivatorActive(__instance))
                 {
