@@ -45,19 +45,19 @@ namespace SmarterHoe.Patches
                 // below would use the vanilla radius and miss compilers at the edge of a large
                 // brush.
                 ApplyCustomRadius(__instance, BrushRadius);
-                float aRadius = __instance.GetRadius();
+                float radius = __instance.GetRadius();
                 _tempHeightmaps.Clear();
                 // A brush near a chunk border spans several heightmaps, so every overlapping one
                 // gets a compiler prepared, not just the one under the center.
-                Heightmap.FindHeightmap(__instance.transform.position, aRadius, _tempHeightmaps);
+                Heightmap.FindHeightmap(__instance.transform.position, radius, _tempHeightmaps);
                 for (int i = 0; i < _tempHeightmaps.Count; i++)
                 {
                     // GetAndCreateTerrainCompiler creates the compiler if the chunk has none yet,
                     // so the original Awake has a target to write into.
-                    TerrainComp aComp = _tempHeightmaps[i].GetAndCreateTerrainCompiler();
-                    if (aComp != null)
+                    TerrainComp terrainComp = _tempHeightmaps[i].GetAndCreateTerrainCompiler();
+                    if (terrainComp != null)
                     {
-                        Plugin.PrepareTerrainCompForWrite(aComp);
+                        Plugin.PrepareTerrainCompForWrite(terrainComp);
                     }
                 }
             }
@@ -75,17 +75,17 @@ namespace SmarterHoe.Patches
             {
                 // This reads the same widened radius that the prefix installed, so the flush
                 // covers exactly the heightmaps that were prepared.
-                float aRadius = __instance.GetRadius();
+                float radius = __instance.GetRadius();
                 _tempHeightmaps.Clear();
-                Heightmap.FindHeightmap(__instance.transform.position, aRadius, _tempHeightmaps);
+                Heightmap.FindHeightmap(__instance.transform.position, radius, _tempHeightmaps);
                 for (int i = 0; i < _tempHeightmaps.Count; i++)
                 {
                     // FindTerrainCompiler only looks the compiler up. A chunk with no compiler is
                     // skipped rather than given a new empty one.
-                    TerrainComp aComp = TerrainComp.FindTerrainCompiler(_tempHeightmaps[i].transform.position);
-                    if (aComp != null)
+                    TerrainComp terrainComp = TerrainComp.FindTerrainCompiler(_tempHeightmaps[i].transform.position);
+                    if (terrainComp != null)
                     {
-                        Plugin.FlushTerrainCompZDO(aComp);
+                        Plugin.FlushTerrainCompZDO(terrainComp);
                     }
                 }
             }
@@ -96,8 +96,8 @@ namespace SmarterHoe.Patches
         // ---------------------------------------------------------------------------
         public static void ApplyCustomRadius(TerrainOp op, float customRadius)
         {
-            TerrainOp.Settings rSettings = op.m_settings;
-            if (rSettings == null)
+            TerrainOp.Settings settings = op.m_settings;
+            if (settings == null)
             {
                 return;
             }
@@ -105,7 +105,7 @@ namespace SmarterHoe.Patches
             // The settings are replaced with a copy instead of edited in place, because m_settings
             // may be the prefab's shared object and editing it would resize every later op from
             // that prefab.
-            op.m_settings = CloneSettingsWithRadius(rSettings, customRadius);
+            op.m_settings = CloneSettingsWithRadius(settings, customRadius);
         }
 
         // ---------------------------------------------------------------------------
@@ -116,7 +116,7 @@ namespace SmarterHoe.Patches
             // The radius fields take the brush radius only when their stage (level, raise, smooth,
             // paint) is switched on. Disabled stages keep their original radius, so nothing new is
             // enabled.
-            bool rPaintCleared = s.m_paintCleared;
+            bool paintCleared = s.m_paintCleared;
             return new TerrainOp.Settings
             {
                 m_levelOffset          = s.m_levelOffset,
@@ -130,10 +130,10 @@ namespace SmarterHoe.Patches
                 m_smooth               = s.m_smooth,
                 m_smoothRadius         = s.m_smooth ? customRadius : s.m_smoothRadius,
                 m_smoothPower          = s.m_smoothPower,
-                m_paintCleared         = rPaintCleared,
+                m_paintCleared         = paintCleared,
                 m_paintHeightCheck     = s.m_paintHeightCheck,
                 m_paintType            = s.m_paintType,
-                m_paintRadius          = rPaintCleared ? customRadius : s.m_paintRadius,
+                m_paintRadius          = paintCleared ? customRadius : s.m_paintRadius,
                 m_paintStrength        = s.m_paintStrength,
                 m_paintExp             = s.m_paintExp,
                 m_paintCurve           = s.m_paintCurve,
@@ -275,16 +275,16 @@ namespace SmarterHoe.Patches
                 return;
             }
 
-            Heightmap rHmap = __instance.m_hmap ?? __instance.GetComponent<Heightmap>();
-            if (rHmap == null || __instance.m_paintMask == null)
+            Heightmap heightmap = __instance.m_hmap ?? __instance.GetComponent<Heightmap>();
+            if (heightmap == null || __instance.m_paintMask == null)
             {
                 return;
             }
 
-            Heightmap.Biome rBiome = rHmap.GetBiome(pos, 0.02f, false);
+            Heightmap.Biome biome = heightmap.GetBiome(pos, 0.02f, false);
             // Only Reset-paint ops count as paving, and never in AshLands or DeepNorth. Those
             // biomes leave the paint mask alone.
-            bool isPavedOp     = modifier.m_paintType == TerrainModifier.PaintType.Reset     && rBiome != Heightmap.Biome.AshLands && rBiome != Heightmap.Biome.DeepNorth;
+            bool isPavedOp     = modifier.m_paintType == TerrainModifier.PaintType.Reset     && biome != Heightmap.Biome.AshLands && biome != Heightmap.Biome.DeepNorth;
 
             if (!isPavedOp)
             {
@@ -293,48 +293,48 @@ namespace SmarterHoe.Patches
 
             // The Postfix sees the settings that were actually used, so for our ops this radius is
             // already the brush radius.
-            float rRadius = modifier.GetRadius();
+            float radius = modifier.GetRadius();
             bool isSquare = modifier.m_square || Plugin.BrushShape == BrushShape.Square;
             // The wider radius only sets the scan bounds. The per-vertex test below still uses the
             // real radius with a rotated square check, so cells between the circle and the corners
             // are included.
-            float rEffectiveRadius = isSquare ? rRadius * 1.45f : rRadius;
+            float effectiveRadius = isSquare ? radius * 1.45f : radius;
 
-            // The paint mask holds width+1 vertices per row, so a row stride of rVertW is needed.
-            // rOffset centres grid index 0 on the heightmap's origin.
-            int rWidth = __instance.m_width;
-            int rVertW = rWidth + 1;
-            float rScale = rHmap.m_scale;
-            int rOffset = rWidth / 2;
-            Vector3 rHmapPos = rHmap.transform.position;
+            // The paint mask holds width+1 vertices per row, so a row stride of vertsPerRow is needed.
+            // The offset centres grid index 0 on the heightmap's origin.
+            int width = __instance.m_width;
+            int vertsPerRow = width + 1;
+            float scale = heightmap.m_scale;
+            int offset = width / 2;
+            Vector3 heightmapPos = heightmap.transform.position;
 
             // Grid boundaries bounding the radius
-            float rMinX = pos.x - rEffectiveRadius;
-            float rMaxX = pos.x + rEffectiveRadius;
-            float rMinZ = pos.z - rEffectiveRadius;
-            float rMaxZ = pos.z + rEffectiveRadius;
+            float worldMinX = pos.x - effectiveRadius;
+            float worldMaxX = pos.x + effectiveRadius;
+            float worldMinZ = pos.z - effectiveRadius;
+            float worldMaxZ = pos.z + effectiveRadius;
 
             // Each bound is padded by one cell on each side and clamped to 0..width, so an index
             // below can never leave the grid. Example: scale 1, width 64, pos 10 units east of the
             // heightmap centre, effective radius 3: xMin = floor(7.5)+32-1 = 38 and xMax =
             // ceil(13.5)+32+1 = 47.
-            int xMin = Mathf.Clamp(Mathf.FloorToInt((rMinX - rHmapPos.x) / rScale + 0.5f) + rOffset - 1, 0, rWidth);
-            int xMax = Mathf.Clamp(Mathf.CeilToInt((rMaxX - rHmapPos.x) / rScale + 0.5f) + rOffset + 1, 0, rWidth);
-            int zMin = Mathf.Clamp(Mathf.FloorToInt((rMinZ - rHmapPos.z) / rScale + 0.5f) + rOffset - 1, 0, rWidth);
-            int zMax = Mathf.Clamp(Mathf.CeilToInt((rMaxZ - rHmapPos.z) / rScale + 0.5f) + rOffset + 1, 0, rWidth);
+            int xMin = Mathf.Clamp(Mathf.FloorToInt((worldMinX - heightmapPos.x) / scale + 0.5f) + offset - 1, 0, width);
+            int xMax = Mathf.Clamp(Mathf.CeilToInt((worldMaxX - heightmapPos.x) / scale + 0.5f) + offset + 1, 0, width);
+            int zMin = Mathf.Clamp(Mathf.FloorToInt((worldMinZ - heightmapPos.z) / scale + 0.5f) + offset - 1, 0, width);
+            int zMax = Mathf.Clamp(Mathf.CeilToInt((worldMaxZ - heightmapPos.z) / scale + 0.5f) + offset + 1, 0, width);
 
             Quaternion invRot = Quaternion.Inverse(CurrentOpRotation);
-            float rRadiusSqr = rRadius * rRadius;
+            float radiusSqr = radius * radius;
 
             if (isPavedOp)
             {
                 bool anyEdit = false;
                 for (int z = zMin; z <= zMax; z++)
                 {
-                    float dz = rHmapPos.z + (z - rOffset) * rScale - pos.z;
+                    float dz = heightmapPos.z + (z - offset) * scale - pos.z;
                     for (int x = xMin; x <= xMax; x++)
                     {
-                        float dx = rHmapPos.x + (x - rOffset) * rScale - pos.x;
+                        float dx = heightmapPos.x + (x - offset) * scale - pos.x;
 
                         // Oriented geometric bounds check
                         if (isSquare)
@@ -343,7 +343,7 @@ namespace SmarterHoe.Patches
                             // placed at an angle paints a rotated square instead of an
                             // axis-aligned one.
                             Vector3 localOffset = invRot * new Vector3(dx, 0, dz);
-                            if (Mathf.Abs(localOffset.x) > rRadius || Mathf.Abs(localOffset.z) > rRadius)
+                            if (Mathf.Abs(localOffset.x) > radius || Mathf.Abs(localOffset.z) > radius)
                             {
                                 continue;
                             }
@@ -351,10 +351,10 @@ namespace SmarterHoe.Patches
                         else
                         {
                             float distSqr = dx * dx + dz * dz;
-                            if (distSqr > rRadiusSqr) continue;
+                            if (distSqr > radiusSqr) continue;
                         }
 
-                        int idx = z * rVertW + x;
+                        int idx = z * vertsPerRow + x;
                         if (idx >= 0 && idx < __instance.m_paintMask.Length)
                         {
                             Color c = __instance.m_paintMask[idx];
@@ -378,7 +378,7 @@ namespace SmarterHoe.Patches
                     // The save, sync and Poke happen only when at least one cell changed, which
                     // avoids a network write and a mesh rebuild on every repeated op.
                     SaveAndSyncTerrainComp(__instance, false);
-                    rHmap.Poke(0, false);
+                    heightmap.Poke(0, false);
                 }
             }
         }
