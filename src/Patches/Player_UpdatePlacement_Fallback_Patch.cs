@@ -16,7 +16,7 @@ public static class Player_UpdatePlacement_Fallback_Patch
             HoePlacementPatch.LastUpdateFrame != Time.frameCount && 
             !Hud.IsPieceSelectionVisible())
         {
-            if ((Plugin.IsHoeEquipped(__instance) || Plugin.IsCultivatorActive(__instance)))
+            if (Plugin.IsHoeEquipped(__instance) || Plugin.IsCultivatorActive(__instance))
             {
                 HoePlacementPatch.Execute(__instance);
             }
