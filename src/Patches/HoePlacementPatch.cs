@@ -108,9 +108,9 @@ public static class HoePlacementPatch
                     return;
                 }
 
-                if (Plugin.FarmingGridEnabled && Plugin.IsPlantOrPickablePiece(_cachedPiece, out Plant prePlant, out _))
+                if (Plugin.FarmingGridEnabled && Plugin.IsPlantOrPickablePiece(_cachedPiece, out Plant plant, out _))
                 {
-                    UpdateFarmingGridWithCostCheck(__instance, _cachedPiece, prePlant, ghost);
+                    UpdateFarmingGridWithCostCheck(__instance, _cachedPiece, plant, ghost);
                 }
                 else
                 {
@@ -172,9 +172,9 @@ public static class HoePlacementPatch
                 return;
             }
 
-            if (_cachedPiece != null && Plugin.FarmingGridEnabled && Plugin.IsPlantOrPickablePiece(_cachedPiece, out Plant fgPlant, out _))
+            if (_cachedPiece != null && Plugin.FarmingGridEnabled && Plugin.IsPlantOrPickablePiece(_cachedPiece, out Plant plant, out _))
             {
-                UpdateFarmingGridWithCostCheck(__instance, _cachedPiece, fgPlant, ghost);
+                UpdateFarmingGridWithCostCheck(__instance, _cachedPiece, plant, ghost);
             }
             else
             {
@@ -302,10 +302,10 @@ public static class HoePlacementPatch
             }
         }
 
-        int currentCostMode = isCultivatorActive ? (int)Plugin.CultivatorCostMode : (int)Plugin.CostMode;
+        ResourceCostMode currentCostMode = isCultivatorActive ? Plugin.CultivatorCostMode : Plugin.CostMode;
         // With costs waived, the missing crafting-station state is cleared so the piece can still
         // be placed.
-        if (currentCostMode == (int)ResourceCostMode.Freebuild || __instance.NoCostCheat())
+        if (currentCostMode == ResourceCostMode.Freebuild || __instance.NoCostCheat())
         {
             if (__instance.m_placementStatus == Player.PlacementStatus.ExtensionMissingStation)
             {
@@ -313,12 +313,12 @@ public static class HoePlacementPatch
                 __instance.SetPlacementGhostValid(true);
             }
         }
-        else if (currentCostMode == (int)ResourceCostMode.BalancedSurvival)
+        else if (currentCostMode == ResourceCostMode.BalancedSurvival)
         {
             // In balanced survival mode only ramp and paint pieces cost stone. Chest stone counts
             // only when the inventory falls short.
-            int requiredStone = Plugin.GetTerrainPieceStoneCost(selectedPiece ?? _cachedPiece, out bool isRamp, out bool isPaint);
-            if (isRamp || isPaint)
+            int requiredStone = Plugin.GetTerrainPieceStoneCost(selectedPiece ?? _cachedPiece, out bool isRaise, out bool isPave);
+            if (isRaise || isPave)
             {
                 int availableStone = __instance.GetInventory()?.CountItems("$item_stone", -1, true) ?? 0;
                 if (availableStone < requiredStone && Plugin.PullSeedsFromNearbyChests)
@@ -370,8 +370,7 @@ public static class HoePlacementPatch
         }
         else
         {
-            int currentCostMode = (int)Plugin.CultivatorCostMode;
-            if (currentCostMode == (int)ResourceCostMode.Freebuild || player.NoCostCheat()) return;
+            if (Plugin.CultivatorCostMode == ResourceCostMode.Freebuild || player.NoCostCheat()) return;
 
             if (Plugin.CultivatorCostMode == ResourceCostMode.BalancedSurvival)
             {

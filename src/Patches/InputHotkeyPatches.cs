@@ -118,11 +118,9 @@ namespace SmarterHoe.Patches
                 return true;
             }
 
-            Plant plant = null;
-            Pickable pickable;
             // A grid needs at least one active point. With no points the call goes on as a normal
             // single placement.
-            if (Plugin.IsPlantOrPickablePiece(piece, out plant, out pickable) && FarmingGridEnabled && Visuals.FarmingGridVisualizer.Instance.ActivePointCount >= 1)
+            if (Plugin.IsPlantOrPickablePiece(piece, out Plant plant, out _) && FarmingGridEnabled && Visuals.FarmingGridVisualizer.Instance.ActivePointCount >= 1)
             {
                 // This is a valid plant piece, and we have an active Farming Grid.
                 // Run the batch planting loop and skip the original method!
@@ -196,10 +194,8 @@ namespace SmarterHoe.Patches
             }
 
             // 1. Handle plant seeds cost
-            Plant plant = null;
-            Pickable pickable;
             if (!CustomPieces.CustomPieceManager.IsTerrainToolPiece(piece, piece.gameObject) &&
-                Plugin.IsPlantOrPickablePiece(piece, out plant, out pickable))
+                Plugin.IsPlantOrPickablePiece(piece, out _, out _))
             {
                 if (mode == Player.RequirementMode.CanBuild)
                 {
@@ -218,15 +214,15 @@ namespace SmarterHoe.Patches
                         return false;
                     }
 
-                    ResolvePlantSeedRequirement(__instance, piece, out string rName, out string rFullName, out int seedCountReq);
-                    if (!string.IsNullOrEmpty(rName))
+                    ResolvePlantSeedRequirement(__instance, piece, out string seedItemName, out string seedPrefabName, out int seedCountReq);
+                    if (!string.IsNullOrEmpty(seedItemName))
                     {
-                        int inventoryCount = __instance.GetInventory()?.CountItems(rName, -1, true) ?? 0;
+                        int inventoryCount = __instance.GetInventory()?.CountItems(seedItemName, -1, true) ?? 0;
                         // A lookup by name that finds nothing is retried with the full name, if
                         // that name differs.
-                        if (inventoryCount <= 0 && !string.IsNullOrEmpty(rFullName) && rFullName != rName)
+                        if (inventoryCount <= 0 && !string.IsNullOrEmpty(seedPrefabName) && seedPrefabName != seedItemName)
                         {
-                            inventoryCount = __instance.GetInventory()?.CountItems(rFullName, -1, true) ?? 0;
+                            inventoryCount = __instance.GetInventory()?.CountItems(seedPrefabName, -1, true) ?? 0;
                         }
 
                         int totalCount = inventoryCount;
@@ -234,7 +230,7 @@ namespace SmarterHoe.Patches
                         // required amount.
                         if (totalCount < seedCountReq && Plugin.PullSeedsFromNearbyChests)
                         {
-                            totalCount += SmarterHoe.Compatibility.NearbyChestsCompat.CountContainerSeeds(__instance, rName, rFullName);
+                            totalCount += SmarterHoe.Compatibility.NearbyChestsCompat.CountContainerSeeds(__instance, seedItemName, seedPrefabName);
                         }
 
                         if (totalCount < seedCountReq)
@@ -354,9 +350,7 @@ namespace SmarterHoe.Patches
             Piece piece = __instance.m_buildPieces?.GetSelectedPiece();
             
             // First, handle plant seed consumption
-            Plant plant = null;
-            Pickable pickable;
-            if (piece != null && !CustomPieces.CustomPieceManager.IsTerrainToolPiece(piece, piece.gameObject) && Plugin.IsPlantOrPickablePiece(piece, out plant, out pickable))
+            if (piece != null && !CustomPieces.CustomPieceManager.IsTerrainToolPiece(piece, piece.gameObject) && Plugin.IsPlantOrPickablePiece(piece, out _, out _))
             {
                 if (!IsHoeEquipped(__instance) && !IsCultivatorActive(__instance))
                 {
@@ -379,26 +373,26 @@ namespace SmarterHoe.Patches
                 // This is a single-plant placement
                 if (piece != null)
                 {
-                    ResolvePlantSeedRequirement(__instance, piece, out string rName, out string rFullName, out int rAmount);
+                    ResolvePlantSeedRequirement(__instance, piece, out string seedItemName, out string seedPrefabName, out int seedAmount);
                     
                     // Modify requirement amount dynamically to match the scaled amount
                     if (requirements != null && requirements.Length > 0 && requirements[0] != null)
                     {
                         // The requirement array is edited in place, so the original method
                         // consumes the scaled seed amount when it runs.
-                        if (requirements[0].m_amount != rAmount)
+                        if (requirements[0].m_amount != seedAmount)
                         {
-                            requirements[0].m_amount = rAmount;
+                            requirements[0].m_amount = seedAmount;
                         }
                     }
 
                     // Pull seeds from inventory and nearby chests unless an external container mod handles it
-                    if (Plugin.PullSeedsFromNearbyChests && !SmarterHoe.Compatibility.NearbyChestsCompat.IsExternalContainerModLoaded() && !string.IsNullOrEmpty(rName))
+                    if (Plugin.PullSeedsFromNearbyChests && !SmarterHoe.Compatibility.NearbyChestsCompat.IsExternalContainerModLoaded() && !string.IsNullOrEmpty(seedItemName))
                     {
                         // This path consumes seeds itself and skips the original, which would
                         // otherwise charge the inventory a second time.
-                        SmarterHoe.Compatibility.NearbyChestsCompat.PullSeeds(__instance, rName, rFullName, rAmount, out int invPulled, out int containerPulled);
-                        Plugin.LogDebugAction($"ResourceCost: ConsumeResources for single plant '{piece.name}' -> consumed {rAmount} '{rName}' ({invPulled} inv, {containerPulled} chests)");
+                        SmarterHoe.Compatibility.NearbyChestsCompat.PullSeeds(__instance, seedItemName, seedPrefabName, seedAmount, out int invPulled, out int containerPulled);
+                        Plugin.LogDebugAction($"ResourceCost: ConsumeResources for single plant '{piece.name}' -> consumed {seedAmount} '{seedItemName}' ({invPulled} inv, {containerPulled} chests)");
                         return false;
                     }
                 }
