@@ -315,8 +315,8 @@ public static class HoePlacementPatch
         }
         else if (currentCostMode == ResourceCostMode.BalancedSurvival)
         {
-            // In balanced survival mode only ramp and paint pieces cost stone. Chest stone counts
-            // only when the inventory falls short.
+            // In balanced survival mode only raise and paved-road pieces cost stone. Chest stone
+            // counts only when the inventory falls short.
             int requiredStone = Plugin.GetTerrainPieceStoneCost(selectedPiece ?? _cachedPiece, out bool isRaise, out bool isPave);
             if (isRaise || isPave)
             {

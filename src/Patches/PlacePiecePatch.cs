@@ -210,7 +210,7 @@ namespace SmarterHoe.Patches
             }
 
             // ── Balanced Survival: Tool Durability Wear & Tear ──────────────────────────────────
-            // Drain tool durability for heavier raise/flatten operations before the original method runs.
+            // Drain tool durability for heavier raise and paved-road operations before the original method runs.
             if (costMode == ResourceCostMode.BalancedSurvival && !__instance.NoCostCheat() && !cheated)
             {
                 int stoneCost = Plugin.GetTerrainPieceStoneCost(piece, out bool isRaise, out bool isPave);
