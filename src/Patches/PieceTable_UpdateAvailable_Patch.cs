@@ -111,7 +111,7 @@ namespace SmarterHoe.Patches
                 }
             }
 
-            // Step 3: Conditionally fill pieces if Cultivator/Replant is enabled and the player
+            // Conditionally fill pieces if Cultivator/Replant is enabled and the player
             // knows their requirements (`player.HaveRequirements(..., RequirementMode.IsKnown)`).
             if (Plugin.EnableCultivatorOnHoe && player != null && __instance.m_pieces != null)
             {
