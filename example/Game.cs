@@ -102,7 +102,7 @@ namespace Host
             {
                 Command(words[0].ToLowerInvariant(), words.Skip(1).ToList());
             }
-            catch (Exception ex) when (ex is FormatException || ex is ArgumentException || ex is IndexOutOfRangeException || ex is ArgumentOutOfRangeException)
+            catch (Exception ex) when (ex is FormatException || ex is ArgumentException || ex is KeyNotFoundException || ex is IndexOutOfRangeException || ex is ArgumentOutOfRangeException)
             {
                 System.Console.WriteLine($"error: {ex.Message}");
             }
